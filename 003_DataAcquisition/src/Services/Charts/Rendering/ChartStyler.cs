@@ -1,0 +1,9 @@
+namespace DataAcquisition.Services.Charts.Rendering
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class ChartStyler
+    {
+    }
+}

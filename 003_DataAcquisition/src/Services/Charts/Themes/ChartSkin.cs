@@ -1,0 +1,9 @@
+namespace DataAcquisition.Services.Charts.Themes
+{
+    /// <summary>
+    /// Apparence des éléments de graphique
+    /// </summary>
+    internal class ChartSkin
+    {
+    }
+}
