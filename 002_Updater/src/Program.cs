@@ -42,6 +42,9 @@ namespace Updater
         {
             try
             {
+                string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                Directory.CreateDirectory(downloads);
+                logFilePath = Path.Combine(downloads, $"updater-log-{DateTime.Now:yyyyMMdd_HHmmss}.txt");
                 Log("═══════════════════════════════════════════════");
                 Log($"  Full Application Updater - Compatible C# 7.3");
                 Log("═══════════════════════════════════════════════");
