@@ -19,7 +19,7 @@ using DataAcquisition.Models.Charting;
 using DataAcquisition.Services;
 using DataAcquisition.Services.Caching;
 using DataAcquisition.Services.Configuration;
-using static DataAcquisition.Services.Configuration.AppSettings;
+using DataAcquisition.Services.Configuration.AppSettings;
 using DataAcquisition.Services.Dialogs;
 using DataAcquisition.Services.Factories;
 using DataAcquisition.Services.Memory;

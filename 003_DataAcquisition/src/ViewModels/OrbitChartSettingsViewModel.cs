@@ -1,5 +1,4 @@
 using DataAcquisition.Models.Charting;
-using DataAcquisition.Models.DataProcessing;
 using DataAcquisition.Services.Caching;
 using DataAcquisition.Services.Configuration.AppSettings;
 using DataAcquisition.Services.PauseManager;
@@ -7,7 +6,6 @@ using DataAcquisition.Services.ProjectManagement;
 using DataAcquisition.ViewModels.Charts;
 using DataAcquisition.ViewModels.Charts.Base;
 using DataAcquisition.ViewModels.Configurations;
-using NationalInstruments.Common;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -204,7 +204,7 @@ namespace DataAcquisition.Services.Factories
                 // Time and TimeHistory charts share one settings type. Note that this constructor
                 // takes taskCacheService before pauseManagerService, the reverse of the branches
                 // below, so the argument order must follow each constructor.
-                dedicatedSettingsViewModel = new DataAcquisition.ViewModels.Charts.Settings.TimeChartSettingsViewModel(
+                dedicatedSettingsViewModel = new global::DataAcquisition.ViewModels.Charts.Settings.TimeChartSettingsViewModel(
                     cacheService, channelCacheService, chartSettingsCacheService, 
                     projectManagerService, taskCacheService, pauseManagerService, 
                     chart);

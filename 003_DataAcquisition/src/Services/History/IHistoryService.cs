@@ -6,6 +6,29 @@ using System.Threading.Tasks;
 namespace DataAcquisition.Services.History
 {
     /// <summary>
+    /// Source des données d'historique
+    /// </summary>
+    public enum HistoryDataSource
+    {
+        /// <summary>
+        /// No data found for the requested range.
+        /// </summary>
+        None,
+        /// <summary>
+        /// Served from the in-memory sliding window only.
+        /// </summary>
+        RAM,
+        /// <summary>
+        /// Served from the SQLite store only.
+        /// </summary>
+        Disk,
+        /// <summary>
+        /// The range straddles both tiers, so RAM and disk results were merged.
+        /// </summary>
+        Mixed
+    }
+
+    /// <summary>
     /// Service d'historique temps réel pour ZÉRO PERTE DE DONNÉES.
     /// 
     /// Architecture hybride:

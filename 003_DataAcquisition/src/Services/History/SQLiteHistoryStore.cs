@@ -85,7 +85,7 @@ namespace DataAcquisition.Services.History
         public string ChartId => _chartId;
         public bool IsReady => _isReady && !_isDisposed;
         public long TotalPointsCount => _totalPoints;
-        public (double Min, double Max) TimeRange => (_minTime == double.MaxValue ? 0 : _minTime,
+        public (double MinTime, double MaxTime) TimeRange => (_minTime == double.MaxValue ? 0 : _minTime,
                                                        _maxTime == double.MinValue ? 0 : _maxTime);
         public double DurationSeconds => _maxTime > _minTime ? _maxTime - _minTime : 0;
 

@@ -194,7 +194,7 @@ namespace DataAcquisition.Services.Recording
         /// du premier signal.
         /// </summary>
         private static long EstimateSamples(
-            System.Collections.Generic.Dictionary<string, DataStructures.SignalSegment> signals)
+            System.Collections.Generic.Dictionary<string, global::DataAcquisition.DataStructures.SignalSegment> signals)
         {
             // Dictionary order is not defined, so with unequal segment lengths the "first" signal,
             // and so the estimate, can vary.

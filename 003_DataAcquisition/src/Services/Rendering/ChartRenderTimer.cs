@@ -1,7 +1,7 @@
 namespace DataAcquisition.Services.Rendering
 {
-    using DataAcquisition.Helpers;
-    using DataAcquisition.Processing.Engine;
+    using global::DataAcquisition.Helpers;
+    using global::DataAcquisition.Processing.Engine;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;

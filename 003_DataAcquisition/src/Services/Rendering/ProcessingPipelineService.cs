@@ -1,8 +1,8 @@
 namespace DataAcquisition.Services.Rendering
 {
-    using DataAcquisition.DataStructures;
-    using DataAcquisition.Helpers;
-    using DataAcquisition.Processing.Engine;
+    using global::DataAcquisition.DataStructures;
+    using global::DataAcquisition.Helpers;
+    using global::DataAcquisition.Processing.Engine;
     using System;
     using System.Collections.Concurrent;
     using System.Diagnostics;

@@ -1628,7 +1628,7 @@ namespace DataAcquisition.ViewModels.Charts
 
             switch (_currentAmplitudeMode)
             {
-                case FFTChartSettingsViewModel.AmplitudeType.RMS:
+                case FFTChartSettingsViewModel.AmplitudeType.Rms:
                     return linear.Select(m => m / Math.Sqrt(2.0)).ToArray();
                 case FFTChartSettingsViewModel.AmplitudeType.Peak:
                     return linear.ToArray();
@@ -1871,7 +1871,7 @@ namespace DataAcquisition.ViewModels.Charts
 
             string ampSuffix = _currentAmplitudeMode switch
             {
-                FFTChartSettingsViewModel.AmplitudeType.RMS => "RMS",
+                FFTChartSettingsViewModel.AmplitudeType.Rms => "RMS",
                 FFTChartSettingsViewModel.AmplitudeType.Peak => "Peak",
                 FFTChartSettingsViewModel.AmplitudeType.PeakToPeak => "P-P",
                 _ => ""

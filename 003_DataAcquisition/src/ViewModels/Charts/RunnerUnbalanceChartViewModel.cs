@@ -8,7 +8,6 @@ using DataAcquisition.Services.ProjectManagement;
 using DataAcquisition.ViewModels.Charts.Base;
 using DataAcquisition.ViewModels.Workspace;
 using DataAcquisition.Helpers;
-using Microsoft.Xaml.Behaviors;
 
 
 namespace DataAcquisition.ViewModels.Charts

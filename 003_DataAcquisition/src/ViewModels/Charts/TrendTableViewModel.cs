@@ -1221,7 +1221,7 @@ namespace DataAcquisition.ViewModels.Charts
                     "Précision des valeurs",
                     "Nombre de décimales à afficher (0-6):",
                     _dialogService,
-                    InputType.Integer,
+                    Views.CustomMessageWindows.InputType.Integer,
                     DecimalPlaces.ToString())
                 {
                     Owner = Application.Current.Windows
@@ -1765,13 +1765,13 @@ namespace DataAcquisition.ViewModels.Charts
         private class StatsAccumulator
         {
             private readonly int _maxSnapshots;
-            private readonly Dictionary<string, CircularBuffer<ChannelStatistics>> _buffers;
+            private readonly Dictionary<string, DataStructures.CircularBuffer<ChannelStatistics>> _buffers;
             private readonly object _lock = new();
 
             public StatsAccumulator(int maxSnapshots = 50)
             {
                 _maxSnapshots = maxSnapshots;
-                _buffers = new Dictionary<string, CircularBuffer<ChannelStatistics>>();
+                _buffers = new Dictionary<string, DataStructures.CircularBuffer<ChannelStatistics>>();
             }
 
             /// <summary>
@@ -1786,7 +1786,7 @@ namespace DataAcquisition.ViewModels.Charts
                     {
                         if (!_buffers.TryGetValue(kv.Key, out var buffer))
                         {
-                            buffer = new CircularBuffer<ChannelStatistics>(_maxSnapshots);
+                            buffer = new DataStructures.CircularBuffer<ChannelStatistics>(_maxSnapshots);
                             _buffers[kv.Key] = buffer;
                         }
                         buffer.Write(kv.Value);
@@ -1809,7 +1809,7 @@ namespace DataAcquisition.ViewModels.Charts
                     _buffers.Clear();
                     foreach (var kv in statistics)
                     {
-                        var buffer = new CircularBuffer<ChannelStatistics>(_maxSnapshots);
+                        var buffer = new DataStructures.CircularBuffer<ChannelStatistics>(_maxSnapshots);
                         buffer.Write(kv.Value);
                         _buffers[kv.Key] = buffer;
                     }

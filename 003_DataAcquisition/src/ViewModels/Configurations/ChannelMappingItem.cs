@@ -5,7 +5,6 @@ using System.Timers;
 using System.Windows.Media;
 using NationalInstruments.DAQmx;
 using DataAcquisition.Helpers;
-using DataAcquisition.Models.Hardware;
 using DataAcquisition.ViewModels.Configurations;
 
 namespace DataAcquisition.ViewModels.Configurations

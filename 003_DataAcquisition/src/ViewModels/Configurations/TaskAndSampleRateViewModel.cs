@@ -3,8 +3,6 @@ using DataAcquisition.Services;
 using DataAcquisition.Services.Caching;
 using DataAcquisition.Services.Configuration;
 using DataAcquisition.Services.Dialogs;
-using DataAcquisition.Services.Events;
-using DataAcquisition.ViewModels.Windows;
 using DataAcquisition.Views.CustomMessageWindows;
 using System;
 using System.Collections.Generic;
@@ -781,7 +779,7 @@ namespace DataAcquisition.ViewModels.Configurations
                     "Précision d'affichage globale",
                     "Nombre de décimales pour les valeurs affichées (0-6):",
                     _dialogService,
-                    InputType.Integer,
+                    Views.CustomMessageWindows.InputType.Integer,
                     GlobalDecimalPlaces.ToString())
                 {
                     // ✅ Fenêtre principale si aucun parent n'est fourni

@@ -10,7 +10,6 @@ using DataAcquisition.Helpers;
 using DataAcquisition.Services.Charts.Interfaces;
 using DataAcquisition.Services.Charts.Models;
 using DataAcquisition.Services.Themes;
-using DataAcquisition.Services.Animations;
 
 namespace DataAcquisition.Services.Charts.ChartDirector
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using DataAcquisition.Helpers;
-using DataAcquisition.Services.Charts.Configuration;
 using DataAcquisition.Services.Charts.Interfaces;
 using DataAcquisition.Services.Charts.Models;
 

@@ -1,6 +1,5 @@
 using DataAcquisition.Models;
 using DataAcquisition.Models.Charting;
-using DataAcquisition.Services.Messaging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,6 @@ using DataAcquisition.Services.Configuration.AppSettings;
 using DataAcquisition.Services.PauseManager;
 using DataAcquisition.Services.ProjectManagement;
 using DataAcquisition.ViewModels.Charts.Base;
-using DataAcquisition.ViewModels.Charts.FFT;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -8,7 +8,7 @@ using DataAcquisition.Services.ProjectManagement;
 using DataAcquisition.ViewModels.Charts.Base;
 using System.Collections.Generic;
 using System;
-using BaseChartSettingsViewModel = DataAcquisition.ViewModels.Charts.Base.BaseChartSettingsViewModel;
+using BaseChartSettingsViewModel = DataAcquisition.ViewModels.Charts.BaseChartSettingsViewModel;
 
 namespace DataAcquisition.ViewModels.Charts.Settings
 {

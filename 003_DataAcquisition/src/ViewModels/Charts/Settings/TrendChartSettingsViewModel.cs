@@ -10,11 +10,10 @@ using DataAcquisition.Services.Caching;
 using DataAcquisition.Services.Configuration.AppSettings;
 using DataAcquisition.Services.PauseManager;
 using DataAcquisition.Services.ProjectManagement;
-using DataAcquisition.Services.Shortcuts;
 using DataAcquisition.ViewModels.Charts.Base;
 using System.Linq;
 using System.Diagnostics; 
-using BaseChartSettingsViewModel = DataAcquisition.ViewModels.Charts.Base.BaseChartSettingsViewModel;
+using BaseChartSettingsViewModel = DataAcquisition.ViewModels.Charts.BaseChartSettingsViewModel;
 
 namespace DataAcquisition.ViewModels.Charts.Settings
 {

@@ -7,7 +7,6 @@ using DataAcquisition.Services.Caching;
 using DataAcquisition.Services.Configuration.AppSettings;
 using DataAcquisition.Services.PauseManager;
 using DataAcquisition.Services.ProjectManagement;
-using DataAcquisition.ViewModels.Base;
 using DataAcquisition.ViewModels.Charts.Base;
 
 namespace DataAcquisition.ViewModels.Charts.Settings
