@@ -49,6 +49,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using DataAcquisition.Services.Configuration.AppSettings;
 
 namespace DataAcquisition;
 

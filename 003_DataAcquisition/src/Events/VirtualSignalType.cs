@@ -16,5 +16,7 @@ public enum VirtualSignalType
     Speed,
     Frequency,
     SMax,
-    PowerMeter
+    PowerMeter,
+    UnitVectorX,
+    UnitVectorY
 }

@@ -7,6 +7,7 @@ using DataAcquisition.DataStructures;
 using DataAcquisition.Models;
 using DataAcquisition.Services.Configuration;
 using DataAcquisition.Services.Processing;
+using DataAcquisition.Services.Configuration.AppSettings;
 
 namespace DataAcquisition.Services;
 

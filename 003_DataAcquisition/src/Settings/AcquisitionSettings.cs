@@ -178,7 +178,7 @@ namespace DataAcquisition.Settings
         public int BufferSize { get; set; } = 2000;
         
         public bool SaveBackupFile { get; set; }
-        public int BackupFrequency { get; set; } = 2000;
+        public double BackupFrequency { get; set; } = 2000;
 
         /// <summary>
         /// SamplesPerChannel has no check here, and MasterTaskEnabled has no effect on which checks

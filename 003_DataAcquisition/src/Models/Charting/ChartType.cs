@@ -48,5 +48,7 @@ public enum ChartType
     /// <summary>
     /// Chart de mesure de puissance (kW, cos phi, FP%)
     /// </summary>
-    PowerMeter
+    PowerMeter,
+
+    Unknown
 }

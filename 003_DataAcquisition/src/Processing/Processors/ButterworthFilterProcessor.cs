@@ -1,6 +1,7 @@
 using System;
 using DataAcquisition.Models;
 using DataAcquisition.Services.Configuration;
+using AppSettings = DataAcquisition.Services.Configuration.AppSettings;
 
 namespace DataAcquisition.Processing.Processors
 {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using DataAcquisition.Models;
 using DataAcquisition.Services.Configuration;
+using AppSettings = DataAcquisition.Services.Configuration.AppSettings;
 
 namespace DataAcquisition.Processing.Processors
 {

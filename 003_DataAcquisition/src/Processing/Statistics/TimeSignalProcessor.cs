@@ -9,6 +9,7 @@ using DataAcquisition.Services.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AppSettings = DataAcquisition.Services.Configuration.AppSettings;
 
 namespace DataAcquisition.Processing.Statistics
 {

@@ -7,6 +7,7 @@ using DataAcquisition.Contracts.Charts;
 using DataAcquisition.Services.Configuration;
 using DataAcquisition.Services.Database;
 using DataAcquisition.Services.Dialogs;
+using AppSettings = DataAcquisition.Services.Configuration.AppSettings;
 
 namespace DataAcquisition.Services.Caching;
 

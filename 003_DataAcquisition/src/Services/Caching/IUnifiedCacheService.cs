@@ -11,8 +11,8 @@ using DataAcquisition.Models.Charts;
 using DataAcquisition.Services.Configuration;
 using DataAcquisition.Services.DataAcquisition;
 using DataAcquisition.Services.Database;
-using DataAcquisition.Services.Dialogs;
 using Microsoft.Extensions.DependencyInjection;
+using AppSettings = DataAcquisition.Services.Configuration.AppSettings;
 
 namespace DataAcquisition.Services.Caching;
 
@@ -161,7 +161,7 @@ public interface IUnifiedCacheService : IDisposable
     /// <summary>
     /// Get all application settings
     /// </summary>
-    AppSettings GetAppSettings();
+    AppSettings.AppSettings GetAppSettings();
 
     /// <summary>
     /// Get settings for a specific project

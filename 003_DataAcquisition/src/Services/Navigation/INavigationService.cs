@@ -35,6 +35,7 @@ namespace DataAcquisition.Services.Navigation
     /// </summary>
     public enum NavigationPage
     {
+        None,
         Login,
         Register,
         AppSelection,

@@ -15,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using ChartDirector;
-using DataAcquisition.Commands;
 using DataAcquisition.Events;
 using DataAcquisition.Helpers;
 using DataAcquisition.Models.Charting;

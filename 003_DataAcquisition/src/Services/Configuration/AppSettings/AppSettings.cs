@@ -23,6 +23,10 @@ namespace DataAcquisition.Services.Configuration.AppSettings
 		public DataSettings DataSettings { get; set; } = new DataSettings();
 		public DisplaySettings Display { get; set; } = new DisplaySettings();
 		public HistorySettings History { get; set; } = new HistorySettings();
+		public ApplicationConfig Application { get; set; } = new ApplicationConfig();
+		public ProjectSetupConfig ProjectSetup { get; set; } = new ProjectSetupConfig();
+		public ShaftVibrationConfig ShaftVibration { get; set; } = new ShaftVibrationConfig();
+		public TaskAndSampleRateConfig TaskAndSampleRate { get; set; } = new TaskAndSampleRateConfig();
 
 		public void SaveDataSources(Dictionary<string, DataSourceConfig> dataSources)
 		{
@@ -73,6 +77,7 @@ namespace DataAcquisition.Services.Configuration.AppSettings
 	{
 		public List<ChartSettings> Charts { get; set; } = new();
 		public List<List<string>> DockingGroups { get; set; } = new();
+		public string Theme { get; set; } = "Light";
 
 		/// <summary>
 		/// Gets the layout type for a specific chart.
@@ -127,6 +132,18 @@ namespace DataAcquisition.Services.Configuration.AppSettings
 	{
 		public string Name { get; set; } = "";
 		public string Type { get; set; } = "";
+		public string ChartId { get; set; }
+		public ChartType ChartType { get; set; }
+		public string Title { get; set; }
+		public double X { get; set; }
+		public double Y { get; set; }
+		public double Width { get; set; }
+		public double Height { get; set; }
+		public int ZIndex { get; set; }
+		public bool IsMaximized { get; set; }
+		public bool FilterAllChannels { get; set; }
+		public string AllChannelsFilterColor { get; set; }
+		public List<ChannelConfiguration> ChannelConfigurations { get; set; } = new();
 		public ChartSizeSettings SizeSettings { get; set; } = new();
 		/// <summary>
 		/// Channels are stored per task, so switching tasks restores that task's channel list for
@@ -247,6 +264,8 @@ namespace DataAcquisition.Services.Configuration.AppSettings
 		/// "Raw" is the default, and orbit loading also reads null as "Raw".
 		/// </summary>
 		public string? FunctionType { get; set; } = "Raw";
+		public bool IsEnabled { get; set; } = true;
+		public string? IntegrationType { get; set; }
 	}
 
 	public class StorageConfig
@@ -291,5 +310,34 @@ namespace DataAcquisition.Services.Configuration.AppSettings
 		public double LowerFrequency { get; set; } = 0.0;
 
 		public double UpperFrequency { get; set; } = 0.0;
+
+		/// <summary>
+		/// Cut-off of a low- or high-pass filter.
+		/// </summary>
+		public double Frequency { get; set; } = 0.0;
+
+		public int Order { get; set; } = 4;
+
+		/// <summary>
+		/// True when the Butterworth processor can be built from these settings at this sample
+		/// rate: a type it knows (matched as its FromSettings does), an order of at least 1, and
+		/// for a band type 0 &lt; lower &lt; upper &lt; Nyquist. The low- and high-pass cut-off is
+		/// resolved and checked against Nyquist by the caller.
+		/// </summary>
+		public bool Validate(double sampleRate)
+		{
+			if (Order < 1 || sampleRate <= 0) return false;
+			switch (FilterType)
+			{
+				case "Lowpass":
+				case "Highpass":
+					return true;
+				case "Bandpass":
+				case "Bandstop":
+					return LowerFrequency > 0 && LowerFrequency < UpperFrequency && UpperFrequency < sampleRate / 2.0;
+				default:
+					return false;
+			}
+		}
 	}
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using DataAcquisition.Commands;
 using DataAcquisition.Events;
 using DataAcquisition.Helpers;
 using DataAcquisition.Models.Charting;

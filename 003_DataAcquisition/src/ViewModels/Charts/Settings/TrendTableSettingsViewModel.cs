@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using DataAcquisition.Commands;
 using DataAcquisition.Helpers;
 using DataAcquisition.Models.Charting;
 using DataAcquisition.Services.Caching;
