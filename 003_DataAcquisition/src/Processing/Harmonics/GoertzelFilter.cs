@@ -67,8 +67,9 @@ namespace DataAcquisition.Processing.Harmonics
             // 幅值：标准化为原始信号的幅值
             double amplitude = 2.0 * Math.Sqrt(real * real + imag * imag) / sampleCount;
 
-            // 相位：atan2
-            double phaseRadians = Math.Atan2(imag, real);
+            // 相位：atan2. The result is the phase at the last sample; turning it back by
+            // ω·(N-1) gives the phase at the first sample, which the keyphasor offset assumes.
+            double phaseRadians = Math.Atan2(imag, real) - omega * (sampleCount - 1);
 
             return (amplitude, phaseRadians);
         }

@@ -8,6 +8,8 @@ namespace DataAcquisition.Services.Configuration
         public string Language { get; set; } = "en-US";
         public string Theme { get; set; } = "Light";
         public bool RemoteMonitoring { get; set; } = false;
+        public string RemoteServerUrl { get; set; }
+        public string RemoteSiteId { get; set; }
         public bool RestoreWindowLayout { get; set; } = false;
         public int ChartsPerPanel { get; set; } = 6;
 
@@ -42,6 +44,8 @@ namespace DataAcquisition.Services.Configuration
                 Language = this.Language,
                 Theme = this.Theme,
                 RemoteMonitoring = this.RemoteMonitoring,
+                RemoteServerUrl = this.RemoteServerUrl,
+                RemoteSiteId = this.RemoteSiteId,
                 RestoreWindowLayout = this.RestoreWindowLayout,
                 ChartsPerPanel = this.ChartsPerPanel,
                 EnableFileLogging = this.EnableFileLogging,

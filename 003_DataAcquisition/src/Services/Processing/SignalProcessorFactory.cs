@@ -85,7 +85,7 @@ namespace DataAcquisition.Services.Processing
                 // Mettre en cache pour réutilisation
                 _pipelineCache[pipelineKey] = pipeline;
 
-                System.Diagnostics.Debug.WriteLine($"[SignalProcessorFactory] ✅ Pipeline créé avec {pipeline.Count} processeur(s)");
+                System.Diagnostics.Debug.WriteLine($"[SignalProcessorFactory] ✅ Pipeline créé avec {pipeline.ProcessorCount} processeur(s)");
                 return pipeline;
             }
             catch (Exception ex)
@@ -131,10 +131,10 @@ namespace DataAcquisition.Services.Processing
                 // filter.
                 return config.FilterType?.ToLower() switch
                 {
-                    "lowpass" => new LowpassFilterProcessor(config.UpperFrequency, filterOrder: 5),
-                    "highpass" => new HighpassFilterProcessor(config.LowerFrequency, filterOrder: 5),
-                    "bandpass" => new BandpassFilterProcessor(config.LowerFrequency, config.UpperFrequency, filterOrder: 5),
-                    "bandstop" => new BandstopFilterProcessor(config.LowerFrequency, config.UpperFrequency, filterOrder: 5),
+                    "lowpass" => new LowpassFilterProcessor(config.UpperFrequency, windowSize: 5),
+                    "highpass" => new HighpassFilterProcessor(config.LowerFrequency, windowSize: 5),
+                    "bandpass" => new BandpassFilterProcessor(config.LowerFrequency, config.UpperFrequency, windowSize: 5),
+                    "bandstop" => new BandstopFilterProcessor(config.LowerFrequency, config.UpperFrequency, windowSize: 5),
                     _ => null
                 };
             }
