@@ -272,6 +272,9 @@ public partial class App : Application
         // 3️⃣ Créer le service de dialogue pour les erreurs
         _dialogService = _host.Services.GetRequiredService<IDialogService>();
 
+        // Tables de connexion, avant que la fenêtre de login lise l'utilisateur mémorisé
+        _host.Services.GetRequiredService<IDatabaseHelper>().InitializeDatabase();
+
         // 4️⃣ Initialiser les services de licence
         InitializeLicenseServices();
 
@@ -1581,7 +1584,7 @@ public partial class App : Application
         if (RequiresLogin())
         {
             // RequiresLogin always returns true, so the app-selection branch below is never taken.
-            _navigationService.ShowLogin(returnToAppSelection: true);
+            _navigationService.ShowLogin(hideBackground: true);
         }
         else
         {

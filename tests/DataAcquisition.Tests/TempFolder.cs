@@ -1,8 +1,20 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace DataAcquisition.Tests
 {
+    internal static class TestDataFolder
+    {
+        /// <summary>
+        /// Services that keep files in the application's data folder (on Linux under
+        /// XDG_CONFIG_HOME) write them under a temporary folder, not the user's.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void MoveApplicationData()
+            => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", new TempFolder().Path);
+    }
+
     /// <summary>A fresh folder under the system's temp folder, deleted with the test.</summary>
     public sealed class TempFolder : IDisposable
     {
