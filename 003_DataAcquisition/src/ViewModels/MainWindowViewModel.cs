@@ -1969,6 +1969,8 @@ namespace DataAcquisition.ViewModels
 
         private void ExecuteOpenLicenseSettings()
         {
+            // The licence page is one of the configuration window's pages.
+            NavigateToConfiguration();
         }
         public event PropertyChangedEventHandler PropertyChanged;
         public event EventHandler BackToAppSelectionRequested;
