@@ -560,8 +560,7 @@ public partial class App : Application
                             throw new InvalidOperationException("Dispatcher is null");
                         }
                         
-                        // The pipeline queue is capped at 500 frames.
-                        var pipeline = new ProcessingPipelineService(dispatcher, maxQueuedFrames: 500);
+                        var pipeline = new ProcessingPipelineService(dispatcher);
                         
                         // ✅ SEULEMENT sauvegarder la référence - NE PAS démarrer le thread
                         try

@@ -1,7 +1,9 @@
 // Stand-in for the NI-DAQmx .NET driver (NationalInstruments.DAQmx); not the real driver. A device
 // driver is not rebuilt: this is a plain simulated system that lets the program run. It holds one
 // simulated device, "Dev1", and the tasks that are saved into it while the process runs; self-test
-// and reset succeed.
+// and reset succeed. A started task's analog inputs produce samples in real time at the task's
+// sample clock: AI channel k (0-based, in task order) gives a sine of 10·(k+1) Hz whose amplitude
+// is a quarter of the channel's range.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -209,7 +211,43 @@ namespace NationalInstruments.DAQmx
 
     public sealed class DaqStream
     {
+        internal DaqStream(Task owner) { Owner = owner; }
+        internal Task Owner { get; }
         public DaqBuffer Buffer { get; } = new DaqBuffer();
+    }
+
+    /// <summary>Reads the simulated analog inputs of a started task, waiting until the samples exist.</summary>
+    public sealed class AnalogMultiChannelReader
+    {
+        private readonly Task _task;
+
+        public AnalogMultiChannelReader(DaqStream stream) { _task = stream.Owner; }
+
+        public AnalogWaveform<double>[] ReadWaveform(int samplesPerChannel)
+        {
+            if (!_task.IsRunning) throw new DaqException("The task is not running", -200983);
+            double rate = _task.Timing.SampleClockRate;
+            long first = _task.SamplesRead;
+            TimeSpan due = TimeSpan.FromSeconds((first + samplesPerChannel) / rate) - _task.Clock.Elapsed;
+            if (due > TimeSpan.Zero) System.Threading.Thread.Sleep(due);
+
+            var channels = _task.AIChannels.Items;
+            var waveforms = new AnalogWaveform<double>[channels.Count];
+            for (int k = 0; k < channels.Count; k++)
+            {
+                double amplitude = (channels[k].Maximum - channels[k].Minimum) / 4, hz = 10.0 * (k + 1);
+                var samples = new double[samplesPerChannel];
+                for (int i = 0; i < samplesPerChannel; i++)
+                    samples[i] = amplitude * Math.Sin(2 * Math.PI * hz * (first + i) / rate);
+                waveforms[k] = AnalogWaveform<double>.FromArray1D(samples);
+                waveforms[k].ChannelName = channels[k].VirtualName;
+                waveforms[k].PrecisionTiming = PrecisionWaveformTiming.CreateWithRegularInterval(
+                    new PrecisionTimeSpan(TimeSpan.FromSeconds(1 / rate)),
+                    new PrecisionDateTime(_task.StartTime.AddTicks((long)Math.Round(first / rate * TimeSpan.TicksPerSecond))));
+            }
+            _task.SamplesRead = first + samplesPerChannel;
+            return waveforms;
+        }
     }
 
     public sealed class Timing
@@ -228,7 +266,7 @@ namespace NationalInstruments.DAQmx
     public class Task : IDisposable
     {
         public Task() : this("") { }
-        public Task(string name) { Name = name ?? ""; }
+        public Task(string name) { Name = name ?? ""; Stream = new DaqStream(this); }
 
         internal string Name { get; private set; }
         public AIChannelCollection AIChannels { get; private set; } = new AIChannelCollection();
@@ -237,8 +275,25 @@ namespace NationalInstruments.DAQmx
         public DOChannelCollection DOChannels { get; private set; } = new DOChannelCollection();
         public CIChannelCollection CIChannels { get; private set; } = new CIChannelCollection();
         public COChannelCollection COChannels { get; private set; } = new COChannelCollection();
-        public DaqStream Stream { get; } = new DaqStream();
+        public DaqStream Stream { get; }
         public Timing Timing { get; } = new Timing();
+        internal bool IsRunning { get; private set; }
+        internal DateTime StartTime { get; private set; }
+        internal System.Diagnostics.Stopwatch Clock { get; } = new System.Diagnostics.Stopwatch();
+        internal long SamplesRead { get; set; }
+
+        public void Start()
+        {
+            Control(TaskAction.Verify);
+            (IsRunning, StartTime, SamplesRead) = (true, DateTime.Now, 0);
+            Clock.Restart();
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+            Clock.Stop();
+        }
 
         internal IEnumerable<Channel> AllChannels => AIChannels.Cast<Channel>().Concat(AOChannels).Concat(DIChannels).Concat(DOChannels).Concat(CIChannels).Concat(COChannels);
 
@@ -265,6 +320,6 @@ namespace NationalInstruments.DAQmx
             return copy;
         }
 
-        public virtual void Dispose() { }
+        public virtual void Dispose() => Stop();
     }
 }

@@ -1,0 +1,62 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using ClosedXML.Excel;
+using DataAcquisition.Processing.Broadcasting;
+using DataAcquisition.Services.Caching;
+using DataAcquisition.Services.Recording;
+using Microsoft.Extensions.DependencyInjection;
+using NationalInstruments.Tdms;
+using Xunit;
+
+namespace DataAcquisition.Tests.Acquisition
+{
+    /// <summary>Recording an acquisition to TDMS, then exporting it to Excel.</summary>
+    public class RecordingTests
+    {
+        [Fact]
+        public async Task Recording_WritesTheChannelsToTdms_AndTheExportHoldsThem()
+        {
+            using var folder = new TempFolder();
+            using var acquisition = AcquisitionTests.ConfiguredService("RecTwoChannels");
+            await acquisition.StartAcquisitionAsync();
+            var store = new UnifiedCacheService(new ServiceCollection().BuildServiceProvider(), folder.Path);
+            store.SetCurrentTask("RecTwoChannels", acquisition.GetChannels());
+            using var broadcaster = new SignalBroadcaster(acquisition.GetSignalBuffers(), 2000, null);
+            using var recording = new RecordingService(broadcaster, store);
+            var config = RecordingConfig.CreatePeriodicConfig(folder.Path, "Bench", "Default", AcquisitionTests.Rate, 0);
+
+            await recording.StartPeriodicRecordingAsync(config);
+            Assert.True(recording.IsRecording);
+            broadcaster.Start();
+            await AcquisitionTests.WaitFor(() => recording.SamplesRecorded >= 2 * AcquisitionTests.Block);
+            broadcaster.Stop();
+            await recording.StopPeriodicRecordingAsync();
+            await acquisition.StopAcquisitionAsync();
+
+            double[] shaftX;
+            using (var file = new TdmsFile(config.FullFilePath, new TdmsFileOptions { Access = TdmsFileAccess.Read }))
+            {
+                file.Open();
+                var raw = file.GetChannelGroups().Cast<TdmsChannelGroup>().Single(g => g.Name == "Raw Signals");
+                var channels = raw.GetChannels().Cast<TdmsChannel>().ToDictionary(c => c.Name);
+                Assert.Contains("Shaft Y", channels.Keys);
+                shaftX = channels["Shaft X"].GetData<double>();
+                Assert.Equal(recording.SamplesRecorded, shaftX.Length);
+                Assert.Equal(recording.SamplesRecorded, channels["Shaft Y"].GetData<double>().Length);
+                Assert.InRange(shaftX.Max() - shaftX.Min(), 9.9, 10.0);
+            }
+
+            await new TdmsExportService().ExportAsync(config.FullFilePath, new TdmsExportConfig { ExportExcel = true, IncludeRawSignals = true });
+
+            using var workbook = new XLWorkbook(Path.ChangeExtension(config.FullFilePath, ".xlsx"));
+            var sheet = workbook.Worksheet("Raw Signals");
+            var header = sheet.Row(1).CellsUsed().Select(c => c.GetString()).ToList();
+            Assert.Equal(new[] { "Timestamp", "Shaft X", "Shaft Y" }, header);
+            int column = header.IndexOf("Shaft X") + 1;
+            for (int i = 0; i < 20; i++)
+                Assert.Equal(shaftX[i], sheet.Cell(i + 2, column).GetDouble(), 9);
+            Assert.Equal(shaftX.Length + 1, sheet.LastRowUsed().RowNumber());
+        }
+    }
+}
