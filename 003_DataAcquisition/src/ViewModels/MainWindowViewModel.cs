@@ -730,14 +730,14 @@ namespace DataAcquisition.ViewModels
                         "DataAcquisition", "TDMS");
                 }
                 var config = RecordingConfig.CreatePeriodicConfig(
-                    savePath: globalSavePath,
+                    saveDirectory: globalSavePath,
                     fileName: RecordingFileName,
                     projectName: projectName,
                     sampleRate: RecordingSampleRate > 0 ? RecordingSampleRate : taskConfig.SampleRate,
-                    channelCount: _unifiedCache.GetCurrentTaskChannels()?.Count ?? 0,
-                    autoStopEnabled: AutoStopEnabled,
-                    duration: AutoStopEnabled ? Duration : (TimeSpan?)null,
-                    segmentSize: taskConfig.SampleRate);
+                    numberOfChannels: _unifiedCache.GetCurrentTaskChannels()?.Count ?? 0,
+                    autoStop: AutoStopEnabled,
+                    autoStopDuration: AutoStopEnabled ? Duration : (TimeSpan?)null,
+                    acquisitionSampleRate: taskConfig.SampleRate);
 
                 await _recordingService.StartPeriodicRecordingAsync(config);
                 DebugHelper.Log(DebugLevel.Info, nameof(MainWindowViewModel),
@@ -876,11 +876,11 @@ namespace DataAcquisition.ViewModels
                         "DataAcquisition", "TDMS");
                 }
                 var config = RecordingConfig.CreateContinuousConfig(
-                    savePath: globalSavePath,
+                    saveDirectory: globalSavePath,
                     projectName: projectName,
                     sampleRate: taskConfig.SampleRate,
-                    channelCount: _unifiedCache.GetCurrentTaskChannels()?.Count ?? 0,
-                    backupFrequency: taskConfig.BackupFrequency > 0 ? taskConfig.BackupFrequency : taskConfig.SampleRate);
+                    numberOfChannels: _unifiedCache.GetCurrentTaskChannels()?.Count ?? 0,
+                    saveSampleRate: taskConfig.BackupFrequency > 0 ? taskConfig.BackupFrequency : taskConfig.SampleRate);
 
                 await _recordingService.StartContinuousRecordingAsync(config);
                 DebugHelper.Log(DebugLevel.Info, nameof(MainWindowViewModel),

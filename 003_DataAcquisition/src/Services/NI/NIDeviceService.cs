@@ -544,7 +544,7 @@ namespace DataAcquisition.Services.NI
                     }
                     else
                     {
-                        _exceptionHandler.HandleSync(ex, $"chargement task '{taskName}'");
+                        _exceptionHandler.HandleSync<DaqException>(ex, $"chargement task '{taskName}'");
                     }
 
                     // Any failure leaves the cache empty, including the case where the previously
@@ -568,7 +568,7 @@ namespace DataAcquisition.Services.NI
                     }
                     else
                     {
-                        _exceptionHandler.HandleSync(ex, $"chargement task '{taskName}'");
+                        _exceptionHandler.HandleSync<Exception>(ex, $"chargement task '{taskName}'");
                     }
 
                     ReleaseCurrentTaskInternal();

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 namespace DataAcquisition.Services.Performance
 {
@@ -49,6 +50,33 @@ namespace DataAcquisition.Services.Performance
                 return $"CPU Usage: {cpuUsage:F2}%, Available Memory: {availableMemory:F2} MB";
             }
             return "Monitoring is not running.";
+        }
+
+        private double _cpuUsage;
+        private TimeSpan _lastProcessorTime;
+        private DateTime _lastProcessSample;
+
+        /// <summary>The last value GetCPUUsage measured.</summary>
+        public double CpuUsage => _cpuUsage;
+
+        /// <summary>The machine's processor time, in percent, from the counter.</summary>
+        public double GetCPUUsage() => _cpuUsage = _cpuCounter?.NextValue() ?? 0;
+
+        public Task<double> GetCpuUsageAsync() => Task.Run(GetCPUUsage);
+
+        public double GetProcessorUsage() => Math.Clamp(GetCPUUsage(), 0, 100);
+
+        /// <summary>This process's share of all processors since the previous call, in percent.</summary>
+        public double GetCpuLoad()
+        {
+            var process = Process.GetCurrentProcess();
+            DateTime now = DateTime.UtcNow;
+            TimeSpan processorTime = process.TotalProcessorTime;
+            double elapsed = (now - _lastProcessSample).TotalMilliseconds;
+            double load = _lastProcessSample == default || elapsed <= 0 ? 0
+                : (processorTime - _lastProcessorTime).TotalMilliseconds / (elapsed * Environment.ProcessorCount) * 100;
+            (_lastProcessorTime, _lastProcessSample) = (processorTime, now);
+            return Math.Clamp(load, 0, 100);
         }
     }
 }

@@ -586,7 +586,7 @@ namespace DataAcquisition.ViewModels.Charts
 
             if (_renderer is DataAcquisition.Services.Charts.ChartDirector.FFTChartDirectorRenderer c)
             {
-                c.SetZoomDirection(isZoomIn: true);
+                c.SetZoomDirection(zoomIn: true);
                 c.SetZoomModeActive(true);
             }
         }
@@ -602,7 +602,7 @@ namespace DataAcquisition.ViewModels.Charts
 
             if (_renderer is DataAcquisition.Services.Charts.ChartDirector.FFTChartDirectorRenderer c)
             {
-                c.SetZoomDirection(isZoomIn: false);
+                c.SetZoomDirection(zoomIn: false);
                 c.SetZoomModeActive(true);
             }
         }
@@ -662,7 +662,7 @@ namespace DataAcquisition.ViewModels.Charts
 
             try
             {
-                _renderer = ChartRendererFactory.Instance.CreateFFTRenderer();
+                _renderer = ChartRendererFactory.Instance.CreateFFTRenderer() as IFFTRenderer;
                 if (_renderer == null)
                 {
                     DebugHelper.Log(DebugLevel.Error, "FFTChartViewModel",

@@ -803,12 +803,12 @@ namespace DataAcquisition.ViewModels.Charts.Base
                 if (_infoPanelState == null)
                 {
                     // Created on first access. The expanded width comes from the panel config for
-                    // this chart type, while the collapsed and default widths are fixed at 25 and
-                    // 250.
+                    // this chart type, while the collapsed (minimum) and maximum widths are fixed
+                    // at 25 and 250.
                     _infoPanelState = new InfoPanelState(
-                        expandedWidth: InfoPanelConfig.PanelWidth,
-                        collapsedWidth: 25,    
-                        defaultWidth: 250   
+                        defaultWidth: InfoPanelConfig.PanelWidth,
+                        minWidth: 25,    
+                        maxWidth: 250   
                     );
                 }
                 return _infoPanelState;
