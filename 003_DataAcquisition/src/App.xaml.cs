@@ -281,6 +281,12 @@ public partial class App : Application
         // 5️⃣ Initialiser UnifiedCache et charger toutes les données
         await InitializeApplicationAsync();
 
+        // Services que MainWindowViewModel retrouve dans les ressources de l'application
+        Resources["DataAcquisitionService"] = _host.Services.GetRequiredService<IDataAcquisitionService>();
+        Resources["IProjectManagerService"] = _host.Services.GetRequiredService<IProjectManagerService>();
+        Resources["WorkspaceViewModel"] = _host.Services.GetRequiredService<WorkspaceViewModel>();
+        Resources["IUnifiedCacheService"] = _host.Services.GetRequiredService<IUnifiedCacheService>();
+
         // 6️⃣ ✅ VÉRIFIER QUE LES SERVICES CRITIQUES SONT PRÊTS
         if (!ValidateCriticalServices())
         {
