@@ -224,7 +224,11 @@ public class UnifiedCacheService : IUnifiedCacheService
     public void SetChannelUnit(string channelName, string unit)
     {
         if (string.IsNullOrEmpty(channelName)) return;
-        Replace(() => 0, () => _store.ChannelUnits[channelName] = unit ?? "");
+        lock (_lock)
+        {
+            _store.ChannelUnits[channelName] = unit ?? "";
+            IsDirty = true;
+        }
     }
 
     public void UpdateTaskAndSampleRateConfig(TaskAndSampleRateConfig config)

@@ -1,10 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Media;
 
 namespace DataAcquisition.Services.Charts.Models
 {
-    public class TrendRenderRequest
+    public class TrendRenderRequest : ChartRenderColors
     {
         public List<TrendSeriesData> Series { get; set; } = new List<TrendSeriesData>();
         public int SeriesCount => Series?.Count ?? 0;
@@ -31,13 +30,6 @@ namespace DataAcquisition.Services.Charts.Models
         public string Title { get; set; }
         public string XAxisTitle { get; set; }
         public string YAxisTitle { get; set; }
-        public Color Cursor1Color { get; set; }
-        public Color Cursor2Color { get; set; }
-        public Color AxisColor { get; set; }
-        public Color BackgroundColor { get; set; }
-        public Color GridColor { get; set; }
-        public Color PlotAreaColor { get; set; }
-        public Color TextColor { get; set; }
 
         /// <summary>
         /// False, with the reason, when the renderer cannot draw it: no series, no visible series
