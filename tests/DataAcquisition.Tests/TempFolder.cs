@@ -12,7 +12,11 @@ namespace DataAcquisition.Tests
         /// </summary>
         [ModuleInitializer]
         internal static void MoveApplicationData()
-            => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", new TempFolder().Path);
+        {
+            var folder = new TempFolder();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder.Path);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => folder.Dispose();
+        }
     }
 
     /// <summary>A fresh folder under the system's temp folder, deleted with the test.</summary>

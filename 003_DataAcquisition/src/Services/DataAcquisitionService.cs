@@ -71,7 +71,7 @@ namespace DataAcquisition.Services
         public async Task StartAcquisitionAsync(CancellationToken cancellationToken)
         {
             if (_config == null) throw new InvalidOperationException("Configure doit être appelé avant le démarrage");
-            await _startStopLock.WaitAsync(cancellationToken);
+            await _startStopLock.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
                 if (IsRunning) return;
@@ -127,13 +127,13 @@ namespace DataAcquisition.Services
         /// <summary>Ends the loop and releases the task; the buffers keep the last samples.</summary>
         public async Task StopAcquisitionAsync(CancellationToken cancellationToken)
         {
-            await _startStopLock.WaitAsync(cancellationToken);
+            await _startStopLock.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
                 if (!IsRunning) return;
                 IsRunning = false;
                 _loopCts.Cancel();
-                try { await _loopTask; }
+                try { await _loopTask.ConfigureAwait(false); }
                 catch (OperationCanceledException) { }
                 _daqTask.Stop();
                 _daqTask.Dispose();
