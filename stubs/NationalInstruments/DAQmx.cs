@@ -253,13 +253,11 @@ namespace NationalInstruments.DAQmx
     public sealed class Timing
     {
         public double SampleClockRate { get; private set; } = 1000;
-        public int SamplesPerChannel { get; private set; } = 1000;
 
         public void ConfigureSampleClock(string source, double rate, SampleClockActiveEdge edge, SampleQuantityMode mode, int samplesPerChannel)
         {
             if (rate <= 0) throw new DaqException("Sample rate must be greater than zero", -200077);
             SampleClockRate = rate;
-            SamplesPerChannel = samplesPerChannel;
         }
     }
 

@@ -15,13 +15,11 @@ namespace DataAcquisition.Services.Charts.Models
         public string ErrorMessage { get; set; }
         public int PointsRendered { get; set; }
         public int SeriesCount { get; set; }
-        public long ElapsedMs { get; set; }
-        public ChartBounds Bounds { get; set; }
 
         public static RenderResult Failed(string error) => new RenderResult { Success = false, ErrorMessage = error };
 
         public static RenderResult Successful(int points, long elapsedMs, ChartBounds bounds = null)
-            => new RenderResult { Success = true, PointsRendered = points, ElapsedMs = elapsedMs, Bounds = bounds };
+            => new RenderResult { Success = true, PointsRendered = points };
     }
 
     /// <summary>The axis ranges a render ended with.</summary>
