@@ -38,8 +38,9 @@ namespace DataAcquisition.Views
         /// </summary>
         private void OnWindowClosing(object sender, CancelEventArgs e)
         {
-            // Si on demande à fermer pour de vrai (via AllowClose), on laisse passer
-            if (_allowClose)
+            // Si on demande à fermer pour de vrai (via AllowClose), on laisse passer; fermée par
+            // l'utilisateur quand elle est la fenêtre affichée, elle termine le programme.
+            if (_allowClose || Application.Current?.MainWindow == this)
             {
                 return;
             }
@@ -75,6 +76,7 @@ namespace DataAcquisition.Views
                     if (!app.IsDeveloped)
                     {
                         // Application en développement - Afficher message "BIENTÔT DISPONIBLE"
+                        e.Handled = true; // sans quoi la fenêtre lance DragMove après le message
                         _dialogService.ShowInfo($"\"{app.Name}\" is currently under development.\n\n" +
                                               $"This application will be available in a future update.\n\n" +
                                               $"Stay tuned for announcements!", "Coming Soon");
@@ -84,6 +86,7 @@ namespace DataAcquisition.Views
                     if (!app.IsAvailable && !app.IsLicensed)
                     {
                         // Afficher un message clair que l'application nécessite une licence
+                        e.Handled = true;
                         _dialogService.ShowWarning($"The application \"{app.Name}\" requires a license.\n\n" +
                                                  $"To access this application:\n" +
                                                  $"• Contact your vendor to purchase a license\n" +

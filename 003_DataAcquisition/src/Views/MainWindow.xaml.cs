@@ -51,6 +51,8 @@ namespace DataAcquisition.Views
             var panels = viewModel._workspaceViewModel.Panels;
             foreach (var panel in panels) AddPanelTab(panel);
             panels.CollectionChanged += OnPanelsChanged;
+            // Closing the window ends the program (App's ShutdownMode); the layout is read before it closes.
+            Closing += (s, e) => SyncUIChartsToViewModel();
         }
 
         private WorkspaceViewModel Workspace => _viewModel._workspaceViewModel;

@@ -30,14 +30,14 @@ namespace DataAcquisition.Tests.Licensing
             Assert.True(first.CanStartAcquisition);
             Assert.Equal("", first.AcquisitionBlockedReason);
             Assert.Equal("TRIAL", first.CurrentLicense.LicenseId);
-            Assert.Equal(15, first.CurrentLicense.DaysRemaining);
+            Assert.Equal(14, first.CurrentLicense.DaysRemaining); // whole days left, as the licence page counts them
             Assert.True(first.IsFeatureEnabled("DataAcquisition"));
 
             var restarted = Start(folder);
             Assert.Equal(first.CurrentLicense.ExpirationDate, restarted.CurrentLicense.ExpirationDate);
 
             RecordFirstStart(folder, DateTime.Now.AddDays(-4));
-            Assert.Equal(11, Start(folder).CurrentLicense.DaysRemaining);
+            Assert.Equal(10, Start(folder).CurrentLicense.DaysRemaining);
         }
 
         [Theory]

@@ -12,7 +12,8 @@ namespace DataAcquisition.Services.Licensing
         public string LicenseId { get; set; }
         public string MachineId { get; set; }
         public DateTime ExpirationDate { get; set; }
-        public int DaysRemaining { get; set; }
+        /// <summary>Whole days left when read, counted as the licence page counts them; none once expired.</summary>
+        public int DaysRemaining => Status == LicenseStatus.Expired ? 0 : Math.Max(0, (ExpirationDate - DateTime.Now).Days);
         public List<string> Features { get; set; } = new List<string>();
         public List<string> Applications { get; set; } = new List<string>();
     }

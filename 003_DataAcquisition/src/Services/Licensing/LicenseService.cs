@@ -160,7 +160,6 @@ namespace DataAcquisition.Services.Licensing
                 EditionName = "Trial Edition",
                 LicensedTo = "Not registered",
                 ExpirationDate = expiration,
-                DaysRemaining = expired ? 0 : (int)Math.Ceiling((expiration - now).TotalDays),
             };
         }
 
@@ -186,7 +185,6 @@ namespace DataAcquisition.Services.Licensing
                 }
                 bool expired = DateTime.Now >= license.ExpirationDate;
                 license.Status = expired ? LicenseStatus.Expired : LicenseStatus.Active;
-                license.DaysRemaining = expired ? 0 : (int)Math.Ceiling((license.ExpirationDate - DateTime.Now).TotalDays);
                 error = null;
                 return license;
             }
