@@ -490,7 +490,7 @@ public partial class App : Application
                 // =============================================
                 services.AddSingleton<IDialogService, DialogService>();
                 services.AddSingleton<IExceptionHandlerService, ExceptionHandlerService>();
-                services.AddSingleton<ILocalizationService, LocalizationService>();
+                services.AddSingleton<ILocalizationService>(LocalizationService.Instance); // the instance LocalizeExtension binds to
                 services.AddSingleton<IChartTitleService, ChartTitleService>();
                 services.AddSingleton<IWindowLayoutService, WindowLayoutService>();
                 services.AddSingleton<IPowerManagementService, PowerManagementService>();

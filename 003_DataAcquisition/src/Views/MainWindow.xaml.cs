@@ -13,6 +13,7 @@ using DataAcquisition.Helpers;
 using DataAcquisition.Services.Caching;
 using DataAcquisition.Services.Dialogs;
 using DataAcquisition.Services.Factories;
+using DataAcquisition.Services.ProjectManagement;
 using DataAcquisition.Services.Titling;
 using DataAcquisition.Services.WindowManagement;
 using DataAcquisition.ViewModels;
@@ -53,6 +54,30 @@ namespace DataAcquisition.Views
             panels.CollectionChanged += OnPanelsChanged;
             // Closing the window ends the program (App's ShutdownMode); the layout is read before it closes.
             Closing += (s, e) => SyncUIChartsToViewModel();
+            Loaded += OnFirstShown;
+        }
+
+        /// <summary>
+        /// What the start left for the main window, applied when it is first shown: the panels
+        /// cleared instead of restored, the pending switch to another project, the project's
+        /// warnings and the deferred start-up errors.
+        /// </summary>
+        private async void OnFirstShown(object sender, RoutedEventArgs e)
+        {
+            Loaded -= OnFirstShown;
+            if (App.ShouldSkipPanelRestore)
+            {
+                Workspace.ClearAllPanels();
+                App.ClearSkipPanelRestoreFlag();
+            }
+            if (App.ConsumePendingProjectSwitch() is string project
+                && (Application.Current as App)?.Services?.GetService(typeof(IProjectManagerService)) is IProjectManagerService projectManager)
+                await projectManager.SwitchProject(project);
+            var warnings = App.GetPendingProjectWarnings();
+            if (warnings.Count > 0)
+                _dialogService.ShowScrollableWarning(warnings, "Project");
+            if (Application.Current is App app)
+                await app.ShowDeferredErrorsAsync();
         }
 
         private WorkspaceViewModel Workspace => _viewModel._workspaceViewModel;
@@ -72,7 +97,8 @@ namespace DataAcquisition.Views
         /// <summary>A tab with its own canvas; the panel's charts get their windows on it.</summary>
         private void AddPanelTab(PanelViewModel panel)
         {
-            var canvas = new Canvas { Background = Brushes.White, ClipToBounds = true };
+            var canvas = new Canvas { ClipToBounds = true };
+            canvas.SetResourceReference(Panel.BackgroundProperty, "PanelBackgroundBrush");
             var tab = new TabItem { DataContext = panel, Content = canvas };
             tab.SetBinding(HeaderedContentControl.HeaderProperty, new Binding(nameof(PanelViewModel.Header)));
             PanelsTab.Items.Add(tab);

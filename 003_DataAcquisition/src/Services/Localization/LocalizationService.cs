@@ -66,9 +66,12 @@ namespace DataAcquisition.Services.Localization
                 {
                     _currentCulture = value;
 
-                    // Mettre à jour la culture système
+                    // Mettre à jour la culture système; les valeurs par défaut la gardent après
+                    // la méthode async qui l'a choisie
                     CultureInfo.CurrentCulture = value;
                     CultureInfo.CurrentUICulture = value;
+                    CultureInfo.DefaultThreadCurrentCulture = value;
+                    CultureInfo.DefaultThreadCurrentUICulture = value;
 
                     // Notifier le changement
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
