@@ -776,6 +776,10 @@ public partial class App : Application
         // ✅ 1.5 Initialize centralized layout constants with UnifiedCache
         Constants.ChartLayoutConstants.Initialize(unifiedCache);
 
+        // Remote monitoring (DataBridge) follows the application settings from here on
+        DataAcquisition.Services.Remote.DataBridge.Instance.Initialize(
+            _host.Services.GetRequiredService<SignalBroadcaster>(), unifiedCache);
+
         // ✅ 2. Reconfigurer le logging depuis le cache chargé (AFTER cache init)
         try
         {
@@ -2080,7 +2084,8 @@ public partial class App : Application
             var pipeline = Services?.GetService<ProcessingPipelineService>();
             pipeline?.Stop();
 
-            // 2. Dispose broadcaster
+            // 2. Stop remote monitoring, then dispose broadcaster
+            DataAcquisition.Services.Remote.DataBridge.Instance.Dispose();
             var broadcaster = Services?.GetService<SignalBroadcaster>();
             (broadcaster as IDisposable)?.Dispose();
 

@@ -7,11 +7,15 @@ namespace DataAcquisition.Services
     {
         private ProcessingPipelineService _processingPipeline;
 
-        /// <summary>Hands on the pipeline; App does it when it builds the pipeline.</summary>
+        /// <summary>
+        /// Hands on the pipeline; App does it when it builds the pipeline, which may be while
+        /// acquisition already runs, and then it starts at once.
+        /// </summary>
         public void SetProcessingPipeline(ProcessingPipelineService pipeline)
         {
             _processingPipeline = pipeline;
             _processingPipeline?.SetSignalBuffers(_signalBuffers);
+            if (IsRunning) _processingPipeline?.Start();
         }
 
         partial void OnAcquisitionStarted() => _processingPipeline?.Start();

@@ -252,9 +252,11 @@ namespace DataAcquisition.ViewModels
             if(e?.Signals == null || e.Signals.Count == 0) return;
             try
             {
-                // Statistics are computed on the caller's thread, and only the UI update is
-                // marshalled. An empty result skips the dispatch.
-                var statistics = _displayChannelsProcessor.ProcessSnapshot(e.Signals);
+                // The broadcaster's processor, configured with the task's channels and trigger,
+                // computes the harmonics too; its statistics are used when the snapshot carries
+                // them. Otherwise they are computed on the caller's thread, and only the UI update
+                // is marshalled. An empty result skips the dispatch.
+                var statistics = e.Statistics is { Count: > 0 } ? e.Statistics : _displayChannelsProcessor.ProcessSnapshot(e.Signals);
                 if(statistics == null || statistics.Count == 0) return;
                 // Background priority lets input and rendering go first. When Application.Current
                 // is null, as during shutdown, the update is dropped.
@@ -586,11 +588,11 @@ namespace DataAcquisition.ViewModels
                 NotifyChartsAcquisitionStarted();
                 await StartContinuousBackupAsync();
                 await LoadAvailableChannelsAsync(cancellationToken);
-                // Auto-stop is armed only if both AutoStopDuration and Duration are positive,
-                // because StartAutoStopTimer checks Duration again.
+                // Auto-stop is armed only if Duration is positive; StartAutoStopTimer checks it
+                // again.
                 if(AutoStopEnabled)
                 {
-                    if(AutoStopDuration.TotalSeconds > 0)
+                    if(Duration.TotalSeconds > 0)
                         StartAutoStopTimer();
                 }
                 DebugHelper.Log(DebugLevel.Info, nameof(MainWindowViewModel), "✅ Acquisition démarrée");

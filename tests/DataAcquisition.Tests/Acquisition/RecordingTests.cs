@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -6,6 +7,7 @@ using DataAcquisition.Processing.Broadcasting;
 using DataAcquisition.Services.Caching;
 using DataAcquisition.Services.Recording;
 using Microsoft.Extensions.DependencyInjection;
+using NationalInstruments;
 using NationalInstruments.Tdms;
 using Xunit;
 
@@ -15,7 +17,7 @@ namespace DataAcquisition.Tests.Acquisition
     public class RecordingTests
     {
         [Fact]
-        public async Task Recording_WritesTheChannelsToTdms_AndTheExportHoldsThem()
+        public async Task Recording_HoldsEachSampleSinceItsStartOnce_AndTheExportHoldsThem()
         {
             using var folder = new TempFolder();
             using var acquisition = AcquisitionTests.ConfiguredService("RecTwoChannels");
@@ -26,12 +28,16 @@ namespace DataAcquisition.Tests.Acquisition
             using var recording = new RecordingService(broadcaster, store);
             var config = RecordingConfig.CreatePeriodicConfig(folder.Path, "Bench", "Default", AcquisitionTests.Rate, 0);
 
+            // Each snapshot hands on the buffers' whole display window, a second of it from before Record.
+            broadcaster.Start();
+            await AcquisitionTests.WaitFor(() => acquisition.GetSignalBuffers()["Shaft X"].Count >= AcquisitionTests.Rate);
+            var started = DateTime.Now;
             await recording.StartPeriodicRecordingAsync(config);
             Assert.True(recording.IsRecording);
-            broadcaster.Start();
-            await AcquisitionTests.WaitFor(() => recording.SamplesRecorded >= 2 * AcquisitionTests.Block);
-            broadcaster.Stop();
+            await Task.Delay(2000);
             await recording.StopPeriodicRecordingAsync();
+            double seconds = (DateTime.Now - started).TotalSeconds;
+            broadcaster.Stop();
             await acquisition.StopAcquisitionAsync();
 
             double[] shaftX;
@@ -43,6 +49,13 @@ namespace DataAcquisition.Tests.Acquisition
                 Assert.Contains("Shaft Y", channels.Keys);
                 shaftX = channels["Shaft X"].GetData<double>();
                 Assert.Equal(recording.SamplesRecorded, shaftX.Length);
+                // About the recording's length times the rate, less what the last snapshot had not reached.
+                Assert.InRange(shaftX.Length, (seconds - 1) * AcquisitionTests.Rate, seconds * AcquisitionTests.Rate + 1);
+                var times = channels["Shaft X"].GetData<AnalogWaveform<double>>().SelectMany(w => Enumerable.Range(0, w.SampleCount)
+                    .Select(i => w.PrecisionTiming.TimeStamp.ToDateTime() + i * w.PrecisionTiming.SampleInterval)).ToList();
+                Assert.Equal(shaftX.Length, times.Count);
+                Assert.True(times[0] > started);
+                Assert.All(times.Zip(times.Skip(1), (a, b) => b - a), step => Assert.Equal(TimeSpan.FromSeconds(1.0 / AcquisitionTests.Rate), step));
                 Assert.Equal(recording.SamplesRecorded, channels["Shaft Y"].GetData<double>().Length);
                 Assert.InRange(shaftX.Max() - shaftX.Min(), 9.9, 10.0);
             }

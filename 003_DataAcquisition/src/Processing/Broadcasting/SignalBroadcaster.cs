@@ -220,7 +220,7 @@ namespace DataAcquisition.Processing.Broadcasting
             {
                 Signals = signals,
                 Statistics = statistics,  // ✅ UNIFIÉ
-                Timestamp = DateTime.UtcNow,
+                Timestamp = DateTime.Now, // local, as the samples' times and the TDMS writer take it
                 BroadcastNumber = _broadcastCount
             };
             

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -43,6 +44,8 @@ namespace DataAcquisition.Services.Recording
         /// under the lock.
         /// </summary>
         private long _continuousSamples;
+        /// <summary>Per channel, the time of the last sample handed to the continuous writer.</summary>
+        private Dictionary<string, DateTime> _continuousLastSent = new();
 
         // =====================================================================
         // ÉTAT — Périodique
@@ -61,6 +64,8 @@ namespace DataAcquisition.Services.Recording
         /// not a sum over all channels.
         /// </summary>
         private long _periodicSamples;
+        /// <summary>Per channel, the time of the last sample handed to the periodic writer.</summary>
+        private Dictionary<string, DateTime> _periodicLastSent = new();
         /// <summary>
         /// System.Threading.Timer, so ticks run on thread-pool threads; TimerTick handlers that
         /// touch WPF controls must marshal to the dispatcher.
@@ -166,27 +171,55 @@ namespace DataAcquisition.Services.Recording
                 return;
 
             var stats = e.Statistics;
-            
-            // Estimation du nombre d'échantillons dans ce snapshot
-            long estimatedSamples = EstimateSamples(e.Signals);
 
             // ─── CONTINU ───────────────────────────────────────────────────
             if (_isContinuousRecording && _continuousWriter != null && _continuousWriter.IsOpen)
             {
                 // The IsOpen check keeps batches from reaching a writer that is built but not yet
                 // opened, or already closed.
-                _continuousWriter.EnqueueBatch(e.Signals, e.Timestamp, stats);
-                Interlocked.Add(ref _continuousSamples, estimatedSamples);
+                var fresh = TakeNewSamples(e.Signals, _continuousLastSent, _continuousStartTime.ToLocalTime());
+                if (fresh.Count > 0)
+                {
+                    _continuousWriter.EnqueueBatch(fresh, e.Timestamp, stats);
+                    Interlocked.Add(ref _continuousSamples, EstimateSamples(fresh));
+                }
             }
 
             // ─── PÉRIODIQUE ────────────────────────────────────────────────
             if (_isPeriodicRecording && _periodicWriter != null && _periodicWriter.IsOpen)
             {
-                _periodicWriter.EnqueueBatch(e.Signals, e.Timestamp, stats);
-                // The same snapshot goes to both writers when both modes run, so each file gets
-                // every batch on its own.
-                Interlocked.Add(ref _periodicSamples, estimatedSamples);
+                // Each writer keeps its own last-sample times, so each file gets every sample once.
+                var fresh = TakeNewSamples(e.Signals, _periodicLastSent, _periodicStartTime.ToLocalTime());
+                if (fresh.Count > 0)
+                {
+                    _periodicWriter.EnqueueBatch(fresh, e.Timestamp, stats);
+                    Interlocked.Add(ref _periodicSamples, EstimateSamples(fresh));
+                }
             }
+        }
+
+        /// <summary>
+        /// The snapshot holds each channel's whole display window, so only the samples newer than
+        /// the last one already handed on (or than the recording's start) are kept, and that time
+        /// moves on to the channel's newest sample.
+        /// </summary>
+        private static Dictionary<string, global::DataAcquisition.DataStructures.SignalSegment> TakeNewSamples(
+            Dictionary<string, global::DataAcquisition.DataStructures.SignalSegment> signals,
+            Dictionary<string, DateTime> lastSent, DateTime recordingStart)
+        {
+            var fresh = new Dictionary<string, global::DataAcquisition.DataStructures.SignalSegment>();
+            foreach (var (channel, segment) in signals)
+            {
+                var after = lastSent.TryGetValue(channel, out var last) ? last : recordingStart;
+                int first = segment.Length;
+                while (first > 0 && segment.Timestamps[first - 1] > after)
+                    first--;
+                if (first == segment.Length)
+                    continue;
+                fresh[channel] = segment.Slice(first, segment.Length - first);
+                lastSent[channel] = segment.Timestamps[segment.Length - 1];
+            }
+            return fresh;
         }
 
         /// <summary>
@@ -251,6 +284,7 @@ namespace DataAcquisition.Services.Recording
                 _periodicConfig = config;
                 _periodicWriter = new TdmsWriterService(config);
                 _periodicSamples = 0;
+                _periodicLastSent = new();
                 _periodicStartTime = DateTime.UtcNow;
                 // Kept outside the config so RemainingTime and the timer tick read it without
                 // touching the config.
@@ -381,6 +415,7 @@ namespace DataAcquisition.Services.Recording
                 _continuousConfig = config;
                 _continuousWriter = new TdmsWriterService(config);
                 _continuousSamples = 0;
+                _continuousLastSent = new();
                 _continuousStartTime = DateTime.UtcNow;
 
                 await Task.Run(() => _continuousWriter.Open(), cancellationToken);

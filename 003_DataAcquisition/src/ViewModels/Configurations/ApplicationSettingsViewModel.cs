@@ -938,6 +938,8 @@ namespace DataAcquisition.ViewModels.Configurations
                 Language = source.Language,
                 Theme = source.Theme,
                 RemoteMonitoring = source.RemoteMonitoring,
+                RemoteServerUrl = source.RemoteServerUrl,
+                RemoteSiteId = source.RemoteSiteId,
                 RestoreWindowLayout = source.RestoreWindowLayout,
                 ChartsPerPanel = source.ChartsPerPanel,
                 EnableFileLogging = source.EnableFileLogging,
