@@ -1406,11 +1406,13 @@ namespace DataAcquisition.ViewModels
             IsReportSubMenuVisible = false;
             IsDisplaySubMenuVisible = false;
         }
-        private void NavigateToConfiguration()
+        private void NavigateToConfiguration() => NavigateToConfiguration(null);
+        /// <summary>Opens the configuration window on the page with this tag (its first page when null).</summary>
+        private void NavigateToConfiguration(string pageTag)
         {
             IsReportSubMenuVisible = false;
             IsDisplaySubMenuVisible = false;
-            _navigationService.NavigateTo(NavigationPage.Configuration, NavigationMode.Modal);
+            _navigationService.NavigateTo(NavigationPage.Configuration, NavigationMode.Modal, pageTag);
         }
         private void LockApplication()
         {
@@ -1972,7 +1974,7 @@ namespace DataAcquisition.ViewModels
         private void ExecuteOpenLicenseSettings()
         {
             // The licence page is one of the configuration window's pages.
-            NavigateToConfiguration();
+            NavigateToConfiguration("License");
         }
         public event PropertyChangedEventHandler PropertyChanged;
         public event EventHandler BackToAppSelectionRequested;

@@ -34,13 +34,14 @@ namespace DataAcquisition.Views
 
         private void ConfigurationView_Loaded(object sender, RoutedEventArgs e)
         {
-            // Set initial selection on first RadioButton (ProjectPath)
+            // Set initial selection on the page chosen by the caller, else the first RadioButton (ProjectPath)
+            string initialPage = _viewModel.SelectedPage ?? "ProjectPath";
             foreach (var child in NavigationPanel.Children)
             {
                 // Only direct children of NavigationPanel are searched, so a "ProjectPath" button
                 // nested inside another panel would never be found and nothing would start
                 // checked.
-                if (child is RadioButton rb && rb.Tag?.ToString() == "ProjectPath")
+                if (child is RadioButton rb && rb.Tag?.ToString() == initialPage)
                 {
                     // Setting IsChecked raises Checked, which runs NavBar_Checked and loads the
                     // first page; this is why no explicit navigation follows.

@@ -46,17 +46,19 @@ namespace DataAcquisition.Tests.Acquisition
                 file.Open();
                 var raw = file.GetChannelGroups().Cast<TdmsChannelGroup>().Single(g => g.Name == "Raw Signals");
                 var channels = raw.GetChannels().Cast<TdmsChannel>().ToDictionary(c => c.Name);
-                Assert.Contains("Shaft Y", channels.Keys);
+                foreach (var channel in new[] { channels["Shaft X"], channels["Shaft Y"] })
+                {
+                    // About the recording's length times the rate, less what the last snapshot had not reached.
+                    var times = channel.GetData<AnalogWaveform<double>>().SelectMany(w => Enumerable.Range(0, w.SampleCount)
+                        .Select(i => w.PrecisionTiming.TimeStamp.ToDateTime() + i * w.PrecisionTiming.SampleInterval)).ToList();
+                    Assert.InRange(times.Count, (seconds - 1) * AcquisitionTests.Rate, seconds * AcquisitionTests.Rate + 1);
+                    Assert.Equal(times.Count, channel.GetData<double>().Length);
+                    Assert.True(times[0] > started);
+                    Assert.All(times.Zip(times.Skip(1), (a, b) => b - a), step => Assert.Equal(TimeSpan.FromSeconds(1.0 / AcquisitionTests.Rate), step));
+                }
+                // A snapshot may catch one channel a block ahead of the other.
                 shaftX = channels["Shaft X"].GetData<double>();
-                Assert.Equal(recording.SamplesRecorded, shaftX.Length);
-                // About the recording's length times the rate, less what the last snapshot had not reached.
-                Assert.InRange(shaftX.Length, (seconds - 1) * AcquisitionTests.Rate, seconds * AcquisitionTests.Rate + 1);
-                var times = channels["Shaft X"].GetData<AnalogWaveform<double>>().SelectMany(w => Enumerable.Range(0, w.SampleCount)
-                    .Select(i => w.PrecisionTiming.TimeStamp.ToDateTime() + i * w.PrecisionTiming.SampleInterval)).ToList();
-                Assert.Equal(shaftX.Length, times.Count);
-                Assert.True(times[0] > started);
-                Assert.All(times.Zip(times.Skip(1), (a, b) => b - a), step => Assert.Equal(TimeSpan.FromSeconds(1.0 / AcquisitionTests.Rate), step));
-                Assert.Equal(recording.SamplesRecorded, channels["Shaft Y"].GetData<double>().Length);
+                Assert.InRange(recording.SamplesRecorded, shaftX.Length - AcquisitionTests.Block, shaftX.Length + AcquisitionTests.Block);
                 Assert.InRange(shaftX.Max() - shaftX.Min(), 9.9, 10.0);
             }
 

@@ -54,7 +54,10 @@ namespace DataAcquisition.Tests.Caching
                 Assert.Equal(task, reopened.GetProjectSettings(project).TaskAndSampleRate.SelectedTask);
             }
 
+            ProjectSwitchedEventArgs switched = null;
+            reopened.ProjectSwitched += (_, e) => switched = e;
             Assert.True(reopened.DeleteProject("Bench B"));
+            Assert.Equal(("Bench B", "Default"), (switched.OldProjectName, switched.NewProjectName));
             Assert.False(reopened.ProjectExists("Bench B"));
             Assert.Equal(UnifiedCacheService.DefaultProjectName, reopened.GetCurrentProjectName());
             Assert.False(reopened.DeleteProject("Default"));
@@ -62,22 +65,31 @@ namespace DataAcquisition.Tests.Caching
         }
 
         [Fact]
-        public async Task Update_RaisesItsEventWithOldAndNewValues_AndSaveClearsDirty()
+        public async Task OnlyAnUpdateChangesAConfig_AndItsEventCarriesThePreviousValue()
         {
             using var folder = new TempFolder();
             var store = await OpenStore(folder);
-            var first = new TriggerConfig { Mode = "first" };
-            store.UpdateTriggerConfig(first);
+            store.UpdateTaskAndSampleRateConfig(new TaskAndSampleRateConfig { SelectedTask = "TaskA", SampleRate = 1000 });
             Assert.True(await store.SaveAsync());
             Assert.False(store.IsDirty);
 
-            ConfigurationChangedEventArgs<TriggerConfig> raised = null;
-            store.TriggerChanged += (_, e) => raised = e;
-            var second = new TriggerConfig { Mode = "second" };
-            store.UpdateTriggerConfig(second);
+            // A page edits what it read; picking a task records its channels only.
+            var edited = store.GetTaskAndSampleRateConfig();
+            edited.SelectedTask = "TaskB";
+            edited.SampleRate = 2000;
+            store.SetCurrentTask("TaskB", new[] { "Dev1/ai0" });
+            Assert.Equal("TaskA", store.GetCurrentTaskName());
+            Assert.Equal(1000, store.GetTaskAndSampleRateConfig().SampleRate);
+            Assert.Equal(new[] { "Dev1/ai0" }, store.GetCurrentTaskChannels());
 
-            Assert.Same(first, raised.OldValue);
-            Assert.Same(second, raised.NewValue);
+            TaskAndSampleRateConfigChangedEventArgs raised = null;
+            store.TaskAndSampleRateConfigChanged += (_, e) => raised = e;
+            store.UpdateTaskAndSampleRateConfig(edited);
+            edited.SampleRate = 3000;
+
+            Assert.Equal(("TaskA", "TaskB"), (raised.OldConfig.SelectedTask, raised.NewConfig.SelectedTask));
+            Assert.Equal(2000, store.GetTaskAndSampleRateConfig().SampleRate);
+            Assert.Equal("TaskB", store.GetCurrentTaskName());
             Assert.True(store.IsDirty);
             Assert.True(store.Save());
             Assert.False(store.IsDirty);

@@ -41,6 +41,7 @@ namespace DataAcquisition.Tests.Configuration
             var balance = Assert.Single(store.GetActiveVirtualBalanceAngleChannels());
             Assert.Equal(("Θ_ai2", "kp", "ai2", 12.0), (balance.VirtualChannelName, balance.ReferenceChannel, balance.SignalChannel, balance.PhaseOffsetDegrees));
             shaft.KeyphasorEnabled = false;
+            store.UpdateShaftVibrationConfig(shaft);
             Assert.Empty(store.GetActiveVirtualBalanceAngleChannels());
 
             var trigger = new TriggerConfig();

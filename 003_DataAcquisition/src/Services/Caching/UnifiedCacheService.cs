@@ -46,7 +46,7 @@ public class UnifiedCacheService : IUnifiedCacheService
     {
         public string CurrentProject { get; set; } = DefaultProjectName;
         public ApplicationConfig Application { get; set; } = new();
-        public string TdmsGlobalSavePath { get; set; } = "";
+        public string TdmsGlobalSavePath { get; set; }
         public Dictionary<string, string> ChannelUnits { get; set; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, ProjectData> Projects { get; set; } = new();
     }
@@ -86,6 +86,13 @@ public class UnifiedCacheService : IUnifiedCacheService
     {
         lock (_lock) return read();
     }
+
+    /// <summary>
+    /// A copy through the store's own JSON form: configurations are handed out and kept as
+    /// copies, so only an Update… call changes the store.
+    /// </summary>
+    private static T Copy<T>(T value) where T : class
+        => value == null ? null : JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(value, JsonOptions), JsonOptions);
 
     /// <summary>Replaces a value under the lock, marks the store dirty and returns the old value.</summary>
     private T Replace<T>(Func<T> get, Action set)
@@ -141,7 +148,7 @@ public class UnifiedCacheService : IUnifiedCacheService
 
     public Task SynchronizeChannelsWithDaqService(string taskName) => SynchronizeChannelsWithDaqService(taskName, CancellationToken.None);
 
-    /// <summary>Takes the task's channels from the acquisition service and makes it the current task.</summary>
+    /// <summary>Takes the task's channels from the acquisition service and records them.</summary>
     public Task SynchronizeChannelsWithDaqService(string taskName, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(taskName)) return Task.CompletedTask;
@@ -160,12 +167,12 @@ public class UnifiedCacheService : IUnifiedCacheService
 
     #region Getters
 
-    public TaskAndSampleRateConfig GetTaskAndSampleRateConfig() => Read(() => Current.TaskAndSampleRate);
-    public TriggerConfig GetTriggerConfig() => Read(() => Current.Trigger);
-    public PowerMeterConfig GetPowerMeterConfig() => Read(() => Current.PowerMeter);
-    public ShaftVibrationConfig GetShaftVibrationConfig() => Read(() => Current.ShaftVibration);
-    public SMaxConfig GetSMaxConfig() => Read(() => Current.SMax);
-    public ApplicationConfig GetApplicationConfig() => Read(() => _store.Application);
+    public TaskAndSampleRateConfig GetTaskAndSampleRateConfig() => Read(() => Copy(Current.TaskAndSampleRate));
+    public TriggerConfig GetTriggerConfig() => Read(() => Copy(Current.Trigger));
+    public PowerMeterConfig GetPowerMeterConfig() => Read(() => Copy(Current.PowerMeter));
+    public ShaftVibrationConfig GetShaftVibrationConfig() => Read(() => Copy(Current.ShaftVibration));
+    public SMaxConfig GetSMaxConfig() => Read(() => Copy(Current.SMax));
+    public ApplicationConfig GetApplicationConfig() => Read(() => Copy(_store.Application));
     public AppSettings.ChartSettings GetChartSettings(string chartId)
         => Read(() => chartId != null && Current.Charts.TryGetValue(chartId, out var settings) ? settings : null);
     public List<AppSettings.PanelSettings> GetAllPanels() => Read(() => Current.Panels.ToList());
@@ -174,19 +181,20 @@ public class UnifiedCacheService : IUnifiedCacheService
     public string GetChannelUnit(string channelName)
         => Read(() => channelName != null && _store.ChannelUnits.TryGetValue(channelName, out var unit) ? unit : "");
     public IReadOnlyList<string> GetCurrentTaskChannels() => Read(() => Current.TaskChannels.ToList());
-    public string GetTdmsGlobalSavePath() => Read(() => _store.TdmsGlobalSavePath);
+    /// <summary>Null while unset, so that the project page offers its default folder.</summary>
+    public string GetTdmsGlobalSavePath() => Read(() => string.IsNullOrEmpty(_store.TdmsGlobalSavePath) ? null : _store.TdmsGlobalSavePath);
     public List<string> GetAllProjectNames() => Read(() => _store.Projects.Keys.OrderBy(n => n).ToList());
     public bool ProjectExists(string projectName) => Read(() => projectName != null && _store.Projects.ContainsKey(projectName));
 
-    /// <summary>The current state as one AppSettings; its sections are the stored objects.</summary>
+    /// <summary>The current state as one AppSettings; its configuration sections are copies.</summary>
     public AppSettings.AppSettings GetAppSettings() => Read(() =>
     {
         var settings = new AppSettings.AppSettings
         {
-            Application = _store.Application,
-            ProjectSetup = Current.ProjectSetup,
-            ShaftVibration = Current.ShaftVibration,
-            TaskAndSampleRate = Current.TaskAndSampleRate,
+            Application = Copy(_store.Application),
+            ProjectSetup = Copy(Current.ProjectSetup),
+            ShaftVibration = Copy(Current.ShaftVibration),
+            TaskAndSampleRate = Copy(Current.TaskAndSampleRate),
         };
         settings.General.LastOpenedProject = _store.CurrentProject;
         settings.Display.Theme = _store.Application.Theme;
@@ -210,15 +218,15 @@ public class UnifiedCacheService : IUnifiedCacheService
 
     #region Setters
 
+    /// <summary>
+    /// Records the task's channels; the configured task (the event's old task) is set by
+    /// UpdateTaskAndSampleRateConfig on Apply.
+    /// </summary>
     public void SetCurrentTask(string taskName, IReadOnlyList<string> channels)
     {
         var list = channels?.ToList() ?? new List<string>();
-        string oldTask = Replace(() => Current.TaskAndSampleRate.SelectedTask, () =>
-        {
-            Current.TaskAndSampleRate.SelectedTask = taskName ?? "";
-            Current.TaskChannels = list;
-        });
-        TaskChannelsChanged?.Invoke(this, new TaskChannelsChangedEventArgs(oldTask, taskName, list));
+        string configuredTask = Replace(() => Current.TaskAndSampleRate.SelectedTask, () => Current.TaskChannels = list);
+        TaskChannelsChanged?.Invoke(this, new TaskChannelsChangedEventArgs(configuredTask, taskName, list));
     }
 
     public void SetChannelUnit(string channelName, string unit)
@@ -233,34 +241,34 @@ public class UnifiedCacheService : IUnifiedCacheService
 
     public void UpdateTaskAndSampleRateConfig(TaskAndSampleRateConfig config)
     {
-        var old = Replace(() => Current.TaskAndSampleRate, () => Current.TaskAndSampleRate = config ?? new TaskAndSampleRateConfig());
+        var old = Replace(() => Current.TaskAndSampleRate, () => Current.TaskAndSampleRate = Copy(config) ?? new TaskAndSampleRateConfig());
         TaskAndSampleRateChanged?.Invoke(this, new ConfigurationChangedEventArgs<TaskAndSampleRateConfig>(old, config));
         TaskAndSampleRateConfigChanged?.Invoke(this, new TaskAndSampleRateConfigChangedEventArgs(old, config));
     }
 
     public void UpdateTriggerConfig(TriggerConfig config)
     {
-        var old = Replace(() => Current.Trigger, () => Current.Trigger = config ?? new TriggerConfig());
+        var old = Replace(() => Current.Trigger, () => Current.Trigger = Copy(config) ?? new TriggerConfig());
         TriggerChanged?.Invoke(this, new ConfigurationChangedEventArgs<TriggerConfig>(old, config));
     }
 
     public void UpdatePowerMeterConfig(PowerMeterConfig config)
-        => Replace(() => Current.PowerMeter, () => Current.PowerMeter = config ?? new PowerMeterConfig());
+        => Replace(() => Current.PowerMeter, () => Current.PowerMeter = Copy(config) ?? new PowerMeterConfig());
 
     public void UpdateShaftVibrationConfig(ShaftVibrationConfig config)
     {
-        var old = Replace(() => Current.ShaftVibration, () => Current.ShaftVibration = config ?? new ShaftVibrationConfig());
+        var old = Replace(() => Current.ShaftVibration, () => Current.ShaftVibration = Copy(config) ?? new ShaftVibrationConfig());
         ShaftVibrationChanged?.Invoke(this, new ConfigurationChangedEventArgs<ShaftVibrationConfig>(old, config));
     }
 
     public void UpdateApplicationConfig(ApplicationConfig config)
     {
-        var old = Replace(() => _store.Application, () => _store.Application = config ?? new ApplicationConfig());
+        var old = Replace(() => _store.Application, () => _store.Application = Copy(config) ?? new ApplicationConfig());
         ApplicationChanged?.Invoke(this, new ConfigurationChangedEventArgs<ApplicationConfig>(old, config));
     }
 
     public void UpdateProjectSetupConfig(ProjectSetupConfig config)
-        => Replace(() => Current.ProjectSetup, () => Current.ProjectSetup = config ?? new ProjectSetupConfig());
+        => Replace(() => Current.ProjectSetup, () => Current.ProjectSetup = Copy(config) ?? new ProjectSetupConfig());
 
     public void UpdateChartSettings(string chartId, AppSettings.ChartSettings settings)
     {
@@ -270,13 +278,13 @@ public class UnifiedCacheService : IUnifiedCacheService
     }
 
     public void UpdateTdmsGlobalSavePath(string path)
-        => Replace(() => _store.TdmsGlobalSavePath, () => _store.TdmsGlobalSavePath = path ?? "");
+        => Replace(() => _store.TdmsGlobalSavePath, () => _store.TdmsGlobalSavePath = path);
 
     public void UpdatePanels(List<AppSettings.PanelSettings> panels)
         => Replace(() => Current.Panels, () => Current.Panels = panels?.ToList() ?? new List<AppSettings.PanelSettings>());
 
     public void UpdateSMaxConfig(SMaxConfig config)
-        => Replace(() => Current.SMax, () => Current.SMax = config ?? new SMaxConfig());
+        => Replace(() => Current.SMax, () => Current.SMax = Copy(config) ?? new SMaxConfig());
 
     #endregion
 
@@ -359,18 +367,22 @@ public class UnifiedCacheService : IUnifiedCacheService
         }
     }
 
-    /// <summary>Removes a project other than Default; deleting the current one makes Default current.</summary>
+    /// <summary>Removes a project other than Default; deleting the current one switches to Default.</summary>
     public bool DeleteProject(string projectName)
     {
+        bool wasCurrent;
         lock (_lock)
         {
             if (projectName == null || projectName == DefaultProjectName || !_store.Projects.Remove(projectName))
                 return false;
-            if (_store.CurrentProject == projectName)
+            wasCurrent = _store.CurrentProject == projectName;
+            if (wasCurrent)
                 _store.CurrentProject = DefaultProjectName;
             IsDirty = true;
-            return true;
         }
+        if (wasCurrent)
+            ProjectSwitched?.Invoke(this, new ProjectSwitchedEventArgs(projectName, DefaultProjectName));
+        return true;
     }
 
     public Task<bool> SwitchProjectAsync(string projectName) => SwitchProjectAsync(projectName, CancellationToken.None);

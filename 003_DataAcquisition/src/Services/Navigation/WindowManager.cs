@@ -168,6 +168,9 @@ namespace DataAcquisition.Services.Navigation
                 var modalWindow = GetOrCreateWindow(args.ToPage);
                 modalWindow.Owner = _currentWindow;
                 modalWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                // A page tag passed on opens the configuration window on that page.
+                if (args.Parameters is string pageTag && modalWindow.DataContext is ViewModels.Configurations.ConfigurationViewModel configuration)
+                    configuration.SelectPage(pageTag);
                 // Blocks until the dialog closes; the finally block then resumes work even if
                 // showing the dialog throws.
                 modalWindow.ShowDialog();

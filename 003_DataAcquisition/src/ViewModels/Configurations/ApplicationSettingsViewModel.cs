@@ -567,6 +567,7 @@ namespace DataAcquisition.ViewModels.Configurations
         {
             if (AutoSaveInterval < 1 || AutoSaveInterval > 60)
             {
+                StatusMessage = "The auto-save interval must be 1 to 60 minutes.";
                 DebugHelper.Log(DebugLevel.Warning, "ApplicationSettings",
                     $"Intervalle de sauvegarde automatique invalide: {AutoSaveInterval}");
                 return false;
@@ -574,6 +575,7 @@ namespace DataAcquisition.ViewModels.Configurations
 
             if (EnableFileLogging && string.IsNullOrEmpty(LogPath))
             {
+                StatusMessage = "A log folder is needed to log to file.";
                 DebugHelper.Log(DebugLevel.Warning, "ApplicationSettings",
                     $"Chemin de log non spécifié alors que le logging fichier est activé");
                 return false;
@@ -581,6 +583,7 @@ namespace DataAcquisition.ViewModels.Configurations
 
             if (DecimalPlaces < 0 || DecimalPlaces > 4)
             {
+                StatusMessage = "Decimal places must be 0 to 4.";
                 DebugHelper.Log(DebugLevel.Warning, "ApplicationSettings",
                     $"Nombre de décimales invalide: {DecimalPlaces}");
                 return false;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using DataAcquisition.Helpers;
+using DataAcquisition.Services.Dialogs;
 using DataAcquisition.Views.Configurations;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -89,11 +90,21 @@ namespace DataAcquisition.ViewModels.Configurations
         private IEnumerable<IConfigurationViewModel> ChangedPages()
             => _pages.Values.Select(PageViewModel).Where(vm => vm != null && vm.HasUnsavedChanges).ToList();
 
-        /// <summary>Validates every page with changes, then applies them; one invalid page applies nothing.</summary>
+        /// <summary>
+        /// Validates every page with changes, then applies them; one invalid page applies nothing,
+        /// and the pages that have no error box of their own say why through the dialog service.
+        /// </summary>
         private async Task ApplyAsync()
         {
             var changed = ChangedPages().ToList();
-            if (!changed.All(vm => vm.Validate())) return;
+            var invalid = changed.Where(vm => !vm.Validate()).ToList();
+            if (invalid.Count > 0)
+            {
+                var reasons = invalid.Select(ValidationMessage).Where(m => m != null).ToList();
+                if (reasons.Count > 0)
+                    _serviceProvider.GetRequiredService<IDialogService>().ShowError(string.Join(Environment.NewLine, reasons), "Validation Error");
+                return;
+            }
             foreach (var page in changed)
             {
                 if (!await page.ApplyChangesAsync())
@@ -104,6 +115,16 @@ namespace DataAcquisition.ViewModels.Configurations
             }
             ConfigurationApplied?.Invoke(this, EventArgs.Empty);
         }
+
+        /// <summary>What a page that failed validation tells; the pages built on ConfigurationPageBase and SMax show their own box.</summary>
+        private static string ValidationMessage(IConfigurationViewModel page) => page switch
+        {
+            TaskAndSampleRateViewModel => "Task and sample rate: check the sample rate, the buffer size and the backup frequency.",
+            ApplicationSettingsViewModel application => $"Application: {application.StatusMessage}",
+            ProjectSetupViewModel project => $"Project: {project.StatusMessage}",
+            DeviceChannelManagerViewModel devices => $"Devices and channels: {devices.StatusMessage}",
+            _ => null,
+        };
 
         private void Cancel()
         {
