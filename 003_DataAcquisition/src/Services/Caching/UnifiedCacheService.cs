@@ -9,7 +9,10 @@ using DataAcquisition.Contracts.Charts;
 using DataAcquisition.Events;
 using DataAcquisition.Helpers;
 using DataAcquisition.Services.Configuration;
+using DataAcquisition.Services.NI;
 using Microsoft.Extensions.DependencyInjection;
+using DaqSystem = NationalInstruments.DAQmx.DaqSystem;
+using DaqException = NationalInstruments.DAQmx.DaqException;
 using AppSettings = DataAcquisition.Services.Configuration.AppSettings;
 
 namespace DataAcquisition.Services.Caching;
@@ -148,7 +151,7 @@ public class UnifiedCacheService : IUnifiedCacheService
 
     public Task SynchronizeChannelsWithDaqService(string taskName) => SynchronizeChannelsWithDaqService(taskName, CancellationToken.None);
 
-    /// <summary>Takes the task's channels from the acquisition service and records them.</summary>
+    /// <summary>Takes the task's channels from the acquisition service and records them, with their units.</summary>
     public Task SynchronizeChannelsWithDaqService(string taskName, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(taskName)) return Task.CompletedTask;
@@ -157,11 +160,31 @@ public class UnifiedCacheService : IUnifiedCacheService
             var channels = DaqService()?.GetChannelsForTaskSilent(taskName);
             cancellationToken.ThrowIfCancellationRequested();
             if (channels != null && channels.Count > 0)
+            {
                 SetCurrentTask(taskName, channels);
+                RecordChannelUnits(taskName);
+            }
         }, cancellationToken);
     }
 
     private IDataAcquisitionService DaqService() => _serviceProvider?.GetService<IDataAcquisitionService>();
+
+    /// <summary>The units of the task's channels, which the charts read through GetChannelUnit.</summary>
+    private void RecordChannelUnits(string taskName)
+    {
+        var niDevices = _serviceProvider?.GetService<INIDeviceService>();
+        if (niDevices == null) return;
+        try
+        {
+            using var task = DaqSystem.Local.LoadTask(taskName);
+            foreach (var (channel, unit) in niDevices.GetChannelUnitsFromTask(task))
+                SetChannelUnit(channel, unit);
+        }
+        catch (DaqException ex)
+        {
+            DebugHelper.LogException("UnifiedCacheService", ex, $"Unités des canaux de '{taskName}'");
+        }
+    }
 
     #endregion
 

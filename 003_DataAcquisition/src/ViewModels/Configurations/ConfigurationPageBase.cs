@@ -41,7 +41,17 @@ namespace DataAcquisition.ViewModels.Configurations
             private set => SetProperty(ref _config, value);
         }
 
-        public ObservableCollection<string> AvailableChannels { get; } = new ObservableCollection<string>();
+        private ObservableCollection<string> _availableChannels = new ObservableCollection<string>();
+
+        /// <summary>
+        /// Replaced by a new list, never cleared, so that the selections bound to Config keep their
+        /// channel while the list is refilled.
+        /// </summary>
+        public ObservableCollection<string> AvailableChannels
+        {
+            get => _availableChannels;
+            private set => SetProperty(ref _availableChannels, value);
+        }
 
         public bool HasUnsavedChanges => Config != null && JsonSerializer.Serialize(Config) != _originalJson;
 
@@ -92,8 +102,7 @@ namespace DataAcquisition.ViewModels.Configurations
                 string task = UnifiedCache.GetTaskAndSampleRateConfig()?.SelectedTask;
                 if (string.IsNullOrEmpty(task)) return;
                 var channels = await ChannelCache.GetChannelsForTaskAsync(task);
-                AvailableChannels.Clear();
-                foreach (var channel in channels) AvailableChannels.Add(channel);
+                AvailableChannels = new ObservableCollection<string>(channels);
             }
             catch (Exception ex)
             {

@@ -24,7 +24,9 @@ namespace DataAcquisition.ViewModels.Configurations
         /// <summary>Builds the balance-angle channels (keeping their phase offsets), stores and announces them.</summary>
         protected override void Store(ShaftVibrationConfig config)
         {
-            var offsets = config.VirtualBalanceSignals.ToDictionary(v => v.OriginalChannel ?? "", v => v.PhaseOffsetDegrees);
+            var before = UnifiedCache.GetActiveVirtualBalanceAngleChannels();
+            // A channel may stand in two vibration slots: its first offset is kept.
+            var offsets = config.VirtualBalanceSignals.GroupBy(v => v.OriginalChannel ?? "").ToDictionary(g => g.Key, g => g.First().PhaseOffsetDegrees);
             config.VirtualBalanceSignals = config.VibrationChannels
                 .Where(c => c.IsEnabled && c.DisplayAngle && !string.IsNullOrEmpty(c.ChannelName))
                 .Select(c => new VirtualBalanceAngleSignalConfig
@@ -38,6 +40,11 @@ namespace DataAcquisition.ViewModels.Configurations
                 })
                 .ToList();
             UnifiedCache.UpdateShaftVibrationConfig(config);
+            // The channels switched off leave the displays' and charts' lists.
+            var after = UnifiedCache.GetActiveVirtualBalanceAngleChannels().Select(c => c.VirtualChannelName).ToHashSet();
+            foreach (var removed in before.Where(c => !after.Contains(c.VirtualChannelName)))
+                VirtualChannelEventAggregator.NotifyVirtualBalanceAngleChannelChanged(
+                    removed.VirtualChannelName, removed.ReferenceChannel, removed.SignalChannel, removed.PhaseOffsetDegrees, false);
             UnifiedCache.EmitVirtualBalanceAngleChannels();
         }
 

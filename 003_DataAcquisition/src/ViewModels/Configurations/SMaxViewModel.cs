@@ -310,33 +310,16 @@ namespace DataAcquisition.ViewModels.Configurations
                     channels = await _channelCache.GetChannelsForTaskAsync(task);
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        // Short names are built first and then filtered, so the prefix exclusions
-                        // apply to the shortened name.
-                        var shortNames = channels.Select(GetShortChannelName)
-                                                 .Where(c => !string.IsNullOrEmpty(c) && !c.StartsWith("Θ_") && !c.StartsWith("Speed_") && !c.StartsWith("Frequency_"))
-                                                 .ToList();
-                        AvailableChannels = new ObservableCollection<string>(shortNames);
+                        // The task's own channel names (e.g. "Dev1/ai0"), which the statistics look
+                        // the X/Y pair up by, without the virtual channels.
+                        var names = channels.Where(c => !string.IsNullOrEmpty(c) && !c.StartsWith("Θ_") && !c.StartsWith("Speed_") && !c.StartsWith("Frequency_"))
+                                            .ToList();
+                        AvailableChannels = new ObservableCollection<string>(names);
                     });
                 }
             }
             catch (Exception)
             { }
-        }
-
-        private string GetShortChannelName(string fullName)
-        {
-            // Null or empty input is returned unchanged.
-            if (string.IsNullOrEmpty(fullName)) return fullName;
-            var parts = fullName.Split('/');
-            if (parts.Length > 1)
-            {
-                var channelName = parts.Last();
-                // Only the last '/' segment is kept, with an "AI" prefix added if it lacks one in
-                // any case, e.g. "Dev1/ai3" gives "ai3" and "Dev1/0" gives "AI0". A name with no
-                // '/' is returned as is.
-                return channelName.StartsWith("AI", StringComparison.OrdinalIgnoreCase) ? channelName : "AI" + channelName;
-            }
-            return fullName;
         }
 
         private void UpdateVirtualSMaxChannels()

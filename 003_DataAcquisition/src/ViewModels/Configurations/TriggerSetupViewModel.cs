@@ -32,6 +32,7 @@ namespace DataAcquisition.ViewModels.Configurations
 
         protected override void Store(TriggerConfig config)
         {
+            var before = UnifiedCache.GetActiveVirtualTriggerChannels();
             var active = config.Channels.Where(c => c.IsActive).ToList();
             config.VirtualTriggerSignals = active.Select(c => new VirtualTriggerSignalConfig
             {
@@ -42,6 +43,10 @@ namespace DataAcquisition.ViewModels.Configurations
                 TriggerChannelNumber = config.Channels.IndexOf(c) + 1,
             }).ToList();
             UnifiedCache.UpdateTriggerConfig(config);
+            // The channels switched off leave the displays' and charts' lists.
+            var after = UnifiedCache.GetActiveVirtualTriggerChannels().Select(c => c.VirtualChannelName).ToHashSet();
+            foreach (var removed in before.Where(c => !after.Contains(c.VirtualChannelName)))
+                VirtualChannelEventAggregator.NotifyVirtualChannelChanged(removed.VirtualChannelName, removed.SignalType, null, false);
             UnifiedCache.EmitVirtualTriggerChannels();
         }
 

@@ -11,5 +11,9 @@ namespace DataAcquisition.Views.Configurations
             InitializeComponent();
             DataContext = viewModel;
         }
+
+        /// <summary>TreeView.SelectedItem cannot be bound: the selection is handed to the view model here.</summary>
+        private void DeviceTree_SelectedItemChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<object> e)
+            => ((DeviceChannelManagerViewModel)DataContext).SelectedTreeNode = e.NewValue as DeviceTreeNode;
     }
 }
