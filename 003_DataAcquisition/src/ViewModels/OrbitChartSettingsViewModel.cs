@@ -197,16 +197,15 @@ namespace DataAcquisition.ViewModels
 		/// </summary>
 		private Color _orbitColor = Color.FromRgb(0, 100, 200); // Default to blue
 																// Main Filter Settings
-		private bool _isFilterActive;
-		public bool IsFilterActive
+		// The base chart settings' own value, which the saved settings read.
+		public override bool IsFilterActive
 		{
-			get => _isFilterActive;
+			get => base.IsFilterActive;
 			set
 			{
-				if (_isFilterActive != value)
+				if (base.IsFilterActive != value)
 				{
-					_isFilterActive = value;
-					OnPropertyChanged(nameof(IsFilterActive));
+					base.IsFilterActive = value;
 
 					// Enable/disable checkboxes based on IsFilterActive
 					if (!value)

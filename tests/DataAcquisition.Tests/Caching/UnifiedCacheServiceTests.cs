@@ -96,6 +96,30 @@ namespace DataAcquisition.Tests.Caching
         }
 
         [Fact]
+        public async Task ChartTypeSpecificSettings_ReadBackAsTheTypesTheyWereSavedAs()
+        {
+            using var folder = new TempFolder();
+            var store = await OpenStore(folder);
+            var fft = new ChartSettings { ChartId = "fft-1" };
+            (fft.TypeSpecificSettings["SelectedChannel"], fft.TypeSpecificSettings["FftSize"], fft.TypeSpecificSettings["UseDBScale"], fft.TypeSpecificSettings["MaxFrequency"]) =
+                ("Dev1/ai0", 2048, true, 500.5);
+            store.UpdateChartSettings("fft-1", fft);
+            var table = new ChartSettings { ChartId = "table-1" };
+            table.TypeSpecificSettings["DecimalPlaces"] = 3;
+            store.UpdatePanels(new List<PanelSettings> { new PanelSettings { Charts = { new ChartInstanceSettings { ChartId = "table-1", Settings = table } } } });
+            Assert.True(store.ForceSave());
+
+            var reopened = await OpenStore(folder);
+            var loaded = reopened.GetChartSettings("fft-1").TypeSpecificSettings;
+            Assert.Equal("Dev1/ai0", Assert.IsType<string>(loaded["SelectedChannel"]));
+            Assert.Equal(2048, Assert.IsType<int>(loaded["FftSize"]));
+            Assert.True(Assert.IsType<bool>(loaded["UseDBScale"]));
+            Assert.Equal(500.5, Assert.IsType<double>(loaded["MaxFrequency"]));
+            var panelChart = Assert.Single(Assert.Single(reopened.GetAllPanels()).Charts);
+            Assert.Equal(3, Assert.IsType<int>(panelChart.Settings.TypeSpecificSettings["DecimalPlaces"]));
+        }
+
+        [Fact]
         public async Task ApplicationSettings_PersistAcrossARestart()
         {
             using var folder = new TempFolder();

@@ -133,6 +133,9 @@ public class UnifiedCacheService : IUnifiedCacheService
                     {
                         _store = loaded;
                         _store.ChannelUnits = new Dictionary<string, string>(_store.ChannelUnits, StringComparer.OrdinalIgnoreCase);
+                        foreach (var project in _store.Projects.Values)
+                            foreach (var chart in project.Charts.Values.Concat(project.Panels.SelectMany(p => p.Charts ?? new()).Select(c => c.Settings)))
+                                ReadPlainTypeSpecificSettings(chart);
                         EnsureProject(DefaultProjectName);
                         if (!_store.Projects.ContainsKey(_store.CurrentProject ?? ""))
                             _store.CurrentProject = DefaultProjectName;
@@ -147,6 +150,28 @@ public class UnifiedCacheService : IUnifiedCacheService
         }
         IsDirty = false;
         IsInitialized = true;
+    }
+
+    /// <summary>
+    /// A chart's type-specific settings come back from the file as JSON values; the charts read
+    /// them as the string, bool and number they saved.
+    /// </summary>
+    private static void ReadPlainTypeSpecificSettings(AppSettings.ChartSettings settings)
+    {
+        if (settings?.TypeSpecificSettings == null) return;
+        foreach (var (key, value) in settings.TypeSpecificSettings.ToList())
+        {
+            if (value is JsonElement element)
+                settings.TypeSpecificSettings[key] = element.ValueKind switch
+                {
+                    JsonValueKind.String => element.GetString(),
+                    JsonValueKind.True => true,
+                    JsonValueKind.False => false,
+                    JsonValueKind.Number => element.TryGetInt32(out int number) ? (object)number : element.GetDouble(),
+                    JsonValueKind.Null => null,
+                    _ => element,
+                };
+        }
     }
 
     public Task SynchronizeChannelsWithDaqService(string taskName) => SynchronizeChannelsWithDaqService(taskName, CancellationToken.None);

@@ -235,7 +235,7 @@ namespace DataAcquisition.ViewModels.Charts
         /// <summary>
         /// Indique si le filtre est actif
         /// </summary>
-        public bool IsFilterActive
+        public virtual bool IsFilterActive
         {
             get => _isFilterActive;
             set
@@ -4273,7 +4273,7 @@ namespace DataAcquisition.ViewModels.Charts
                 !ApplicationConstants.Validation.IsValidFrequency(lowerFreq))
             {
                 DebugHelper.Log(DebugLevel.Warning, nameof(BaseChartSettingsViewModel),
-                    "Fréquence inférieure invalide: " + LowerFrequency);
+                    Refused("Fréquence inférieure invalide: " + LowerFrequency));
                 return false;
             }
 
@@ -4281,14 +4281,14 @@ namespace DataAcquisition.ViewModels.Charts
                 !ApplicationConstants.Validation.IsValidFrequency(upperFreq))
             {
                 DebugHelper.Log(DebugLevel.Warning, nameof(BaseChartSettingsViewModel),
-                    "Fréquence supérieure invalide: " + UpperFrequency);
+                    Refused("Fréquence supérieure invalide: " + UpperFrequency));
                 return false;
             }
 
             if (lowerFreq >= upperFreq)
             {
                 DebugHelper.Log(DebugLevel.Warning, nameof(BaseChartSettingsViewModel),
-                    $"Fréquence inférieure ({lowerFreq}) doit être < supérieure ({upperFreq})");
+                    Refused($"Fréquence inférieure ({lowerFreq}) doit être < supérieure ({upperFreq})"));
                 return false;
             }
 
@@ -4301,6 +4301,7 @@ namespace DataAcquisition.ViewModels.Charts
         public bool ValidateConfiguration()
         {
             var isValid = true;
+            ValidationErrors.Clear();
 
             if (IsFilterActive)
             {
@@ -4310,38 +4311,49 @@ namespace DataAcquisition.ViewModels.Charts
                 if (!ApplicationConstants.FilterConstants.Names.AllNames.Contains(SelectedFilterName))
                 {
                     DebugHelper.Log(DebugLevel.Warning, nameof(BaseChartSettingsViewModel),
-                        "Nom de filtre invalide: " + SelectedFilterName);
+                        Refused("Nom de filtre invalide: " + SelectedFilterName));
                     isValid = false;
                 }
 
                 if (!ApplicationConstants.FilterConstants.Types.AllTypes.Contains(SelectedFilterType))
                 {
                     DebugHelper.Log(DebugLevel.Warning, nameof(BaseChartSettingsViewModel),
-                        "Type de filtre invalide: " + SelectedFilterType);
+                        Refused("Type de filtre invalide: " + SelectedFilterType));
                     isValid = false;
                 }
             }
 
-            // Only ticked rows are checked against the known function types and Y axes.
+            // Only ticked rows are checked against the known function types and Y axes; a chart
+            // without function types (Time, TimeHistory) has none to check.
             var selectedChannels = DataGridItems.Where(item => item.IsFilterSelected);
             foreach (var channelConfig in selectedChannels)
             {
-                if (!ApplicationConstants.FunctionTypes.AllTypes.Contains(channelConfig.FunctionType))
+                if (!string.IsNullOrEmpty(DefaultFunctionType) &&
+                    !ApplicationConstants.FunctionTypes.AllTypes.Contains(channelConfig.FunctionType))
                 {
                     DebugHelper.Log(DebugLevel.Warning, nameof(BaseChartSettingsViewModel),
-                        $"Type de fonction invalide pour le canal {channelConfig.ChannelName}: {channelConfig.FunctionType}");
+                        Refused($"Type de fonction invalide pour le canal {channelConfig.ChannelName}: {channelConfig.FunctionType}"));
                     isValid = false;
                 }
 
                 if (!ApplicationConstants.AxisConstants.YAxes.Contains(channelConfig.YAxis))
                 {
                     DebugHelper.Log(DebugLevel.Warning, nameof(BaseChartSettingsViewModel),
-                        $"Axe Y invalide pour le canal {channelConfig.ChannelName}: {channelConfig.YAxis}");
+                        Refused($"Axe Y invalide pour le canal {channelConfig.ChannelName}: {channelConfig.YAxis}"));
                     isValid = false;
                 }
             }
 
             return isValid;
+        }
+
+        /// <summary>Why the last validation refused, for the settings dialog to say.</summary>
+        public List<string> ValidationErrors { get; } = new List<string>();
+
+        private string Refused(string reason)
+        {
+            ValidationErrors.Add(reason);
+            return reason;
         }
 
         /// <summary>

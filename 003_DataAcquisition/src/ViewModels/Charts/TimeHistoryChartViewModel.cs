@@ -387,6 +387,8 @@ namespace DataAcquisition.ViewModels.Charts
                 });
             }
 
+            // Appliquer les couleurs du thème actif
+            request.ApplyTheme(ThemeManager.Instance.CurrentChartTheme);
             return request;
         }
         #endregion
@@ -501,6 +503,8 @@ namespace DataAcquisition.ViewModels.Charts
                 });
             }
 
+            // Appliquer les couleurs du thème actif
+            request.ApplyTheme(theme);
             return request;
         }
 
@@ -510,7 +514,7 @@ namespace DataAcquisition.ViewModels.Charts
         /// </summary>
         private TimeRenderRequest BuildEmptyRenderRequest()
         {
-            return new TimeRenderRequest
+            var request = new TimeRenderRequest
             {
                 Title = Title,
                 XAxisTitle = FormatXAxisTitle(),
@@ -529,6 +533,8 @@ namespace DataAcquisition.ViewModels.Charts
                 ShowCursor2 = false,
                 Channels = new List<TimeChannelData>()
             };
+            request.ApplyTheme(ThemeManager.Instance.CurrentChartTheme);
+            return request;
         }
 
         private void UpdateViewPort(ProcessedDataSnapshot snapshot)

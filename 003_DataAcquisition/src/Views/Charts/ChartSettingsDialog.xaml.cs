@@ -10,11 +10,13 @@ namespace DataAcquisition.Views.Charts
     public partial class ChartSettingsDialog : Window
     {
         private readonly BaseChartViewModel _chart;
+        private readonly IDialogService _dialogService;
 
         public ChartSettingsDialog(BaseChartViewModel chart, IDialogService dialogService)
         {
             InitializeComponent();
             _chart = chart;
+            _dialogService = dialogService;
             Title = $"Settings - {chart.Title}";
             var settings = chart.SettingsViewModel;
             FrameworkElement view = settings switch
@@ -29,7 +31,12 @@ namespace DataAcquisition.Views.Charts
 
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            if (_chart.SettingsViewModel?.Validate() == false) return;
+            var settings = _chart.SettingsViewModel;
+            if (settings?.Validate() == false)
+            {
+                _dialogService.ShowWarning(string.Join(System.Environment.NewLine, settings.ValidationErrors), Title);
+                return;
+            }
             DialogResult = true;
         }
     }

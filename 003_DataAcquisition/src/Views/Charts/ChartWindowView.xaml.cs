@@ -17,6 +17,7 @@ using OrbitChartViewModel = DataAcquisition.ViewModels.Charts.OrbitChartViewMode
 using TimeChartViewModel = DataAcquisition.ViewModels.Charts.TimeChartViewModel;
 using TimeHistoryChartViewModel = DataAcquisition.ViewModels.Charts.TimeHistoryChartViewModel;
 using TrendChartViewModel = DataAcquisition.ViewModels.Charts.TrendChartViewModel;
+using TrendTableViewModel = DataAcquisition.ViewModels.Charts.TrendTableViewModel;
 
 namespace DataAcquisition.Views.Charts
 {
@@ -1735,6 +1736,32 @@ namespace DataAcquisition.Views.Charts
             // ✅ FALLBACK: CHERCHER DIRECTEMENT DANS L'ARBRE VISUEL
             return this.FindChildByName<ScrollBar>(this, "hScrollBar1");
         }
+        /// <summary>One column per function of the trend table, as its view model lists them.</summary>
+        private void TrendDataGrid_Loaded(object sender, System.Windows.RoutedEventArgs e)
+        {
+            if (sender is not DataGrid grid || DataContext is not TrendTableViewModel table || grid.Columns.Count > 1)
+                return;
+            foreach (var function in table.FunctionColumns)
+            {
+                grid.Columns.Add(new DataGridTextColumn
+                {
+                    Header = function.DisplayName,
+                    Binding = new System.Windows.Data.Binding(function.FunctionName switch
+                    {
+                        ApplicationConstants.FunctionTypes.MEAN => nameof(TrendTableViewModel.ChannelRow.MeanDisplay),
+                        ApplicationConstants.FunctionTypes.RMS => nameof(TrendTableViewModel.ChannelRow.RmsDisplay),
+                        ApplicationConstants.FunctionTypes.PEAK_TO_PEAK => nameof(TrendTableViewModel.ChannelRow.PeakToPeakDisplay),
+                        ApplicationConstants.FunctionTypes.MIN => nameof(TrendTableViewModel.ChannelRow.MinDisplay),
+                        ApplicationConstants.FunctionTypes.MAX => nameof(TrendTableViewModel.ChannelRow.MaxDisplay),
+                        ApplicationConstants.FunctionTypes.AMPLITUDE_1X => nameof(TrendTableViewModel.ChannelRow.Amplitude1XDisplay),
+                        ApplicationConstants.FunctionTypes.PHASE_1X => nameof(TrendTableViewModel.ChannelRow.Phase1XDisplay),
+                        ApplicationConstants.FunctionTypes.AMPLITUDE_2X => nameof(TrendTableViewModel.ChannelRow.Amplitude2XDisplay),
+                        _ => nameof(TrendTableViewModel.ChannelRow.Phase2XDisplay),
+                    }),
+                });
+            }
+        }
+
         private void ViewportInput_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
             // AUTORISER CHIFFRES, POINT ET VIRGULE

@@ -1422,6 +1422,22 @@ namespace DataAcquisition.ViewModels.Charts.Base
 
                 var chartSettings = ExtractChartSettingsFromViewModel();
 
+                // Merged into the stored entry, as the settings view model saves: the current
+                // task's channels and what the extract reads replace theirs, while the
+                // type-specific settings, the other tasks' channels and the axes stay.
+                var stored = chartSettings != null ? _unifiedCache.GetChartSettings(ChartId) : null;
+                if (stored != null)
+                {
+                    string task = chartSettings.LastUsedTask;
+                    stored.ChannelsByTask ??= new Dictionary<string, List<Services.Configuration.AppSettings.ChannelConfig>>();
+                    stored.ChannelsByTask[task] = chartSettings.ChannelsByTask[task];
+                    (stored.ChartId, stored.ChartType, stored.Title, stored.LastUsedTask) = (chartSettings.ChartId, chartSettings.ChartType, chartSettings.Title, task);
+                    (stored.X, stored.Y, stored.Width, stored.Height, stored.ZIndex) = (chartSettings.X, chartSettings.Y, chartSettings.Width, chartSettings.Height, chartSettings.ZIndex);
+                    (stored.Filter, stored.FilterAllChannels, stored.AllChannelsFilterColor) = (chartSettings.Filter, chartSettings.FilterAllChannels, chartSettings.AllChannelsFilterColor);
+                    stored.ChannelConfigurations = chartSettings.ChannelConfigurations;
+                    chartSettings = stored;
+                }
+
                 if (chartSettings != null)
                 {
                     _unifiedCache.UpdateChartSettings(ChartId, chartSettings);
