@@ -178,7 +178,7 @@ public interface IUnifiedCacheService : IDisposable
     #region Setters
 
     /// <summary>
-    /// Set the current task and channels
+    /// Record the task's channels; the configured task is set by UpdateTaskAndSampleRateConfig
     /// </summary>
     void SetCurrentTask(string taskName, IReadOnlyList<string> channels);
 
