@@ -58,7 +58,6 @@ namespace DataAcquisition.ViewModels
         private bool _isAcquisitionRunning;
         private bool _isRecording;
         private bool _autoStopEnabled;
-        private TimeSpan _autoStopDuration;
         private bool _isReportSubMenuVisible;
         private bool _isDisplaySubMenuVisible;
         private SignalBroadcaster _signalBroadcaster;
@@ -1797,11 +1796,6 @@ namespace DataAcquisition.ViewModels
                 if(SetProperty(ref _autoStopEnabled, value))
                     OnPropertyChanged(nameof(IsCountdownVisible));
             }
-        }
-        public TimeSpan AutoStopDuration
-        {
-            get { return _autoStopDuration; }
-            set { SetProperty(ref _autoStopDuration, value); }
         }
         /// <summary>
         /// Unlike SetProperty, this setter always raises the change, even when the value is equal.

@@ -65,19 +65,19 @@ namespace DataAcquisition.Views
         private async void OnFirstShown(object sender, RoutedEventArgs e)
         {
             Loaded -= OnFirstShown;
+            if (Application.Current is not App app) return;
             if (App.ShouldSkipPanelRestore)
             {
                 Workspace.ClearAllPanels();
                 App.ClearSkipPanelRestoreFlag();
             }
             if (App.ConsumePendingProjectSwitch() is string project
-                && (Application.Current as App)?.Services?.GetService(typeof(IProjectManagerService)) is IProjectManagerService projectManager)
+                && app.Services?.GetService(typeof(IProjectManagerService)) is IProjectManagerService projectManager)
                 await projectManager.SwitchProject(project);
             var warnings = App.GetPendingProjectWarnings();
             if (warnings.Count > 0)
                 _dialogService.ShowScrollableWarning(warnings, "Project");
-            if (Application.Current is App app)
-                await app.ShowDeferredErrorsAsync();
+            await app.ShowDeferredErrorsAsync();
         }
 
         private WorkspaceViewModel Workspace => _viewModel._workspaceViewModel;
