@@ -20,7 +20,7 @@ namespace DataAcquisition.Tests.Acquisition
         internal const int Rate = 1000, Block = 100;
 
         /// <summary>Saves a task of two ±10 V channels (simulated: 5 V sines of 10 and 20 Hz) and a configured service.</summary>
-        internal static DataAcquisitionService ConfiguredService(string taskName)
+        internal static DataAcquisitionService ConfiguredService(string taskName, int block = Block)
         {
             using (var task = new DaqTask(taskName))
             {
@@ -31,7 +31,7 @@ namespace DataAcquisition.Tests.Acquisition
             var service = new DataAcquisitionService(new StatisticsService(), new SignalProcessorFactory());
             service.Configure(new AppSettings
             {
-                TaskAndSampleRate = new TaskAndSampleRateConfig { SelectedTask = taskName, SampleRate = Rate, SamplesPerChannel = Block },
+                TaskAndSampleRate = new TaskAndSampleRateConfig { SelectedTask = taskName, SampleRate = Rate, SamplesPerChannel = block },
             });
             return service;
         }

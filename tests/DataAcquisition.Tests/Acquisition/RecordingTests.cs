@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
+using DataAcquisition.Models;
 using DataAcquisition.Processing.Broadcasting;
 using DataAcquisition.Services.Caching;
 using DataAcquisition.Services.Recording;
@@ -20,7 +22,10 @@ namespace DataAcquisition.Tests.Acquisition
         public async Task Recording_HoldsEachSampleSinceItsStartOnce_AndTheExportHoldsThem()
         {
             using var folder = new TempFolder();
-            using var acquisition = AcquisitionTests.ConfiguredService("RecTwoChannels");
+            // One-second blocks, as the default task reads them, with the broadcaster ticking every half second;
+            // a chart's slow pipeline on the first channel lets snapshots catch it a block ahead of the second.
+            using var acquisition = AcquisitionTests.ConfiguredService("RecTwoChannels", AcquisitionTests.Rate);
+            acquisition.Subscribe("chart-1-x", new SignalProcessingConfig { ChartId = "chart-1", ChannelName = "Shaft X" }, _ => Thread.Sleep(300));
             await acquisition.StartAcquisitionAsync();
             var store = new UnifiedCacheService(new ServiceCollection().BuildServiceProvider(), folder.Path);
             store.SetCurrentTask("RecTwoChannels", acquisition.GetChannels());
@@ -34,7 +39,7 @@ namespace DataAcquisition.Tests.Acquisition
             var started = DateTime.Now;
             await recording.StartPeriodicRecordingAsync(config);
             Assert.True(recording.IsRecording);
-            await Task.Delay(2000);
+            await Task.Delay(4000);
             await recording.StopPeriodicRecordingAsync();
             double seconds = (DateTime.Now - started).TotalSeconds;
             broadcaster.Stop();
@@ -48,17 +53,18 @@ namespace DataAcquisition.Tests.Acquisition
                 var channels = raw.GetChannels().Cast<TdmsChannel>().ToDictionary(c => c.Name);
                 foreach (var channel in new[] { channels["Shaft X"], channels["Shaft Y"] })
                 {
-                    // About the recording's length times the rate, less what the last snapshot had not reached.
+                    // About the recording's length times the rate, less the block and the snapshot not yet reached.
                     var times = channel.GetData<AnalogWaveform<double>>().SelectMany(w => Enumerable.Range(0, w.SampleCount)
                         .Select(i => w.PrecisionTiming.TimeStamp.ToDateTime() + i * w.PrecisionTiming.SampleInterval)).ToList();
-                    Assert.InRange(times.Count, (seconds - 1) * AcquisitionTests.Rate, seconds * AcquisitionTests.Rate + 1);
+                    Assert.InRange(times.Count, (seconds - 2) * AcquisitionTests.Rate, seconds * AcquisitionTests.Rate + 1);
                     Assert.Equal(times.Count, channel.GetData<double>().Length);
                     Assert.True(times[0] > started);
                     Assert.All(times.Zip(times.Skip(1), (a, b) => b - a), step => Assert.Equal(TimeSpan.FromSeconds(1.0 / AcquisitionTests.Rate), step));
                 }
-                // A snapshot may catch one channel a block ahead of the other.
+                // Every channel holds the same samples, even when a snapshot caught one a block ahead of the other.
                 shaftX = channels["Shaft X"].GetData<double>();
-                Assert.InRange(recording.SamplesRecorded, shaftX.Length - AcquisitionTests.Block, shaftX.Length + AcquisitionTests.Block);
+                Assert.Equal(shaftX.Length, channels["Shaft Y"].GetData<double>().Length);
+                Assert.Equal(shaftX.Length, recording.SamplesRecorded);
                 Assert.InRange(shaftX.Max() - shaftX.Min(), 9.9, 10.0);
             }
 

@@ -201,23 +201,32 @@ namespace DataAcquisition.Services.Recording
         /// <summary>
         /// The snapshot holds each channel's whole display window, so only the samples newer than
         /// the last one already handed on (or than the recording's start) are kept, and that time
-        /// moves on to the channel's newest sample.
+        /// moves on. The channels are written one after another, so a snapshot can catch some a
+        /// block ahead: each is cut at the newest time that all have reached, and a channel ahead
+        /// keeps its extra samples for the next snapshot.
         /// </summary>
         private static Dictionary<string, global::DataAcquisition.DataStructures.SignalSegment> TakeNewSamples(
             Dictionary<string, global::DataAcquisition.DataStructures.SignalSegment> signals,
             Dictionary<string, DateTime> lastSent, DateTime recordingStart)
         {
             var fresh = new Dictionary<string, global::DataAcquisition.DataStructures.SignalSegment>();
+            var reached = DateTime.MaxValue;
+            foreach (var segment in signals.Values)
+                if (segment.Length > 0 && segment.Timestamps[segment.Length - 1] < reached)
+                    reached = segment.Timestamps[segment.Length - 1];
             foreach (var (channel, segment) in signals)
             {
                 var after = lastSent.TryGetValue(channel, out var last) ? last : recordingStart;
-                int first = segment.Length;
+                int end = segment.Length;
+                while (end > 0 && segment.Timestamps[end - 1] > reached)
+                    end--;
+                int first = end;
                 while (first > 0 && segment.Timestamps[first - 1] > after)
                     first--;
-                if (first == segment.Length)
+                if (first == end)
                     continue;
-                fresh[channel] = segment.Slice(first, segment.Length - first);
-                lastSent[channel] = segment.Timestamps[segment.Length - 1];
+                fresh[channel] = segment.Slice(first, end - first);
+                lastSent[channel] = segment.Timestamps[end - 1];
             }
             return fresh;
         }
