@@ -73,12 +73,15 @@ namespace DataAcquisition.Tests.Caching
             Assert.True(await store.SaveAsync());
             Assert.False(store.IsDirty);
 
-            // A page edits what it read; picking a task records its channels only.
+            // A page edits what it read; picking a task sets the current task and its channels together.
             var edited = store.GetTaskAndSampleRateConfig();
             edited.SelectedTask = "TaskB";
             edited.SampleRate = 2000;
+            TaskChannelsChangedEventArgs picked = null;
+            store.TaskChannelsChanged += (_, e) => picked = e;
             store.SetCurrentTask("TaskB", new[] { "Dev1/ai0" });
-            Assert.Equal("TaskA", store.GetCurrentTaskName());
+            Assert.Equal(("TaskA", "TaskB"), (picked.OldTaskName, picked.NewTaskName));
+            Assert.Equal("TaskB", store.GetCurrentTaskName());
             Assert.Equal(1000, store.GetTaskAndSampleRateConfig().SampleRate);
             Assert.Equal(new[] { "Dev1/ai0" }, store.GetCurrentTaskChannels());
 
@@ -87,9 +90,8 @@ namespace DataAcquisition.Tests.Caching
             store.UpdateTaskAndSampleRateConfig(edited);
             edited.SampleRate = 3000;
 
-            Assert.Equal(("TaskA", "TaskB"), (raised.OldConfig.SelectedTask, raised.NewConfig.SelectedTask));
+            Assert.Equal(1000, raised.OldConfig.SampleRate);
             Assert.Equal(2000, store.GetTaskAndSampleRateConfig().SampleRate);
-            Assert.Equal("TaskB", store.GetCurrentTaskName());
             Assert.True(store.IsDirty);
             Assert.True(store.Save());
             Assert.False(store.IsDirty);

@@ -178,7 +178,7 @@ public interface IUnifiedCacheService : IDisposable
     #region Setters
 
     /// <summary>
-    /// Record the task's channels; the configured task is set by UpdateTaskAndSampleRateConfig
+    /// Set the current task and channels
     /// </summary>
     void SetCurrentTask(string taskName, IReadOnlyList<string> channels);
 

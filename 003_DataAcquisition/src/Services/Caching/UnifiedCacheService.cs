@@ -185,10 +185,7 @@ public class UnifiedCacheService : IUnifiedCacheService
             var channels = DaqService()?.GetChannelsForTaskSilent(taskName);
             cancellationToken.ThrowIfCancellationRequested();
             if (channels != null && channels.Count > 0)
-            {
                 SetCurrentTask(taskName, channels);
-                RecordChannelUnits(taskName);
-            }
         }, cancellationToken);
     }
 
@@ -267,14 +264,19 @@ public class UnifiedCacheService : IUnifiedCacheService
     #region Setters
 
     /// <summary>
-    /// Records the task's channels; the configured task (the event's old task) is set by
-    /// UpdateTaskAndSampleRateConfig on Apply.
+    /// Sets the current task and its channels, with their units; the event's old task is the one
+    /// current before.
     /// </summary>
     public void SetCurrentTask(string taskName, IReadOnlyList<string> channels)
     {
         var list = channels?.ToList() ?? new List<string>();
-        string configuredTask = Replace(() => Current.TaskAndSampleRate.SelectedTask, () => Current.TaskChannels = list);
-        TaskChannelsChanged?.Invoke(this, new TaskChannelsChangedEventArgs(configuredTask, taskName, list));
+        string oldTask = Replace(() => Current.TaskAndSampleRate.SelectedTask, () =>
+        {
+            Current.TaskAndSampleRate.SelectedTask = taskName ?? "";
+            Current.TaskChannels = list;
+        });
+        if (!string.IsNullOrWhiteSpace(taskName)) RecordChannelUnits(taskName);
+        TaskChannelsChanged?.Invoke(this, new TaskChannelsChangedEventArgs(oldTask, taskName, list));
     }
 
     public void SetChannelUnit(string channelName, string unit)
