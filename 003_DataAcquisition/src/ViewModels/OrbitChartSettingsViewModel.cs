@@ -516,9 +516,8 @@ namespace DataAcquisition.ViewModels
 					{
 						SelectedFilterName = settings.Filter.FilterName;
 						SelectedFilterType = settings.Filter.FilterType;
-						// Band edges are reset to "0" rather than read from the stored values.
-						LowerFrequency = "0";
-						UpperFrequency = "0";
+						LowerFrequency = settings.Filter.LowerFrequency > 0 ? settings.Filter.LowerFrequency.ToString("F0") : string.Empty;
+						UpperFrequency = settings.Filter.UpperFrequency > 0 ? settings.Filter.UpperFrequency.ToString("F0") : string.Empty;
 					}
 					else
 					{

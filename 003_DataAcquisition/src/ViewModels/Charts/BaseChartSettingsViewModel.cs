@@ -4144,8 +4144,8 @@ namespace DataAcquisition.ViewModels.Charts
                     IsEnabled = true,
                     FunctionType = CurrentChartType == ChartType.Trend ||
                                    CurrentChartType == ChartType.TrendTable
-                        ? (!string.IsNullOrEmpty(item.OperationType) ? item.OperationType
-                            : !string.IsNullOrEmpty(item.FunctionType) ? item.FunctionType
+                        ? (!string.IsNullOrEmpty(item.FunctionType) ? item.FunctionType
+                            : !string.IsNullOrEmpty(item.OperationType) ? item.OperationType
                             : DefaultFunctionType)
                         : (item.FunctionType ?? DefaultFunctionType),
                     IntegrationType = CurrentChartType != ChartType.Trend

@@ -378,6 +378,7 @@ namespace DataAcquisition.ViewModels.Charts
                 // Configurer le processeur de statistiques APRÈS le chargement des canaux
                 ConfigureStatisticsProcessor(taskName);
                 RefreshFilterCache();
+                UpdateLegendFromSettings();
             }
             catch (Exception ex)
             {
@@ -947,6 +948,7 @@ namespace DataAcquisition.ViewModels.Charts
                 try
                 {
                     UpdateAllChannelFilterStatus(e.NewSettings);
+                    UpdateLegendFromSettings();
                 }
                 finally
                 {
@@ -1651,7 +1653,7 @@ namespace DataAcquisition.ViewModels.Charts
                 _phase2XDisplay = double.IsNaN(h.Phase2X) ? "---" : h.Phase2X.ToString("F1") + "°";
             }
             /// <summary>
-            /// Notifie en une passe les 5 colonnes de stats.
+            /// Notifie en une passe les 5 colonnes de stats et les 4 harmoniques.
             /// </summary>
             public void NotifyValuesChangedBatch()
             {
@@ -1660,6 +1662,10 @@ namespace DataAcquisition.ViewModels.Charts
                 OnPropertyChanged(nameof(PeakToPeakDisplay));
                 OnPropertyChanged(nameof(MinDisplay));
                 OnPropertyChanged(nameof(MaxDisplay));
+                OnPropertyChanged(nameof(Amplitude1XDisplay));
+                OnPropertyChanged(nameof(Phase1XDisplay));
+                OnPropertyChanged(nameof(Amplitude2XDisplay));
+                OnPropertyChanged(nameof(Phase2XDisplay));
             }
             public void NotifyAllValuesChanged()
             {

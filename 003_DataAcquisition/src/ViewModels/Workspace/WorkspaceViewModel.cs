@@ -549,8 +549,8 @@ namespace DataAcquisition.ViewModels.Workspace
                 // layout save below. Only the per-chart write is skipped.
                 if (targetChart?.SettingsViewModel != null)
                 {
-                    // Sauvegarder les settings locaux du chart
-                    var chartSettings = targetChart.SettingsViewModel.CreateLocalSettings();
+                    // Sauvegarder les settings locaux du chart, fusionnés dans l'entrée stockée
+                    var chartSettings = targetChart.MergeIntoStoredSettings(targetChart.SettingsViewModel.CreateLocalSettings());
                     _unifiedCache.UpdateChartSettings(chartId, chartSettings);
 
                     DebugHelper.Log(DebugLevel.Debug,

@@ -1236,7 +1236,7 @@ namespace DataAcquisition.Views.Charts
                 }
 
                 // ✅ NOUVEAU : Chercher ScrollViewer pour l'afficher/masquer
-                var scrollViewer = this.FindChildByType<System.Windows.Controls.ScrollViewer>(grid);
+                var scrollViewer = this.FindChildByName<System.Windows.Controls.ScrollViewer>(grid, "InfoPanelScrollViewer");
 
                 // Column 2 is the info panel, the one limited to 28–250 px in XAML.
                 var infoColumn = grid.ColumnDefinitions[2];

@@ -1422,24 +1422,14 @@ namespace DataAcquisition.ViewModels.Charts.Base
 
                 var chartSettings = ExtractChartSettingsFromViewModel();
 
-                // Merged into the stored entry, as the settings view model saves: the current
-                // task's channels and what the extract reads replace theirs, while the
-                // type-specific settings, the other tasks' channels and the axes stay.
-                var stored = chartSettings != null ? _unifiedCache.GetChartSettings(ChartId) : null;
-                if (stored != null)
-                {
-                    string task = chartSettings.LastUsedTask;
-                    stored.ChannelsByTask ??= new Dictionary<string, List<Services.Configuration.AppSettings.ChannelConfig>>();
-                    stored.ChannelsByTask[task] = chartSettings.ChannelsByTask[task];
-                    (stored.ChartId, stored.ChartType, stored.Title, stored.LastUsedTask) = (chartSettings.ChartId, chartSettings.ChartType, chartSettings.Title, task);
-                    (stored.X, stored.Y, stored.Width, stored.Height, stored.ZIndex) = (chartSettings.X, chartSettings.Y, chartSettings.Width, chartSettings.Height, chartSettings.ZIndex);
-                    (stored.Filter, stored.FilterAllChannels, stored.AllChannelsFilterColor) = (chartSettings.Filter, chartSettings.FilterAllChannels, chartSettings.AllChannelsFilterColor);
-                    stored.ChannelConfigurations = chartSettings.ChannelConfigurations;
-                    chartSettings = stored;
-                }
-
                 if (chartSettings != null)
                 {
+                    // The current task's channels are the settings view model's own, since an
+                    // Orbit keeps its axes outside the grid.
+                    var local = SettingsViewModel.CreateLocalSettings();
+                    (chartSettings.LastUsedTask, chartSettings.ChannelsByTask) = (local.LastUsedTask, local.ChannelsByTask);
+                    chartSettings = MergeIntoStoredSettings(chartSettings);
+
                     _unifiedCache.UpdateChartSettings(ChartId, chartSettings);
 
                     DebugHelper.Log(DebugLevel.Debug, GetType().Name,
@@ -1454,6 +1444,29 @@ namespace DataAcquisition.ViewModels.Charts.Base
         }
 
         #region Méthodes d'Extraction des Settings
+
+        /// <summary>
+        /// Merges settings made from the settings view model into the chart's stored entry: the
+        /// current task's channels, the place, the filter and the type-specific keys they hold
+        /// replace theirs, while the other tasks' channels, the other keys and the axes stay.
+        /// </summary>
+        public Services.Configuration.AppSettings.ChartSettings MergeIntoStoredSettings(Services.Configuration.AppSettings.ChartSettings settings)
+        {
+            var stored = _unifiedCache.GetChartSettings(ChartId);
+            if (stored == null) return settings;
+            string task = settings.LastUsedTask;
+            stored.ChannelsByTask ??= new Dictionary<string, List<Services.Configuration.AppSettings.ChannelConfig>>();
+            stored.ChannelsByTask[task] = settings.ChannelsByTask[task];
+            (stored.ChartId, stored.ChartType, stored.Title, stored.LastUsedTask) = (settings.ChartId, settings.ChartType, settings.Title, task);
+            (stored.X, stored.Y, stored.Width, stored.Height, stored.ZIndex) = (settings.X, settings.Y, settings.Width, settings.Height, settings.ZIndex);
+            (stored.Filter, stored.FilterAllChannels, stored.AllChannelsFilterColor) = (settings.Filter, settings.FilterAllChannels, settings.AllChannelsFilterColor);
+            if (settings.ChannelConfigurations?.Count > 0)
+                stored.ChannelConfigurations = settings.ChannelConfigurations;
+            stored.TypeSpecificSettings ??= new Dictionary<string, object>();
+            foreach (var (key, value) in settings.TypeSpecificSettings ?? new Dictionary<string, object>())
+                stored.TypeSpecificSettings[key] = value;
+            return stored;
+        }
 
         /// <summary>
         /// Extrait les ChartSettings depuis le ViewModel actuel (SettingsViewModel)
