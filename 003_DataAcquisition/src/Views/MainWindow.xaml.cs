@@ -60,7 +60,8 @@ namespace DataAcquisition.Views
         /// <summary>
         /// What the start left for the main window, applied when it is first shown: the panels
         /// cleared instead of restored, the pending switch to another project, the project's
-        /// warnings and the deferred start-up errors.
+        /// warnings and the deferred start-up errors; once they are shown, later task errors are
+        /// shown again.
         /// </summary>
         private async void OnFirstShown(object sender, RoutedEventArgs e)
         {
@@ -78,6 +79,7 @@ namespace DataAcquisition.Views
             if (warnings.Count > 0)
                 _dialogService.ShowScrollableWarning(warnings, "Project");
             await app.ShowDeferredErrorsAsync();
+            App.ClearProjectLoadIssues();
         }
 
         private WorkspaceViewModel Workspace => _viewModel._workspaceViewModel;

@@ -146,6 +146,9 @@ namespace DataAcquisition.Services.Navigation
 
             var backgroundWindow = GetOrCreateWindow(args.ToPage);
             _currentWindow = backgroundWindow;
+            // As in ReplaceWindow, the shown window is the application's main window, so closing
+            // it ends the program.
+            System.Windows.Application.Current.MainWindow = backgroundWindow;
             backgroundWindow.Show();
         }
 
