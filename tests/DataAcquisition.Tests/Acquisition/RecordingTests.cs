@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
+using DataAcquisition.DataStructures;
 using DataAcquisition.Models;
 using DataAcquisition.Processing.Broadcasting;
 using DataAcquisition.Services.Caching;
@@ -78,6 +80,32 @@ namespace DataAcquisition.Tests.Acquisition
             for (int i = 0; i < 20; i++)
                 Assert.Equal(shaftX[i], sheet.Cell(i + 2, column).GetDouble(), 9);
             Assert.Equal(shaftX.Length + 1, sheet.LastRowUsed().RowNumber());
+        }
+
+        [Fact]
+        public async Task Writer_KeepsABatchWhoseFirstChannelHasNothingNew()
+        {
+            using var folder = new TempFolder();
+            var config = RecordingConfig.CreatePeriodicConfig(folder.Path, "Bench", "Default", 1000, 2);
+            config.ChannelNames = new[] { "Shaft X", "Shaft Y" };
+            var start = DateTime.Now;
+            var block = new SignalSegment(Enumerable.Range(0, 1000).Select(i => (double)i).ToArray(),
+                Enumerable.Range(0, 1000).Select(i => start.AddMilliseconds(i)).ToArray(), 1000);
+            using (var writer = new TdmsWriterService(config))
+            {
+                writer.Open();
+                // A snapshot caught the first channel's block before the second's, so the next batch holds the second's alone.
+                writer.EnqueueBatch(new Dictionary<string, SignalSegment> { ["Shaft X"] = block }, start);
+                writer.EnqueueBatch(new Dictionary<string, SignalSegment> { ["Shaft Y"] = block }, start.AddSeconds(1));
+                await writer.CloseAsync();
+            }
+
+            using var file = new TdmsFile(config.FullFilePath, new TdmsFileOptions { Access = TdmsFileAccess.Read });
+            file.Open();
+            var raw = file.GetChannelGroups().Cast<TdmsChannelGroup>().Single(g => g.Name == "Raw Signals");
+            var channels = raw.GetChannels().Cast<TdmsChannel>().ToDictionary(c => c.Name);
+            Assert.Equal(block.Samples, channels["Shaft X"].GetData<double>());
+            Assert.Equal(block.Samples, channels["Shaft Y"].GetData<double>());
         }
     }
 }

@@ -315,9 +315,8 @@ namespace DataAcquisition.Services.Recording
             if (waveforms == null || waveforms.Length == 0)
                 return;
 
-            // The sample count is taken from the first waveform only and added to the total, so
-            // channels of differing lengths are not counted separately.
-            int count = waveforms[0]?.SampleCount ?? 0;
+            // A batch is dropped only when no channel has samples; the total counts the longest waveform.
+            int count = waveforms.Max(w => w?.SampleCount ?? 0);
             if (count == 0) return;
 
             // Ajouter Timestamp au groupe
