@@ -174,7 +174,11 @@ namespace UpdaterGUI
 
             foreach (string file in files)
             {
-                token.ThrowIfCancellationRequested();
+                if (token.IsCancellationRequested)
+                {
+                    RestoreFromBackup(backupDir, _exeFolder);
+                    token.ThrowIfCancellationRequested();
+                }
                 string relative = file.Substring(tempUpdate.Length + 1);
                 string dest = Path.Combine(_exeFolder, relative);
 
@@ -216,6 +220,12 @@ namespace UpdaterGUI
             catch (Exception ex)
             {
                 Log($"⚠ Nettoyage partiel : {ex.Message}");
+            }
+
+            if (failed > 0)
+            {
+                RestoreFromBackup(backupDir, _exeFolder);
+                throw new Exception($"{failed} fichier(s) n'ont pas pu être remplacés. L'installation précédente a été restaurée.");
             }
 
             // 7. Mise à jour du fichier de version (local)
@@ -356,6 +366,15 @@ namespace UpdaterGUI
             if (string.IsNullOrEmpty(_exeFolder) || string.IsNullOrEmpty(_exeToLaunch))
             {
                 Close();
+                return;
+            }
+
+            if (!_updateCompleted)
+            {
+                if (_cts != null && !_cts.IsCancellationRequested &&
+                    MessageBox.Show("The update is not finished. Do you really want to cancel?",
+                        "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                    _cts.Cancel();
                 return;
             }
 
