@@ -279,7 +279,17 @@ public partial class App : Application
         InitializeLicenseServices();
 
         // 5️⃣ Initialiser UnifiedCache et charger toutes les données
-        await InitializeApplicationAsync();
+        try
+        {
+            await InitializeApplicationAsync();
+        }
+        catch (Exception ex)
+        {
+            DebugHelper.LogException("App", ex, "ERREUR CRITIQUE LORS DE L'INITIALISATION");
+            ShowFatalError($"L'application ne peut pas démarrer: {ex.Message}");
+            Shutdown(1);
+            return;
+        }
 
         // Services que MainWindowViewModel retrouve dans les ressources de l'application
         Resources["DataAcquisitionService"] = _host.Services.GetRequiredService<IDataAcquisitionService>();
