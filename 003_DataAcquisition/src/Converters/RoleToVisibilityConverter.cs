@@ -24,8 +24,6 @@ namespace DataAcquisition.Converters
         private static readonly Visibility Collapsed = Visibility.Collapsed;
         private static readonly Visibility Hidden = Visibility.Hidden;
 
-        private static RoleToVisibilityConverter _instance;
-
         public bool UseHidden { get; set; } = false;
         public bool Invert { get; set; } = false;
 
@@ -68,9 +66,9 @@ namespace DataAcquisition.Converters
 
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
-            // Every XAML use gets one shared instance built with defaults, so UseHidden or Invert
-            // set in markup never reach the converter that runs.
-            return _instance ?? (_instance = new RoleToVisibilityConverter());
+            // Each XAML use returns its own instance, so UseHidden or Invert set in markup
+            // reach the converter that runs.
+            return this;
         }
     }
 }
