@@ -62,7 +62,7 @@ namespace DataAcquisition.Core.Threading
             var tcs = new TaskCompletionSource<bool>();
             // An exception from work is passed to the awaiting caller rather than left unhandled
             // on the dedicated thread.
-            _dispatcher.BeginInvoke(new Action(() =>
+            var operation = _dispatcher.BeginInvoke(new Action(() =>
             {
                 try
                 {
@@ -74,6 +74,9 @@ namespace DataAcquisition.Core.Threading
                     tcs.SetException(ex);
                 }
             }), DispatcherPriority.Send);
+            // Work that a shut-down dispatcher will never run is dropped silently, as after Dispose.
+            operation.Aborted += (s, e) => tcs.TrySetResult(true);
+            if (operation.Status == DispatcherOperationStatus.Aborted) tcs.TrySetResult(true);
             await tcs.Task;
         }
         /// <summary>
