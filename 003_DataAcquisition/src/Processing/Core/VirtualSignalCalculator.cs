@@ -265,7 +265,7 @@ namespace DataAcquisition.Processing.Core
             // division below cannot throw.
             int samplesPerCycle = (int)Math.Round(sampleRate / frequency);
             if (samplesPerCycle == 0) samplesPerCycle = 1;
-            int totalSamples = aligned[0].Length;
+            int totalSamples = aligned.Min(s => s.Length);
             int numFullCycles = totalSamples / samplesPerCycle;
 
             DebugHelper.Log(DebugLevel.Warning, "VirtualSignalCalculator",
@@ -292,10 +292,9 @@ namespace DataAcquisition.Processing.Core
             for (int ch = 0; ch < segments.Count; ch++)
             {
                 data[ch] = new double[usableLength];
-                // Every aligned segment is cut with the same startIdx and usableLength taken from
-                // aligned[0]. This assumes all aligned segments have at least that many samples.
-                // Different sample counts inside the common span would make Array.Copy throw.
-                Array.Copy(aligned[ch].Samples, startIdx, data[ch], 0, usableLength);
+                // Every aligned segment is cut to usableLength, taken from the shortest aligned
+                // segment, and each cut ends at that segment's newest sample.
+                Array.Copy(aligned[ch].Samples, aligned[ch].Length - totalSamples + startIdx, data[ch], 0, usableLength);
             }
 
             double result = ComputePowerMeterQuantity(virtualChannelName, data, config, sampleRate);
