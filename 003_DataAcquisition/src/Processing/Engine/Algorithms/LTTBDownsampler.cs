@@ -176,8 +176,8 @@ namespace DataAcquisition.Processing.Engine.Algorithms
 
                 for (int i = start; i < end; i++)
                 {
-                    // NaN is skipped; a bucket that is all NaN leaves min and max at their
-                    // sentinels and emits them with the first timestamp.
+                    // NaN is skipped; a bucket that is all NaN emits a single NaN with the
+                    // first timestamp.
                     if (double.IsNaN(values[i])) continue;
 
                     if (values[i] < min)
@@ -190,6 +190,12 @@ namespace DataAcquisition.Processing.Engine.Algorithms
                         max = values[i];
                         maxIdx = i;
                     }
+                }
+
+                if (min > max)
+                {
+                    min = double.NaN;
+                    max = double.NaN;
                 }
 
                 // Min and max are written in sample order so the line does not go backwards in
