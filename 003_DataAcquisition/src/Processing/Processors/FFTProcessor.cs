@@ -38,7 +38,7 @@ namespace DataAcquisition.Processing.Processors
         /// Number of spectra the exponential average is tuned for; SetParameters keeps it at 1 or
         /// more.
         /// </summary>
-        private int _averages;
+        private int _averages = 1;
 
         /// <summary>
         /// Guards buffer, index, window and average state, which AddSamples, ComputeFFT,
@@ -55,8 +55,8 @@ namespace DataAcquisition.Processing.Processors
         private static readonly object _niCheckLock = new object();
 
         /// <summary>
-        /// The constructor leaves _averages at 0 until SetParameters runs, so the weight 2/(0+1) =
-        /// 2 applies if ComputeFFT is called before then.
+        /// The constructor starts _averages at 1, so until SetParameters runs each new spectrum
+        /// replaces the average (weight 2/(1+1) = 1).
         /// </summary>
         public FFTProcessor(int fftSize = 2048, double sampleRate = 10000)
         {
