@@ -279,15 +279,15 @@ namespace DataAcquisition.Processing.Processors
                     double alternating_sum = 0;
                     for (int i = 0; i < _coefficients.Length; i++)
                     {
-                        // The alternating sum is the gain at Nyquist, so dividing by it makes that
-                        // gain 1; a negative sum flips the sign of every tap.
+                        // The alternating sum is the gain at Nyquist, so dividing by its magnitude
+                        // makes that gain 1 while keeping the sign of every tap.
                         alternating_sum += _coefficients[i] * (i % 2 == 0 ? 1.0 : -1.0);
                     }
                     if (Math.Abs(alternating_sum) > 1e-10)
                     {
                         for (int i = 0; i < _coefficients.Length; i++)
                         {
-                            _coefficients[i] /= alternating_sum;
+                            _coefficients[i] /= Math.Abs(alternating_sum);
                         }
                     }
                     break;
