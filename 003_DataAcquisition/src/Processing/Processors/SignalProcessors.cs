@@ -95,18 +95,18 @@ namespace DataAcquisition.Processing.Processors
             {
                 if (input.Length >= 1)
                 {
-                    // For sample 0 the two-step neighbour is the second-to-last sample of the
-                    // previous block, because _lastSample is the immediate neighbour.
-                    result[0] = (input.Samples[0] - _secondLastSample) / dt2;
+                    // With no future sample yet, sample 0 uses a backward difference from the
+                    // previous block's last sample.
+                    result[0] = (input.Samples[0] - _lastSample) / dt;
                     startIdx = 1;
                 }
 
                 if (input.Length >= 2)
                 {
-                    // For sample 1 the left neighbour is the previous block's last sample. This is
+                    // For sample 0 the left neighbour is the previous block's last sample. This is
                     // only reached when the current block has at least two samples.
-                    result[1] = (input.Samples[1] - _lastSample) / dt2;
-                    startIdx = 2;
+                    result[0] = (input.Samples[1] - _lastSample) / dt2;
+                    startIdx = 1;
                 }
             }
             else if (input.Length >= 2)
@@ -191,8 +191,8 @@ namespace DataAcquisition.Processing.Processors
 
                 if (input.Length >= 2)
                 {
-                    result[1] = (input.Samples[1] - 2 * input.Samples[0] + _lastSample) / dt2;
-                    startIdx = 2;
+                    result[0] = (input.Samples[1] - 2 * input.Samples[0] + _lastSample) / dt2;
+                    startIdx = 1;
                 }
             }
             else if (input.Length >= 3)
