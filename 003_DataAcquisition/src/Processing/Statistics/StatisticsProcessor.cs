@@ -426,10 +426,19 @@ namespace DataAcquisition.Processing.Statistics
                 {
                     // The fallback threshold sits at 75% of the segment's min-to-max range, aiming
                     // at the pulse edge rather than at zero. Example: min 0 and max 5 give 3.75. A
-                    // flat segment makes the threshold equal to its level.
-                    double segMin = keyphasorSegment.Samples.Min();
-                    double segMax = keyphasorSegment.Samples.Max();
-                    threshold = segMin + (segMax - segMin) * 0.75;
+                    // flat segment makes the threshold equal to its level. Once a synchronizer
+                    // exists, its threshold is kept.
+                    var existingSync = _virtualCalculator.GetKeyphasorSynchronizer(originalChannel);
+                    if (existingSync != null)
+                    {
+                        threshold = existingSync.Threshold;
+                    }
+                    else
+                    {
+                        double segMin = keyphasorSegment.Samples.Min();
+                        double segMax = keyphasorSegment.Samples.Max();
+                        threshold = segMin + (segMax - segMin) * 0.75;
+                    }
                     edgeType = "Rising";
                 }
 
@@ -461,9 +470,12 @@ namespace DataAcquisition.Processing.Statistics
                 double stableValue = GetStableValue(virtualName, rawValue);
                 // Speed history only grows while the smoothed value and the synchronizer's raw RPM
                 // agree within 50%. Example: stable 3000 with raw 4600 gives 1600/3000 = 0.53,
-                // which clears the history and reports a flat value with zero peak-to-peak. The
-                // raw RPM is compared even for Frequency_ channels, whose stable value is RPM/60.
-                if (stableValue > 0 && rawRpm > 0 && Math.Abs(rawRpm - stableValue) / stableValue <= 0.50)
+                // which clears the history and reports a flat value with zero peak-to-peak. For
+                // Frequency_ channels the raw RPM is converted to hertz before comparing.
+                double rawComparable = virtualName.StartsWith("Frequency_", StringComparison.OrdinalIgnoreCase)
+                    ? rawRpm / 60.0
+                    : rawRpm;
+                if (stableValue > 0 && rawComparable > 0 && Math.Abs(rawComparable - stableValue) / stableValue <= 0.50)
                 {
                     if (!_speedHistory.ContainsKey(virtualName))
                         _speedHistory[virtualName] = new Queue<double>(SPEED_HISTORY_SIZE);
@@ -720,10 +732,9 @@ namespace DataAcquisition.Processing.Statistics
 
                 // ⭐ EXTRAIRE L'ARGUMENT THRESHOLD de keyphasor depuis UnifiedCacheService
                 double thresholdForKeyphasor = GetThresholdForChannel(keyphasorChannel, keyphasorSegment);
-                // The edge is fixed to Rising here. If the trigger configuration says otherwise,
-                // this call and the speed path will keep resetting the shared synchronizer against
-                // each other.
-                RegisterKeyphasorIfNeeded(keyphasorChannel, thresholdForKeyphasor, "Rising");
+                // The edge follows the trigger configuration, as in the speed path, so both
+                // share the synchronizer without resetting it.
+                RegisterKeyphasorIfNeeded(keyphasorChannel, thresholdForKeyphasor, GetEdgeTypeForChannel(keyphasorChannel));
                 
                 // ⭐ TRAITER LE SEGMENT POUR METTRE À JOUR L'HISTORIQUE DES PICS
                 _virtualCalculator.ProcessKeyphasorSegment(keyphasorChannel, keyphasorSegment);
@@ -782,10 +793,25 @@ namespace DataAcquisition.Processing.Statistics
             return null;
         }
 
+        private string GetEdgeTypeForChannel(string channelName)
+        {
+            var triggerConfig = _unifiedCache?.GetTriggerConfig();
+            if (triggerConfig?.Channels != null && triggerConfig.Enabled)
+            {
+                foreach (var ch in triggerConfig.Channels)
+                {
+                    if (ch.IsActive &&
+                        string.Equals(ch.ChannelName, channelName, StringComparison.OrdinalIgnoreCase))
+                        return ch.EdgeType ?? "Rising";
+                }
+            }
+            return "Rising";
+        }
+
         /// <summary>
         /// The configured threshold is used only when triggering is enabled and the channel is
-        /// active. Otherwise the 75% fallback needs more than 10 samples, and 1.0 is the last
-        /// resort.
+        /// active. Otherwise an existing synchronizer's threshold is kept, then the 75% fallback
+        /// needs more than 10 samples, and 1.0 is the last resort.
         /// </summary>
         private double GetThresholdForChannel(string channelName, SignalSegment segment)
         {
@@ -808,6 +834,10 @@ namespace DataAcquisition.Processing.Statistics
                 }
             }
             catch { }
+
+            var existingSync = _virtualCalculator?.GetKeyphasorSynchronizer(channelName);
+            if (existingSync != null)
+                return existingSync.Threshold;
 
             // ⭐ Fallback: seuil à 75% du MIN-MAX sur le segment (niveau FRONT, pas 0V)
             if (!segment.IsEmpty && segment.Samples != null && segment.Samples.Length > 10)
