@@ -171,7 +171,14 @@ namespace DataAcquisition.Services
 
                             _currentUserIdentifier = username;
                             _authToken = GenerateToken(username);
-                            SaveToken();
+                            if (rememberMe)
+                            {
+                                SaveToken();
+                            }
+                            else if (File.Exists(_tokenPath))
+                            {
+                                File.Delete(_tokenPath);
+                            }
 
                             return new AuthenticationResult
                             {
