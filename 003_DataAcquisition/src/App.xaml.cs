@@ -803,7 +803,8 @@ public partial class App : Application
 
         // 3. Initialiser TaskCache
         var taskCache = _host.Services.GetRequiredService<ITaskCacheService>();
-        // The task list has a five-second limit. On timeout, startup goes on without a task list.
+        // The task list has a five-second limit. On timeout or a driver error, startup goes on
+        // without a task list.
         using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
         {
             try
@@ -814,6 +815,10 @@ public partial class App : Application
             catch (OperationCanceledException)
             {
                 DebugHelper.Log(DebugLevel.Warning, "App", "⚠️ Timeout TaskCache - continuer sans tâches");
+            }
+            catch (Exception ex)
+            {
+                DebugHelper.LogException("App", ex, "Erreur TaskCache - continuer sans tâches");
             }
         }
 

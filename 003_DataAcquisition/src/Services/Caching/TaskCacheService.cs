@@ -26,10 +26,9 @@ namespace DataAcquisition.Services.Caching
             {
                 lock (_lock)
                 {
-                    // AsReadOnly wraps the live list without copying it, so a later refresh
-                    // changes what a caller already holding this view sees. The lock only covers
-                    // creating the wrapper.
-                    return _cachedTasks.AsReadOnly();
+                    // A snapshot is copied under the lock, so a later refresh does not change
+                    // what a caller already holding this view sees.
+                    return new List<string>(_cachedTasks).AsReadOnly();
                 }
             }
         }
@@ -168,7 +167,7 @@ namespace DataAcquisition.Services.Caching
                 {
                     DebugHelper.LogException("TaskCacheService", ex,
                         "Impossible de récupérer les tâches NI-DAQmx");
-                    freshTasks = new List<string>();
+                    throw;
                 }
 
                 // A cancellation that arrives after the driver returned still discards the fetched
@@ -178,8 +177,8 @@ namespace DataAcquisition.Services.Caching
                 lock (_lock)
                 {
                     // Clearing and refilling under one lock means readers never see a half-filled
-                    // list. If the driver call failed, freshTasks is empty here, so a failed fetch
-                    // wipes the previously cached names.
+                    // list. If the driver call failed, the exception propagates before this point,
+                    // so a failed fetch keeps the previously cached names.
                     _cachedTasks.Clear();
                     _cachedTasks.AddRange(freshTasks);
                     _lastRefreshed = DateTime.Now;
