@@ -136,6 +136,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
 
                 // === Handlers interactions existants ===
                 _chartViewer.MouseMovePlotArea += OnMouseMovePlotArea;
+                _chartViewer.MouseDown += OnMouseDown;
                 _chartViewer.ViewPortChanged += OnViewPortChanged;
 
                 // Each wheel step zooms by 10 %.
@@ -1191,6 +1192,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
                 _chartViewer.MouseMove -= OnChartMouseMoveForCursors;
                 _chartViewer.MouseUp -= OnChartMouseUpForCursors;
                 _chartViewer.MouseMovePlotArea -= OnMouseMovePlotArea;
+                _chartViewer.MouseDown -= OnMouseDown;
                 _chartViewer.ViewPortChanged -= OnViewPortChanged;
             }
 
