@@ -201,6 +201,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
 
                 _chartViewer.MouseMovePlotArea += OnMouseMovePlotArea;
                 _chartViewer.MouseDown += OnMouseDown;
+                _chartViewer.SizeChanged += OnChartViewerSizeChanged;
 
                 // Below 51 px the viewer is probably not laid out yet, so the default 400x200 is
                 // kept.
@@ -587,6 +588,16 @@ namespace DataAcquisition.Services.Charts.ChartDirector
                 _fullXMax = centerX + range / 2.0;
                 _fullYMin = centerY - range / 2.0;
                 _fullYMax = centerY + range / 2.0;
+            }
+
+            // Fixed limits replace the data range when autoscale is off on both axes, with ±1 for
+            // any bound that is not set.
+            if (!request.AutoScaleX && !request.AutoScaleY)
+            {
+                _fullXMin = request.XMin.HasValue ? request.XMin.Value : -1.0;
+                _fullXMax = request.XMax.HasValue ? request.XMax.Value :  1.0;
+                _fullYMin = request.YMin.HasValue ? request.YMin.Value : -1.0;
+                _fullYMax = request.YMax.HasValue ? request.YMax.Value :  1.0;
             }
         }
 
