@@ -485,7 +485,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
 
         /// <summary>
         /// Forcibly ends any drag and hands the mouse back to ChartDirector. It also sets the
-        /// pointer to Cursors.None.
+        /// pointer to Cursors.Arrow.
         /// </summary>
         public void RestoreChartDirectorControl()
         {
@@ -499,7 +499,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
 
             _isDraggingCursor = false;
             _nearestTrackLine = -1;
-            _chartViewer.Cursor = Cursors.None;
+            _chartViewer.Cursor = Cursors.Arrow;
 
             DebugHelper.Log(DebugLevel.Debug, "TimeChartDirectorRenderer",
                 "✅ Contrôle de la souris restauré à ChartDirector");
@@ -1283,7 +1283,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
                 double c1 = Chart.CTime(timestamps[i - 1]);
                 double c2 = Chart.CTime(timestamps[i]);
                 double diff = c2 - c1;
-                if (diff > 0 && diff < 10.0 / 86400)
+                if (diff > 0 && diff < 10.0)
                 {
                     totalDiff += diff;
                     diffCount++;
@@ -1292,7 +1292,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
 
             // With no usable interval, a fixed default spacing is used so the gap threshold still
             // has a finite value.
-            double expectedDiff = diffCount > 0 ? totalDiff / diffCount : 1.0 / 86400;
+            double expectedDiff = diffCount > 0 ? totalDiff / diffCount : 1.0;
             // A step over 100 times the mean spacing counts as a gap. For example, with a mean
             // spacing of 0.01 the threshold is 1.0, so a step of 2.0 inserts a NoValue point.
             double gapThreshold = expectedDiff * 100;
@@ -1326,14 +1326,14 @@ namespace DataAcquisition.Services.Charts.ChartDirector
                     if (timeDelta < 0)
                     {
                         DebugHelper.Log(DebugLevel.Warning, "TimeChartDirectorRenderer",
-                            $"⚠️ {channelName}[{i}]: Timestamp en arrière! Δ={timeDelta * 86400:F3}s, ignoré");
+                            $"⚠️ {channelName}[{i}]: Timestamp en arrière! Δ={timeDelta:F3}s, ignoré");
                         continue;
                     }
 
                     if (timeDelta > gapThreshold)
                     {
                         DebugHelper.Log(DebugLevel.Debug, "TimeChartDirectorRenderer",
-                            $"📍 {channelName}[{i}]: Grand gap détecté ({timeDelta * 86400:F1}s), insertion NoValue");
+                            $"📍 {channelName}[{i}]: Grand gap détecté ({timeDelta:F1}s), insertion NoValue");
 
                         // The break is placed one expected step after the last good point, so the
                         // spline stops shortly after it instead of bridging the whole gap.
