@@ -254,7 +254,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
 
                 // ✅ Détection auto-scroll
                 // Si ViewPortWidth < 0.999 → utilisateur a zoomé/panné → désactiver auto-scroll
-                if (_chartViewer != null && _chartViewer.ViewPortWidth < 0.999)
+                if (_chartViewer != null && !_autoScroll && _chartViewer.ViewPortWidth < 0.999)
                 {
                     _autoScroll = false;
                 }
@@ -1624,6 +1624,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
                         _chartViewer.MouseDown -= OnChartMouseDownForCursors;
                         _chartViewer.MouseMove -= OnChartMouseMoveForCursors;
                         _chartViewer.MouseUp -= OnChartMouseUpForCursors;
+                        _chartViewer.ViewPortChanged -= OnViewPortChanged;
                     }
 
                     // Unsubscribe scrollbar
