@@ -216,11 +216,11 @@ namespace DataAcquisition.Services.Charts
         public bool IsSupported(ChartRenderType renderType)
         {
             // This list and GetSupportedTypes must stay consistent; both give Orbit, Time and
-            // TimeHistory for ChartDirector.
+            // FFT for ChartDirector.
             return CurrentProvider switch
             {
                 ChartProvider.ChartDirector => renderType == ChartRenderType.Orbit ||
-                                              renderType == ChartRenderType.TimeHistory ||
+                                              renderType == ChartRenderType.FFT ||
                                               renderType == ChartRenderType.Time,
                 _ => false
             };
@@ -237,7 +237,7 @@ namespace DataAcquisition.Services.Charts
                 {
                     ChartRenderType.Orbit,
                     ChartRenderType.Time,
-                    ChartRenderType.TimeHistory
+                    ChartRenderType.FFT
                 },
                 _ => Enumerable.Empty<ChartRenderType>()
             };
