@@ -67,12 +67,14 @@ namespace DataAcquisition.Services.DataStructures
 
         private async Task NotifySubscribers(int channelIndex, double[] samples)
         {
-            // The list is read here without the lock used by Subscribe and Unsubscribe.
+            // The list is copied here under the lock used by Subscribe and Unsubscribe.
             if (_channelSubscribers.TryGetValue(channelIndex, out var subscribers) && subscribers.Count > 0)
             {
+                Action<double[]>[] handlers;
+                lock (subscribers) { handlers = subscribers.ToArray(); }
                 // Handlers run in parallel on the thread pool, and the method returns once all of
                 // them have finished.
-                await Task.WhenAll(subscribers.Select(handler =>
+                await Task.WhenAll(handlers.Select(handler =>
                     Task.Run(() =>
                     {
                         // An exception in one handler is swallowed so it neither stops the others
