@@ -118,9 +118,9 @@ namespace DataAcquisition.Services.Factories
         }
 
         /// <summary>
-        /// Unlike CreateChartViewModel, matching here is case-sensitive and covers only six names;
-        /// RunnerUnbalance, TIFWaveform and PowerMeter fall to the default arm and return null. Any
-        /// exception is logged and turned into null, so callers must check the result.
+        /// Like CreateChartViewModel, matching here ignores case and covers every name in the map;
+        /// unknown names fall to the default arm and return null. Any exception is logged and turned
+        /// into null, so callers must check the result.
         /// </summary>
         public BaseChartViewModel? CreateChart(string chartType, string? chartId = null)
         {
@@ -134,12 +134,12 @@ namespace DataAcquisition.Services.Factories
                 // ActivatorUtilities, not set afterwards.
                 string actualChartId = chartId ?? Guid.NewGuid().ToString();
 
-                BaseChartViewModel chart = chartType switch
+                BaseChartViewModel chart = (_supportedTypeNames.TryGetValue(chartType, out string? canonicalType) ? canonicalType : chartType) switch
                 {
                     "TrendTable" => ActivatorUtilities.CreateInstance<TrendTableViewModel>(
                         _serviceProvider, actualChartId),
                     
-                    "Time" => ActivatorUtilities.CreateInstance<TimeChartViewModel>(
+                    "Time" or "TIFWaveform" => ActivatorUtilities.CreateInstance<TimeChartViewModel>(
                         _serviceProvider, actualChartId),
                     
                     "TimeHistory" => ActivatorUtilities.CreateInstance<TimeHistoryChartViewModel>(
@@ -148,7 +148,7 @@ namespace DataAcquisition.Services.Factories
                     "Orbit" => ActivatorUtilities.CreateInstance<OrbitChartViewModel>(
                         _serviceProvider, actualChartId),
                     
-                    "Trend" => ActivatorUtilities.CreateInstance<TrendChartViewModel>(
+                    "Trend" or "RunnerUnbalance" or "PowerMeter" => ActivatorUtilities.CreateInstance<TrendChartViewModel>(
                         _serviceProvider, actualChartId),
                     
                     "FFT" => ActivatorUtilities.CreateInstance<FFTChartViewModel>(
