@@ -51,9 +51,9 @@ namespace DataAcquisition.Services.Logging
                         {
                             dbLogPath = Path.Combine(_defaultLogDir, dbLogPath);
                         }
-                        else if (!Directory.Exists(folder))
+                        if (!Directory.Exists(dbLogPath))
                         {
-                            Directory.CreateDirectory(folder);
+                            Directory.CreateDirectory(dbLogPath);
                         }
                         // The configured value is used as the directory that the dated file names
                         // are combined into.
