@@ -512,6 +512,7 @@ namespace DataAcquisition.Services.NI
                         ReleaseCurrentTaskInternal();
                     }
 
+                    ReleaseCurrentTaskInternal();
                     DebugHelper.Log(DebugLevel.Info, "NIDeviceService",
                         $"🔄 Chargement task: {taskName}");
                     var t = DaqSystem.Local.LoadTask(taskName);
@@ -596,6 +597,7 @@ namespace DataAcquisition.Services.NI
                             $"🔄 Force reload silent task: {taskName}");
                         ReleaseCurrentTaskInternal();
                     }
+                    ReleaseCurrentTaskInternal();
 
                     var t = DaqSystem.Local.LoadTask(taskName);
                     t.Control(TaskAction.Verify);
@@ -861,9 +863,9 @@ namespace DataAcquisition.Services.NI
                 case AIMeasurementType.StrainGage: return channel.StrainUnits.ToString();
                 case AIMeasurementType.TemperatureBuiltInSensor: return channel.TemperatureUnits.ToString();
                 case AIMeasurementType.Current: return channel.CurrentUnits.ToString();
-                case AIMeasurementType.AccelerationCharge: return channel.AccelerationChargeSensitivityUnits.ToString();
+                case AIMeasurementType.AccelerationCharge: return channel.AccelerationUnits.ToString();
                 case AIMeasurementType.Accelerometer: return channel.AccelerationUnits.ToString();
-                case AIMeasurementType.ForceIepeSensor: return channel.ForceIepeSensorSensitivityUnits.ToString();
+                case AIMeasurementType.ForceIepeSensor: return channel.ForceUnits.ToString();
                 case AIMeasurementType.VelocityIepeSensor: return channel.VelocityUnits.ToString();
                 case AIMeasurementType.Resistance: return channel.ResistanceUnits.ToString();
                 case AIMeasurementType.FrequencyVoltage: return channel.FrequencyUnits.ToString();
