@@ -336,6 +336,11 @@ namespace DataAcquisition.Services.Navigation
                 ReleaseWindow(kvp.Key);
             }
 
+            if (_currentWindow != null && _closedWindows.Contains(_currentWindow))
+            {
+                _currentWindow = null;
+            }
+
             _closedWindows.Clear();
             _configuredWindows.Clear();
             // Collect, wait for finalizers, collect again, so objects freed by finalizers are
