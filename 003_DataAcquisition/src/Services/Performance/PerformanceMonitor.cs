@@ -23,6 +23,8 @@ namespace DataAcquisition.Services.Performance
         {
             if (!_isRunning)
             {
+                _cpuCounter ??= new PerformanceCounter("Processor", "% Processor Time", "_Total");
+                _memoryCounter ??= new PerformanceCounter("Memory", "Available MBytes");
                 _isRunning = true;
             }
         }
@@ -32,10 +34,11 @@ namespace DataAcquisition.Services.Performance
             if (_isRunning)
             {
                 _isRunning = false;
-                // Stop disposes the counters, so a later Start sets the flag again and GetMetrics
-                // then reads disposed counters.
+                // Stop disposes the counters; a later Start creates them again.
                 _cpuCounter?.Dispose();
                 _memoryCounter?.Dispose();
+                _cpuCounter = null;
+                _memoryCounter = null;
             }
         }
 
