@@ -231,9 +231,10 @@ namespace DataAcquisition.Services.Processing
 
             foreach (var kvp in _processorCache)
             {
-                // Contains is a substring test, so a channel named "Ch1" also matches keys of
-                // "Ch10".
-                if (kvp.Key.Contains(channelName))
+                // Keys are matched on their "Filter_"/"Function_" prefix with the channel and a
+                // trailing underscore, so a channel named "Ch1" does not match keys of "Ch10".
+                if (kvp.Key.StartsWith($"Filter_{channelName}_", StringComparison.Ordinal) ||
+                    kvp.Key.StartsWith($"Function_{channelName}_", StringComparison.Ordinal))
                 {
                     keysToReset.Add(kvp.Key);
                 }
