@@ -441,10 +441,10 @@ namespace DataAcquisition.Services.Recording
                             if (r < sheetData.ReconstructedTimestamps.Count)
                             {
                                 ws.Cell(r + 2, colOffset).Value = sheetData.ReconstructedTimestamps[r];
-                                // Injected timestamps show microseconds, while DateTime values
-                                // from the channels show milliseconds. The CSV output uses the
-                                // same two formats.
-                                ws.Cell(r + 2, colOffset).Style.DateFormat.Format = "yyyy-MM-dd HH:mm:ss.ffffff";
+                                // Excel shows at most milliseconds, so injected timestamps and
+                                // DateTime values from the channels both show milliseconds here.
+                                // The CSV output keeps microseconds for injected timestamps.
+                                ws.Cell(r + 2, colOffset).Style.DateFormat.Format = "yyyy-mm-dd hh:mm:ss.000";
                             }
                             colOffset++;
                         }
@@ -461,7 +461,7 @@ namespace DataAcquisition.Services.Recording
                                     // empty. This is unlike the CSV output, which writes them as
                                     // text.
                                     ws.Cell(r + 2, colOffset).Value = (XLCellValue)dt;
-                                    ws.Cell(r + 2, colOffset).Style.DateFormat.Format = "yyyy-MM-dd HH:mm:ss.fff";
+                                    ws.Cell(r + 2, colOffset).Style.DateFormat.Format = "yyyy-mm-dd hh:mm:ss.000";
                                 }
                                 else if (val is double db)
                                 {
