@@ -102,9 +102,9 @@ namespace DataAcquisition.Services.Recording
 
         public void Open()
         {
-            // Open is a no-op when already open or disposed, so a disposed instance cannot be
-            // reopened.
-            if (_isOpen || _isDisposed) return;
+            // Open is a no-op when already open, closed or disposed, so a closed or disposed
+            // instance cannot be reopened.
+            if (_isOpen || _isDisposed || _queue.IsAddingCompleted) return;
 
             try
             {
@@ -188,9 +188,10 @@ namespace DataAcquisition.Services.Recording
                     {
                         DebugHelper.Log(DebugLevel.Warning, nameof(TdmsWriterService),
                             $"Timeout fermeture thread ({CLOSE_TIMEOUT_MS} ms)");
-                        // Cancelling after the timeout breaks the consuming loop. The Save and
-                        // Close below can then run while a batch may still be mid-write.
+                        // Cancelling after the timeout breaks the consuming loop. The join below
+                        // waits for the batch in progress before the Save and Close.
                         _writerCts?.Cancel();
+                        await Task.Run(() => _writerThread.Join());
                     }
                 }
 
@@ -348,9 +349,13 @@ namespace DataAcquisition.Services.Recording
 
             for (int ch = 0; ch < channelCount; ch++)
             {
-                // Stops at the end of the configured names; any remaining slots stay null even
-                // though all raw channels are passed to AppendAnalogWaveforms.
-                if (ch >= _config.ChannelNames.Length) break;
+                // Channels beyond the configured names get an empty waveform, so no slot passed
+                // to AppendAnalogWaveforms is null.
+                if (ch >= _config.ChannelNames.Length)
+                {
+                    waveforms[ch] = AnalogWaveform<double>.FromArray1D(new double[0]);
+                    continue;
+                }
 
                 string chName = _config.ChannelNames[ch];
 
@@ -467,7 +472,13 @@ namespace DataAcquisition.Services.Recording
                 string chName = kvp.Key;
                 var stats = kvp.Value;
 
-                if (!stats.HasHarmonics) continue;
+                if (!stats.HasHarmonics)
+                {
+                    // A NaN row keeps this channel's columns aligned with the Timestamp column.
+                    if (_harmonicsChannels.TryGetValue(chName, out var emptyCh))
+                        foreach (var c in emptyCh) c?.AppendData(new[] { double.NaN });
+                    continue;
+                }
                 if (!_harmonicsChannels.TryGetValue(chName, out var tdmsCh)) continue;
 
                 // A NaN phase is stored as 0, while the amplitudes are written as they come.
