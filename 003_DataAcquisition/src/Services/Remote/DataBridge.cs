@@ -144,13 +144,13 @@ namespace DataAcquisition.Services.Remote
                 double min = double.IsNaN(stat.Min) ? 0 : Math.Round(stat.Min, 4);
                 double max = double.IsNaN(stat.Max) ? 0 : Math.Round(stat.Max, 4);
                 double p2p = double.IsNaN(stat.PeakToPeak) ? 0 : Math.Round(stat.PeakToPeak, 4);
-                // Amplitudes are rounded without a NaN check, so a NaN amplitude passes through as
-                // is.
-                double a1x = Math.Round(stat.Amplitude1X, 4);
+                // Amplitudes are checked for NaN like the other values, so a NaN amplitude becomes
+                // 0.
+                double a1x = double.IsNaN(stat.Amplitude1X) ? 0 : Math.Round(stat.Amplitude1X, 4);
                 // Phases keep one decimal, other values four, e.g. 12.34567 becomes 12.3 here and
                 // 12.3457 above.
                 double p1x = double.IsNaN(stat.Phase1X) ? 0 : Math.Round(stat.Phase1X, 1);
-                double a2x = Math.Round(stat.Amplitude2X, 4);
+                double a2x = double.IsNaN(stat.Amplitude2X) ? 0 : Math.Round(stat.Amplitude2X, 4);
                 double p2x = double.IsNaN(stat.Phase2X) ? 0 : Math.Round(stat.Phase2X, 1);
 
                 // A channel is sent only if its mean or RMS is a number; NaN fields inside a sent
