@@ -2493,7 +2493,10 @@ namespace DataAcquisition.ViewModels.Charts
 
                 // Mettre à jour l'UI
                 UpdateAvailableChannels(channels);
-                UpdateDataGridWithChannels(channels);
+                if (DataGridItems.Count == 0 || DataGridItems.All(x => x.ChannelName == "None"))
+                {
+                    UpdateDataGridWithChannels(channels);
+                }
 
                 OnPropertyChanged(nameof(LastChannelsRefreshInfo));
 
@@ -2983,6 +2986,9 @@ namespace DataAcquisition.ViewModels.Charts
                     IsFilterSelected = i.IsFilterSelected,
                     YAxis = i.YAxis,
                     FunctionType = i.FunctionType,
+                    IntegrationType = CurrentChartType != ChartType.Trend
+                        ? (i.OperationType ?? "")
+                        : "",
                     ChannelId = i.ItemId
                 })
                 .ToList();
@@ -4048,8 +4054,9 @@ namespace DataAcquisition.ViewModels.Charts
                         $"      → '{ch.ChannelName}' ({ch.FunctionType})");
                 }
 
-                // ✅ 2. CRÉER LES SETTINGS
-                var settings = CreateLocalSettings();
+                // ✅ 2. CRÉER LES SETTINGS, fusionnés dans l'entrée stockée du chart
+                var localSettings = CreateLocalSettings();
+                var settings = ParentChart?.MergeIntoStoredSettings(localSettings) ?? localSettings;
 
                 // ✅ 3. DEBUG FINAL - Vérifier les canaux de la tâche courante
                 string taskName = _unifiedCache.GetCurrentTaskName();
