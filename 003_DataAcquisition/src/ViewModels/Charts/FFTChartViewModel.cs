@@ -1593,7 +1593,8 @@ namespace DataAcquisition.ViewModels.Charts
                         }
                         else
                         {
-                            var amplitudeAdjusted = ApplyAmplitudeMode(result.MagnitudesLinear);
+                            var amplitudeAdjusted = ApplyAmplitudeMode(
+                                ApplyOperationInFrequency(result.MagnitudesLinear, result.Frequencies, selected.OperationType));
                             result.Magnitudes = ApplyYScale(amplitudeAdjusted);
                         }
 
@@ -1637,6 +1638,25 @@ namespace DataAcquisition.ViewModels.Charts
                 default:
                     return linear.ToArray();
             }
+        }
+
+        /// <summary>
+        /// Applies the channel's integration or derivative in the frequency domain by scaling each
+        /// bin by (2πf)^n; the DC bin is set to zero for these operations.
+        /// </summary>
+        private double[] ApplyOperationInFrequency(double[] linear, double[] freqs, string operation)
+        {
+            if (linear == null || freqs == null) return linear;
+            int power = operation == "Integration" ? -1 : operation == "dt" ? 1 : operation == "dt²" ? 2 : 0;
+            if (power == 0) return linear;
+
+            var output = new double[linear.Length];
+            for (int i = 0; i < linear.Length; i++)
+            {
+                double w = i < freqs.Length ? 2.0 * Math.PI * freqs[i] : 0.0;
+                output[i] = w > 0 ? linear[i] * Math.Pow(w, power) : 0.0;
+            }
+            return output;
         }
 
         /// <summary>
