@@ -505,10 +505,11 @@ public class FFTChartSettingsViewModel : BaseChartSettingsViewModel
             if (settings.TypeSpecificSettings.TryGetValue("SelectedYAxis", out var syA) && syA is string syA2 && !string.IsNullOrEmpty(syA2)) _selectedYAxis = syA2;
             if (settings.TypeSpecificSettings.TryGetValue("SelectedYAmplitude", out var syAm) && syAm is string syAm2 && !string.IsNullOrEmpty(syAm2)) _selectedYAmplitude = syAm2;
             if (settings.TypeSpecificSettings.TryGetValue("SelectedIntegrationType", out var siT) && siT is string siT2) _selectedIntegrationType = siT2;
-            // Sync AmplitudeMode from the loaded string value
-            _amplitudeMode = _selectedYAmplitude == "Peak" ? AmplitudeType.Peak
-                           : _selectedYAmplitude == "Peak-Peak" ? AmplitudeType.PeakToPeak
-                           : AmplitudeType.Rms;
+            // Sync AmplitudeMode from the loaded string value when no AmplitudeMode was stored
+            if (!settings.TypeSpecificSettings.ContainsKey("AmplitudeMode"))
+                _amplitudeMode = _selectedYAmplitude == "Peak" ? AmplitudeType.Peak
+                               : _selectedYAmplitude == "Peak-Peak" ? AmplitudeType.PeakToPeak
+                               : AmplitudeType.Rms;
             
             OnPropertyChanged(nameof(SelectedWindow));
             OnPropertyChanged(nameof(UseDBScale));
