@@ -742,10 +742,10 @@ namespace DataAcquisition.ViewModels.Charts
                 if (durationInDays > 0)
                 {
                     const double MIN_ZOOM_SECONDS = 0.1;  // 100 ms minimum
-                    // durationInDays is the full range in ChartDirector days. Example: a 1 s range
-                    // is 1/86400 day, so the limit is 0.1 / 1 = 0.1, meaning one tenth of the full
-                    // range (100 ms).
-                    double minZoomLimitInDays = MIN_ZOOM_SECONDS / (durationInDays * 86400.0);
+                    // durationInDays is the full range in ChartDirector time, which counts seconds.
+                    // Example: a 1 s range gives the limit 0.1 / 1 = 0.1, meaning one tenth of the
+                    // full range (100 ms).
+                    double minZoomLimitInDays = MIN_ZOOM_SECONDS / durationInDays;
                     // The limit is floored at 0.001 of the full range. For a 300 s range the 100
                     // ms ratio would be about 0.00033, so 0.001 (0.3 s) applies.
                     _chartViewer.ZoomInWidthLimit = Math.Max(0.001, minZoomLimitInDays);
@@ -1688,9 +1688,9 @@ namespace DataAcquisition.ViewModels.Charts
                 // Formater DeltaX (vraie difference temporelle)
                 if (IsCursor1Enabled && IsCursor2Enabled && !double.IsNaN(deltaData.DeltaX))
                 {
-                    // deltaData.DeltaX en jours -> secondes
-                    double deltaSec = Math.Abs(deltaData.DeltaX) * 86400.0;
-                    // Example: a DeltaX of 0.00001 day is 0.864 s, shown as "864.0 ms". Values of
+                    // deltaData.DeltaX en secondes (temps ChartDirector)
+                    double deltaSec = Math.Abs(deltaData.DeltaX);
+                    // Example: a DeltaX of 0.864 s is shown as "864.0 ms". Values of
                     // 1 s or more get three decimals in seconds.
                     DeltaXFormatted = deltaSec < 1
                         ? $"{deltaSec * 1000:F1} ms"
@@ -3385,10 +3385,11 @@ namespace DataAcquisition.ViewModels.Charts
                 return;
             }
 
-            // Manual configs get no ItemId, so legend clicks find them by a null ItemId and their
-            // buffers only fill if results are keyed that way.
+            // Manual configs get a "_raw" ItemId built from the channel name, which keys their
+            // buffers and their legend item.
             var config = new TimeChannelConfig
             {
+                ItemId = $"{channelName}_raw",
                 ChannelName = channelName,
                 Color = color ?? DefaultColors[_channelConfigs.Count % DefaultColors.Length],
                 IsVisible = true,
@@ -3400,6 +3401,7 @@ namespace DataAcquisition.ViewModels.Charts
 
             var legendItem = new LegendItemViewModel
             {
+                ItemId = config.ItemId,
                 ChannelName = channelName,
                 Color = config.Color,
                 IsVisible = true,
