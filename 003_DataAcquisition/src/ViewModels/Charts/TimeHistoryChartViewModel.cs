@@ -1057,10 +1057,10 @@ namespace DataAcquisition.ViewModels.Charts
                 // Delta X
                 if (IsCursor1Enabled && IsCursor2Enabled && !double.IsNaN(deltaData.DeltaX))
                 {
-                    // The delta is multiplied by 86400 before formatting. For example, 0.01 gives
-                    // 864 s, shown as "14.4 min". Below 60 s it is shown in seconds, below 3600 s
-                    // in minutes, otherwise in hours.
-                    double dSeconds = Math.Abs(deltaData.DeltaX) * 86400;
+                    // The delta is in seconds (ChartDirector time). For example, 864 s is shown as
+                    // "14.4 min". Below 60 s it is shown in seconds, below 3600 s in minutes,
+                    // otherwise in hours.
+                    double dSeconds = Math.Abs(deltaData.DeltaX);
                     DeltaXFormatted = dSeconds < 60
                         ? $"{dSeconds:F1} s"
                         : dSeconds < 3600
@@ -1141,16 +1141,15 @@ namespace DataAcquisition.ViewModels.Charts
 
         private void OnViewPortChanged(object sender, ChartDirector.WPFViewPortEventArgs e)
         {
-            // Only viewport changes that need a redraw cause one. The current snapshot is drawn
-            // again with the sequence check bypassed.
+            // Only viewport changes that need a redraw cause one. The accumulated history is drawn
+            // again without adding the snapshot a second time.
             if (e.NeedUpdateChart)
             {
                 if (_processingPipeline == null) return;
                 var snapshot = _processingPipeline.CurrentSnapshot;
                 if (snapshot != null && snapshot.HasAnyData())
                 {
-                    _lastRenderedSequence = -1;
-                    RenderFromSnapshot(snapshot);
+                    UpdateChart();
                 }
             }
         }
