@@ -51,11 +51,11 @@ namespace DataAcquisition.ViewModels.Charts
     {
         private const int DEBOUNCE_MS = 200;
         /// <summary>
-        /// Capacity of each per-series buffer. At one point every 2 s this holds about 20000 s,
-        /// more than DEFAULT_MAX_HISTORY_SECONDS, so the time trim usually applies before the count
+        /// Capacity of each per-series buffer. At one point every 2 s this holds 24 h, the largest
+        /// history a viewport selection allows, so the time trim usually applies before the count
         /// limit.
         /// </summary>
-        private const int MAX_HISTORY_POINTS = 10000;
+        private const int MAX_HISTORY_POINTS = (int)(DEFAULT_MAX_HISTORY_SECONDS * 24 / 2);
         /// <summary>
         /// 300 s = 5 min, the window shown after construction, a task change or a reset.
         /// </summary>
@@ -677,7 +677,7 @@ protected override void ExecuteResetZoom(object parameter)
             // Read before the channel lists are cleared.
             var filterDetails = GetFilterDetails();
 
-            _channelConfigs.Clear();
+            lock (_dataLock) { _channelConfigs.Clear(); }
             ChannelConfigs.Clear();
 
             // Unsubscribed before Clear so the removed items cannot keep calling into this view
@@ -749,7 +749,7 @@ protected override void ExecuteResetZoom(object parameter)
 
             var filterDetails = GetFilterDetails();
 
-            _channelConfigs.Clear();
+            lock (_dataLock) { _channelConfigs.Clear(); }
             ChannelConfigs.Clear();
 
             foreach (var item in LegendItems)
@@ -1117,15 +1117,18 @@ private void OnThemeChanged(object sender, DataAcquisition.Services.Themes.Chart
                 }
 
                 // ✅ Première init ou changement réel de canaux
-                _channelConfigs.Clear();
-                ChannelConfigs.Clear();
-                lock (_dataLock) { _trendData.Clear(); }
-
-                foreach (var config in newConfigs)
+                lock (_dataLock)
                 {
-                    _channelConfigs.Add(config);
-                    ChannelConfigs.Add(config);
-                    InitializeChannelTrendData(config.ChannelName);
+                    _channelConfigs.Clear();
+                    ChannelConfigs.Clear();
+                    _trendData.Clear();
+
+                    foreach (var config in newConfigs)
+                    {
+                        _channelConfigs.Add(config);
+                        ChannelConfigs.Add(config);
+                        InitializeChannelTrendData(config.ChannelName);
+                    }
                 }
 
                 CreateLegendItems();
@@ -1376,7 +1379,10 @@ private void OnThemeChanged(object sender, DataAcquisition.Services.Themes.Chart
                 var stats = _statisticsProcessor.ProcessSnapshot(e.Signals);
                 if (stats == null || stats.Count == 0) return;
 
-                foreach (var channelConfig in _channelConfigs)
+                List<TrendChannelConfig> configsSnapshot;
+                lock (_dataLock) { configsSnapshot = _channelConfigs.ToList(); }
+
+                foreach (var channelConfig in configsSnapshot)
                 {
                     // RealChannelName holds the name without the " (filtered)" suffix, so
                     // statistics are looked up by the channel the processor knows.
@@ -2694,8 +2700,7 @@ private ChartExportData PrepareExportDataSnapshot()
                 if (_scrollBar != null)
                     _scrollBar.ValueChanged -= OnScrollbarValueChanged;
 
-                lock (_dataLock) { _trendData.Clear(); }
-                _channelConfigs.Clear();
+                lock (_dataLock) { _trendData.Clear(); _channelConfigs.Clear(); }
                 _isRendererInitialized = false;
             }
             catch (Exception ex)
