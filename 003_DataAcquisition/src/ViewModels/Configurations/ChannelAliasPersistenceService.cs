@@ -191,8 +191,8 @@ namespace DataAcquisition.ViewModels.Configurations
                     // Рядок виду:  "Назва": {
                     if (line.Contains("\":") && line.EndsWith("{") && !inEntry)
                     {
-                        // Витягуємо ключ — все до першої двокрапки
-                        string keyPart = line.Split(':')[0];
+                        // Витягуємо ключ — все до останньої двокрапки
+                        string keyPart = line.Substring(0, line.LastIndexOf(':'));
                         currentKey = ExtractQuotedValue(keyPart);
                         inEntry = true;
                         currentPhysical = currentAlias = currentDesc = currentUnit = "";
