@@ -694,6 +694,12 @@ public class DeviceChannelManagerViewModel : BaseViewModel, IConfigurationViewMo
                 item.Description = alias.Description ?? "";
                 item.Unit = alias.Unit ?? "";
             }
+            else
+            {
+                item.Alias = "";
+                item.Description = "";
+                item.Unit = "";
+            }
         }
 
         // Update counts
