@@ -192,12 +192,14 @@ namespace DataAcquisition.ViewModels.Configurations
                 {
                     var configRow = _workingConfig.Rows[i];
                     var viewModelRow = Rows[i];
-                    // IsActive is set before the channels, so the duplicate check here compares
-                    // the old X and Y of this row against the other rows.
-                    viewModelRow.IsActive = configRow.IsActive;
+                    // Rows are first deactivated and given their new channels; the second loop
+                    // then activates them, so the duplicate check compares only loaded values.
+                    viewModelRow.IsActive = false;
                     viewModelRow.ChannelX = configRow.ChannelX;
                     viewModelRow.ChannelY = configRow.ChannelY;
                 }
+                for (int i = 0; i < Rows.Count && i < _workingConfig.Rows.Count; i++)
+                    Rows[i].IsActive = _workingConfig.Rows[i].IsActive;
 
                 LoadVirtualSignals(_workingConfig.Rows);
                 HasUnsavedChanges = false;
@@ -246,10 +248,12 @@ namespace DataAcquisition.ViewModels.Configurations
             {
                 var configRow = _workingConfig.Rows[i];
                 var viewModelRow = Rows[i];
-                viewModelRow.IsActive = configRow.IsActive;
+                viewModelRow.IsActive = false;
                 viewModelRow.ChannelX = configRow.ChannelX;
                 viewModelRow.ChannelY = configRow.ChannelY;
             }
+            for (int i = 0; i < Rows.Count && i < _workingConfig.Rows.Count; i++)
+                Rows[i].IsActive = _workingConfig.Rows[i].IsActive;
             // Every existing virtual signal is withdrawn and the saved active pairs are announced
             // again. Listeners therefore see a remove followed by an add even for pairs that did
             // not change.
