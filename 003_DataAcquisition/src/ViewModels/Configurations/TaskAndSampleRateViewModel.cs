@@ -197,6 +197,10 @@ namespace DataAcquisition.ViewModels.Configurations
                         appConfig.DecimalPlaces = GlobalDecimalPlaces;
                         _unifiedCache.UpdateApplicationConfig(appConfig);
                     }
+
+                    NotifyGlobalDigitsChanged();
+                    if (functionsChanged)
+                        OnFunctionsChanged();
                 }
 
                 else if (displayOnlyChanged)
@@ -402,6 +406,21 @@ namespace DataAcquisition.ViewModels.Configurations
                 OnPropertyChanged(nameof(SelectedFunction7));
                 OnPropertyChanged(nameof(SelectedFunction8));
                 OnPropertyChanged(nameof(SelectedFunction9));
+                OnPropertyChanged(nameof(SelectedFunction10));
+                OnPropertyChanged(nameof(SelectedFunction11));
+                OnPropertyChanged(nameof(SelectedFunction12));
+                OnPropertyChanged(nameof(SelectedFunction13));
+                OnPropertyChanged(nameof(SelectedFunction14));
+                OnPropertyChanged(nameof(SelectedFunction15));
+                OnPropertyChanged(nameof(SelectedFunction16));
+                OnPropertyChanged(nameof(SelectedFunction17));
+                OnPropertyChanged(nameof(SelectedFunction18));
+                OnPropertyChanged(nameof(SelectedFunction19));
+                OnPropertyChanged(nameof(SelectedFunction20));
+                OnPropertyChanged(nameof(SelectedFunction21));
+                OnPropertyChanged(nameof(SelectedFunction22));
+                OnPropertyChanged(nameof(SelectedFunction23));
+                OnPropertyChanged(nameof(SelectedFunction24));
 
                 // Cleared last, after every assignment whose setter marks the view as dirty.
                 HasUnsavedChanges = false;
@@ -958,6 +977,12 @@ namespace DataAcquisition.ViewModels.Configurations
 
                 // Reached only when there is no task at all.
                 await _unifiedCache.LoadFullSettingsAsync();
+            }
+            catch (Exception ex)
+            {
+                Helpers.DebugHelper.LogException(nameof(TaskAndSampleRateViewModel), ex,
+                    "Erreur lors du rafraîchissement des tâches");
+                _dialogService.ShowError($"Impossible de rafraîchir les tâches.\n{ex.Message}", "Erreur");
             }
             finally
             {
