@@ -1272,9 +1272,9 @@ namespace DataAcquisition.ViewModels
         /// </summary>
         private string GetFunctionForDisplay(int displayIndex)
         {
-            // Only display indexes 0 to 8 read the configured function. Every other index, and a
+            // Display indexes 0 to 23 read the configured function. Every other index, and a
             // missing config, returns "Mean".
-            if(displayIndex < 0 || displayIndex >= 9)
+            if(displayIndex < 0 || displayIndex >= 24)
                 return "Mean";
             var config = _unifiedCache.GetTaskAndSampleRateConfig();
             if(config == null)
@@ -1290,6 +1290,21 @@ namespace DataAcquisition.ViewModels
                 case 6: return config.Function7 ?? "Mean";
                 case 7: return config.Function8 ?? "RMS";
                 case 8: return config.Function9 ?? "P-P";
+                case 9: return config.Function10 ?? "Mean";
+                case 10: return config.Function11 ?? "RMS";
+                case 11: return config.Function12 ?? "P-P";
+                case 12: return config.Function13 ?? "Mean";
+                case 13: return config.Function14 ?? "RMS";
+                case 14: return config.Function15 ?? "P-P";
+                case 15: return config.Function16 ?? "Mean";
+                case 16: return config.Function17 ?? "RMS";
+                case 17: return config.Function18 ?? "P-P";
+                case 18: return config.Function19 ?? "Mean";
+                case 19: return config.Function20 ?? "RMS";
+                case 20: return config.Function21 ?? "P-P";
+                case 21: return config.Function22 ?? "Mean";
+                case 22: return config.Function23 ?? "RMS";
+                case 23: return config.Function24 ?? "P-P";
                 default: return "Mean";
             }
         }
