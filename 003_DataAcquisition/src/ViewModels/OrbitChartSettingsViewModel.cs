@@ -235,6 +235,11 @@ namespace DataAcquisition.ViewModels
 				{
 					_isFilterSignalXChecked = value;
 					OnPropertyChanged(nameof(IsFilterSignalXChecked));
+					if (!_isSyncingSelections)
+					{
+						UpdateOrbitChannelItemsFromSelections();
+						OnSettingsChanged();
+					}
 				}
 			}
 		}
@@ -249,6 +254,11 @@ namespace DataAcquisition.ViewModels
 				{
 					_isFilterSignalYChecked = value;
 					OnPropertyChanged(nameof(IsFilterSignalYChecked));
+					if (!_isSyncingSelections)
+					{
+						UpdateOrbitChannelItemsFromSelections();
+						OnSettingsChanged();
+					}
 				}
 			}
 		}
@@ -335,8 +345,8 @@ namespace DataAcquisition.ViewModels
 			get => _isFilterSignalXEnabled;
 			set
 			{
-				// The enabled flag is what gets stored as each item's IsFilterSelected, not the
-				// Checked flag.
+				// The Checked flag, not this enabled flag, is what gets stored as each item's
+				// IsFilterSelected.
 				if (SetProperty(ref _isFilterSignalXEnabled, value))
 				{
 					if (!_isSyncingSelections)
@@ -700,7 +710,7 @@ namespace DataAcquisition.ViewModels
 					ChannelName = SelectedSignalX,
 					Axis = "X",
 					Color = ColorSignalX,
-					IsFilterSelected = IsFilterSignalXEnabled
+					IsFilterSelected = IsFilterSignalXChecked
 				});
 			}
 
@@ -711,7 +721,7 @@ namespace DataAcquisition.ViewModels
 					ChannelName = SelectedSignalY,
 					Axis = "Y",
 					Color = ColorSignalY,
-					IsFilterSelected = IsFilterSignalYEnabled
+					IsFilterSelected = IsFilterSignalYChecked
 				});
 			}
 		}
@@ -730,11 +740,11 @@ namespace DataAcquisition.ViewModels
 			// setters from rebuilding the list that is being read.
 			_selectedSignalX = xItem?.ChannelName;
 			_colorSignalX = xItem?.Color ?? Colors.Red;
-			_isFilterSignalXEnabled = xItem?.IsFilterSelected ?? false;
+			_isFilterSignalXChecked = xItem?.IsFilterSelected ?? false;
 
 			_selectedSignalY = yItem?.ChannelName;
 			_colorSignalY = yItem?.Color ?? Colors.Blue;
-			_isFilterSignalYEnabled = yItem?.IsFilterSelected ?? false;
+			_isFilterSignalYChecked = yItem?.IsFilterSelected ?? false;
 
 			OnPropertyChanged(nameof(SelectedSignalX));
 			OnPropertyChanged(nameof(SelectedSignalY));
@@ -744,6 +754,8 @@ namespace DataAcquisition.ViewModels
 			OnPropertyChanged(nameof(ColorSignalYBrush));
 			OnPropertyChanged(nameof(IsFilterSignalXEnabled));
 			OnPropertyChanged(nameof(IsFilterSignalYEnabled));
+			OnPropertyChanged(nameof(IsFilterSignalXChecked));
+			OnPropertyChanged(nameof(IsFilterSignalYChecked));
 
 			_isSyncingSelections = false;
 		}
