@@ -192,10 +192,9 @@ namespace DataAcquisition.ViewModels.Workspace
         /// </summary>
         private void Panels_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // While loading or after disposal, added panels are not subscribed to PropertyChanged
-            // and no save is scheduled. Panels added during a restore therefore never raise
-            // header-driven saves through this handler.
-            if (_isLoading || _isDisposed) return;
+            // After disposal, added panels are not subscribed to PropertyChanged and no save is
+            // scheduled. While loading, panels are subscribed but no save is scheduled.
+            if (_isDisposed) return;
 
             // Gérer les nouveaux items
             if (e.NewItems != null)
@@ -214,6 +213,8 @@ namespace DataAcquisition.ViewModels.Workspace
                     panel.PropertyChanged -= Panel_PropertyChanged;
                 }
             }
+
+            if (_isLoading) return;
 
             TriggerDebouncedSave();
         }
@@ -1022,11 +1023,15 @@ namespace DataAcquisition.ViewModels.Workspace
         /// </summary>
         public void AddChartToSelectedPanel(string chartType)
         {
-            MessageBox.Show("TEST 1 - AddChartToSelectedPanel appelé!");
+            DebugHelper.Log(DebugLevel.Debug,
+                "WorkspaceViewModel",
+                $"AddChartToSelectedPanel appelé: {chartType}");
 
             if (SelectedPanel == null || _isDisposed)
             {
-                MessageBox.Show("TEST 2 - Panel null ou disposé");
+                DebugHelper.Log(DebugLevel.Debug,
+                    "WorkspaceViewModel",
+                    $"Panel null ou disposé");
                 DebugHelper.Log(DebugLevel.Warning,
                     "WorkspaceViewModel",
                     $"⚠️ Aucun panel sélectionné");
@@ -1214,7 +1219,8 @@ namespace DataAcquisition.ViewModels.Workspace
                 }
 
                 // 4. Attendre les opérations de sauvegarde (avec timeout)
-                if (await _saveSemaphore.WaitAsync(SAVE_DEBOUNCE_MS, cancellationToken).ConfigureAwait(false))
+                bool saveIdle = await _saveSemaphore.WaitAsync(SAVE_DEBOUNCE_MS, cancellationToken).ConfigureAwait(false);
+                if (saveIdle)
                 {
                     _saveSemaphore.Release();
                 }
@@ -1223,9 +1229,12 @@ namespace DataAcquisition.ViewModels.Workspace
                 _saveCts?.Dispose();
                 _saveCts = null;
 
-                // The semaphore is disposed even if the wait timed out. A save still running would
-                // then fail when it releases the semaphore.
-                _saveSemaphore?.Dispose();
+                // The semaphore is disposed only if the wait succeeded, so a save still running
+                // can release it safely.
+                if (saveIdle)
+                {
+                    _saveSemaphore?.Dispose();
+                }
 
                 DebugHelper.Log(DebugLevel.Info,
                     "WorkspaceViewModel",
