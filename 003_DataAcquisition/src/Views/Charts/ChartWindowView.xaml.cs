@@ -368,11 +368,18 @@ namespace DataAcquisition.Views.Charts
         {
             if (viewModel is OrbitChartViewModel orbitVm)
             {
-                orbitVm.InitializeRenderer(chartViewer);
-                await orbitVm.InitializeFromSettingsAsync();
-                orbitVm.ApplySettingsAndSubscriptions();
-                DebugHelper.Log(DebugLevel.Info, "ChartWindowView",
-                    $"✅ OrbitRenderer initialisé pour: {orbitVm.Title}, Canaux: {orbitVm.ChannelXName} vs {orbitVm.ChannelYName}");
+                try
+                {
+                    orbitVm.InitializeRenderer(chartViewer);
+                    await orbitVm.InitializeFromSettingsAsync();
+                    orbitVm.ApplySettingsAndSubscriptions();
+                    DebugHelper.Log(DebugLevel.Info, "ChartWindowView",
+                        $"✅ OrbitRenderer initialisé pour: {orbitVm.Title}, Canaux: {orbitVm.ChannelXName} vs {orbitVm.ChannelYName}");
+                }
+                catch (System.Exception ex)
+                {
+                    DebugHelper.LogException("ChartWindowView", ex, "Erreur initialisation Orbit");
+                }
             }
             else if (viewModel is TimeHistoryChartViewModel timeHistoryVm)
             {
