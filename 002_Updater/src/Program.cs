@@ -264,6 +264,14 @@ namespace Updater
                     Log($"⚠ Nettoyage partiel : {ex.Message}");
                 }
 
+                // Un fichier non remplacé laisserait une installation mélangée : on restaure.
+                if (failedCount > 0)
+                {
+                    Log("🔄 Restauration depuis backup...");
+                    RestoreFromBackup(backupDir, exeFolder);
+                    return 1;
+                }
+
                 // 7. VERSION FILE
                 UpdateVersionFile(exeFolder, displayVersion);
 

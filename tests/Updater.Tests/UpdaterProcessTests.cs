@@ -47,7 +47,19 @@ namespace Updater.Tests
             Assert.False(Directory.Exists(Path.Combine(appDir, "sub")));
         }
 
-        private static (int exitCode, string appDir, string home) RunUpdater(string servedPath, string version)
+        [Fact]
+        public void Update_AFileThatCannotBeReplaced_RestoresTheBackupAndExitsWithOne()
+        {
+            // A folder stands where the update puts sub/added.txt, so that file cannot be moved in.
+            var (exitCode, appDir, _) = RunUpdater("/latest/app-full.zip", "latest",
+                dir => Directory.CreateDirectory(Path.Combine(dir, "sub", "added.txt", "keep")));
+
+            Assert.Equal(1, exitCode);
+            Assert.Equal("old", File.ReadAllText(Path.Combine(appDir, "data.txt")));
+            Assert.False(File.Exists(Path.Combine(appDir, "app-version.txt")));
+        }
+
+        private static (int exitCode, string appDir, string home) RunUpdater(string servedPath, string version, Action<string> prepare = null)
         {
             string root = Path.Combine(Path.GetTempPath(), "updater-test-" + Guid.NewGuid().ToString("N"));
             string appDir = Path.Combine(root, "app");
@@ -59,6 +71,7 @@ namespace Updater.Tests
                 File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(appDir, name));
             }
             File.WriteAllText(Path.Combine(appDir, "data.txt"), "old");
+            prepare?.Invoke(appDir);
 
             byte[] zip = BuildZip(new Dictionary<string, string>
             {
