@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using DataAcquisition.DataStructures;
 using DataAcquisition.Processing.Core;
+using DataAcquisition.Processing.Engine.Algorithms;
 using DataAcquisition.Processing.Harmonics;
 using DataAcquisition.Processing.Processors;
 using DataAcquisition.Processing.Statistics;
+using DataAcquisition.Services.Caching;
+using DataAcquisition.Services.Configuration;
 using DataAcquisition.Services.Configuration.AppSettings;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace DataAcquisition.Tests.Processing
@@ -175,6 +180,41 @@ namespace DataAcquisition.Tests.Processing
             Assert.Equal(1000, sMax.Length);
             Assert.Equal(4.0, sMax.Samples.Max(), 3);
             Assert.True(new VirtualSignalCalculator(null).CalculateSMax(x, SignalSegment.Empty).IsEmpty);
+        }
+
+        [Fact]
+        public async Task PowerMeter_ActivePower_OfSourcesSampledHalfASampleApart()
+        {
+            using var folder = new TempFolder();
+            var store = new UnifiedCacheService(new ServiceCollection().BuildServiceProvider(), folder.Path);
+            await store.InitializeAsync();
+            store.UpdatePowerMeterConfig(new PowerMeterConfig { PTWiringMode = PTWiringMode.Single_Phase, VASignal = "va", IASignal = "ia" });
+            using var calculator = new VirtualSignalCalculator(store);
+
+            // The current's samples start before the voltage's, end after it and fall half a sample
+            // between them, so fewer of them lie in the common span.
+            const double rate = 6000;
+            var voltage = Segment(t => Sine(230, 60)(t + 1 / rate), rate, 1200);
+            var current = Segment(t => Sine(10, 60)(t + 0.5 / rate), rate, 1202);
+            voltage = new SignalSegment(voltage.Samples, voltage.Timestamps.Select(x => x.AddSeconds(1 / rate)).ToArray(), rate);
+            current = new SignalSegment(current.Samples, current.Timestamps.Select(x => x.AddSeconds(0.5 / rate)).ToArray(), rate);
+
+            double power = calculator.CalculatePowerMeterValue("P_a", new Dictionary<string, SignalSegment> { ["va"] = voltage, ["ia"] = current });
+
+            Assert.InRange(power, 1149, 1150.01);
+        }
+
+        [Fact]
+        public void MinMaxDownsampling_OfAGap_LeavesAGapAndNoSpike()
+        {
+            var sine = Segment(Sine(1.0, 5), 1000, 1000);
+            for (int i = 400; i < 600; i++) sine.Samples[i] = double.NaN;
+            var values = new double[100];
+
+            int count = LTTBDownsampler.DownsampleMinMax(sine.Samples, sine.Timestamps, 1000, 100, values, new DateTime[100]);
+
+            Assert.Contains(values.Take(count), double.IsNaN);
+            Assert.All(values.Take(count).Where(v => !double.IsNaN(v)), v => Assert.InRange(v, -1.0, 1.0));
         }
     }
 }
