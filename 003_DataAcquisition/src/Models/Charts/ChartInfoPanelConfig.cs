@@ -124,11 +124,11 @@ namespace DataAcquisition.Models.Charts
             return new ChartInfoPanelConfig
             {
                 ChartType = ChartType.Time,
-                ShowLegend = true,  // ✅ DEMANDE #1
+                ShowLegend = true,
                 ShowCursors = true,
                 CursorCount = 2,
                 ShowCursorDelta = true,           // Delta temps visible
-                ShowIntersectionValues = true,    // ✅ DEMANDE #2: Valeurs aux intersections
+                ShowIntersectionValues = true,    // Valeurs aux intersections
                 ShowCustomInfo = false,           // Pas d'infos supplémentaires pour Time
                 PanelWidth = 150
             };
@@ -143,11 +143,11 @@ namespace DataAcquisition.Models.Charts
             return new ChartInfoPanelConfig
             {
                 ChartType = ChartType.Trend,
-                ShowLegend = true,  // ✅ DEMANDE #1
+                ShowLegend = true,
                 ShowCursors = true,
                 CursorCount = 2,
                 ShowCursorDelta = true,           // Delta temps affiché
-                ShowIntersectionValues = true,    // ✅ DEMANDE #2: Valeurs aux intersections
+                ShowIntersectionValues = true,    // Valeurs aux intersections
                 ShowCustomInfo = false,           // Pas d'infos supplémentaires
                 PanelWidth = 150
             };

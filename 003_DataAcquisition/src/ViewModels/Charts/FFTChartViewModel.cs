@@ -398,7 +398,7 @@ namespace DataAcquisition.ViewModels.Charts
             // S'abonner au broadcaster pour recevoir les données TraceBuffer
             _signalBroadcaster.SignalSnapshotReady += OnSignalSnapshotReceived;
 
-            // Phase 2 : s'abonner au changement de thème (propagation ChartDirector)
+            // S'abonner au changement de thème (propagation ChartDirector)
             ThemeManager.Instance.ThemeChanged += OnThemeChanged;
 
             var taskConfig = _unifiedCache.GetTaskAndSampleRateConfig();
@@ -629,7 +629,7 @@ namespace DataAcquisition.ViewModels.Charts
         }
 
         /// <summary>
-        /// Phase 2 : applique le thème de rendu ChartDirector via le renderer, puis redessine.
+        /// Applique le thème de rendu ChartDirector via le renderer, puis redessine.
         /// </summary>
         public void ApplyChartTheme(ChartTheme theme)
         {
