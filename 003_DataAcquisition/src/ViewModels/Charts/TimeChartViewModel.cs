@@ -738,17 +738,17 @@ namespace DataAcquisition.ViewModels.Charts
                 // Calculer la limite de zoom en fonction de la durée du composant
                 // Empêcher le zoom sur une durée inférieure à 100ms (0.1 seconde)
 
-                double durationInDays = _chartViewer.getValueAtViewPort("x", 1.0) - _chartViewer.getValueAtViewPort("x", 0.0);
-                if (durationInDays > 0)
+                double durationInSeconds = _chartViewer.getValueAtViewPort("x", 1.0) - _chartViewer.getValueAtViewPort("x", 0.0);
+                if (durationInSeconds > 0)
                 {
                     const double MIN_ZOOM_SECONDS = 0.1;  // 100 ms minimum
-                    // durationInDays is the full range in ChartDirector time, which counts seconds.
+                    // ChartDirector time counts seconds, so this is the full range in seconds.
                     // Example: a 1 s range gives the limit 0.1 / 1 = 0.1, meaning one tenth of the
                     // full range (100 ms).
-                    double minZoomLimitInDays = MIN_ZOOM_SECONDS / durationInDays;
+                    double minZoomLimit = MIN_ZOOM_SECONDS / durationInSeconds;
                     // The limit is floored at 0.001 of the full range. For a 300 s range the 100
                     // ms ratio would be about 0.00033, so 0.001 (0.3 s) applies.
-                    _chartViewer.ZoomInWidthLimit = Math.Max(0.001, minZoomLimitInDays);
+                    _chartViewer.ZoomInWidthLimit = Math.Max(0.001, minZoomLimit);
                 }
 
                 // Rafraîchir

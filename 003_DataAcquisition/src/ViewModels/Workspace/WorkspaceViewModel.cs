@@ -1031,7 +1031,7 @@ namespace DataAcquisition.ViewModels.Workspace
             {
                 DebugHelper.Log(DebugLevel.Debug,
                     "WorkspaceViewModel",
-                    $"Panel null ou disposé");
+                    "Panel null ou disposé");
                 DebugHelper.Log(DebugLevel.Warning,
                     "WorkspaceViewModel",
                     $"⚠️ Aucun panel sélectionné");
