@@ -509,7 +509,6 @@ namespace DataAcquisition.Services.NI
                     {
                         DebugHelper.Log(DebugLevel.Info, "NIDeviceService",
                             $"🔄 Force reload task: {taskName} (cache ignored)");
-                        ReleaseCurrentTaskInternal();
                     }
 
                     ReleaseCurrentTaskInternal();
@@ -595,7 +594,6 @@ namespace DataAcquisition.Services.NI
                     {
                         DebugHelper.Log(DebugLevel.Debug, "NIDeviceService",
                             $"🔄 Force reload silent task: {taskName}");
-                        ReleaseCurrentTaskInternal();
                     }
                     ReleaseCurrentTaskInternal();
 

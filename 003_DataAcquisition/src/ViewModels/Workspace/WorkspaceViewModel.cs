@@ -1029,9 +1029,6 @@ namespace DataAcquisition.ViewModels.Workspace
 
             if (SelectedPanel == null || _isDisposed)
             {
-                DebugHelper.Log(DebugLevel.Debug,
-                    "WorkspaceViewModel",
-                    "Panel null ou disposé");
                 DebugHelper.Log(DebugLevel.Warning,
                     "WorkspaceViewModel",
                     $"⚠️ Aucun panel sélectionné");
