@@ -635,8 +635,27 @@ namespace DataAcquisition.Services
                     $"{{\"username\":\"{username}\",\"exp\":{DateTimeOffset.UtcNow.AddDays(7).ToUnixTimeSeconds()}}}"
                 )
             );
-            string signature = ComputeHash($"{header}.{payload}");
+            string signature = ComputeSignature($"{header}.{payload}");
             return $"{header}.{payload}.{signature}";
+        }
+
+        /// <summary>
+        /// HMAC-SHA256 of the token's header and payload, keyed with a random key that is made on
+        /// first use and kept beside the token, so a token file this program did not sign is
+        /// refused on load.
+        /// </summary>
+        private string ComputeSignature(string input)
+        {
+            string keyPath = Path.Combine(Path.GetDirectoryName(_tokenPath), "auth.key");
+            if (!File.Exists(keyPath))
+            {
+                File.WriteAllBytes(keyPath, RandomNumberGenerator.GetBytes(32));
+            }
+
+            using (var hmac = new HMACSHA256(File.ReadAllBytes(keyPath)))
+            {
+                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(input)));
+            }
         }
 
         private void SaveToken()
@@ -662,7 +681,9 @@ namespace DataAcquisition.Services
                 try
                 {
                     string[] tokenParts = _authToken.Split('.');
-                    if (tokenParts.Length == 3)
+                    if (tokenParts.Length == 3 && CryptographicOperations.FixedTimeEquals(
+                            Encoding.UTF8.GetBytes(ComputeSignature($"{tokenParts[0]}.{tokenParts[1]}")),
+                            Encoding.UTF8.GetBytes(tokenParts[2])))
                     {
                         // Obtenir la partie payload
                         string payloadBase64 = ConvertBase64UrlToBase64(tokenParts[1]);

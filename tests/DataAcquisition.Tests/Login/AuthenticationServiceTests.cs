@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Threading.Tasks;
 using DataAcquisition.Services;
 using DataAcquisition.Services.Database;
@@ -66,6 +68,15 @@ namespace DataAcquisition.Tests.Login
             var next = OpenService(folder);
             Assert.Equal("ana", next.LastUsedUsername);
             Assert.True(next.LastRememberMe);
+            Assert.True(next.IsAuthenticated);
+            Assert.Equal("ana", next.CurrentUser);
+
+            // A token file whose signature does not match its content restores no session.
+            var tokenPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DataAcquisition", "auth.token");
+            var token = File.ReadAllText(tokenPath);
+            File.WriteAllText(tokenPath, token.Substring(0, token.LastIndexOf('.') + 1) + "AAAA");
+            Assert.False(OpenService(folder).IsAuthenticated);
+            File.WriteAllText(tokenPath, token);
 
             Assert.True((await next.AuthenticateAsync("ana", "s3cret!", false)).IsSuccess);
             var after = OpenService(folder);
