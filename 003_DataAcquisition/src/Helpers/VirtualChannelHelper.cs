@@ -269,14 +269,17 @@ namespace DataAcquisition.Helpers
                 return null;
             
             // Blank input returns null, not the original name as the summary says.
+            // Power-meter names are generated unchanged from their source, so they are their own
+            // source.
+            if (IsPowerMeterChannel(virtualChannelName))
+                return virtualChannelName;
             foreach (var prefix in VirtualPrefixes)
             {
                 if (virtualChannelName.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase))
                 {
                     // The first matching prefix in array order wins, and only that one is
                     // stripped. "Speed_Dev1_0" gives "Dev1_0". "SMax_A_B" gives "A_B", a joined
-                    // pair rather than a single channel. A power name like "P_total" gives
-                    // "total".
+                    // pair rather than a single channel.
                     return virtualChannelName.Substring(prefix.Length);
                 }
             }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using DataAcquisition.DataStructures;
+using DataAcquisition.Helpers;
+using DataAcquisition.Models;
 using DataAcquisition.Processing.Core;
 using DataAcquisition.Processing.Engine.Algorithms;
 using DataAcquisition.Processing.Harmonics;
@@ -120,6 +122,20 @@ namespace DataAcquisition.Tests.Processing
         }
 
         [Fact]
+        public void FirHighPass_OfOddOrder_HasASymmetricImpulseResponse()
+        {
+            var impulse = new double[16];
+            impulse[0] = 1;
+            var fir = new FIRFilterProcessor("Hamming", "Highpass", 100, 5, 1000);
+
+            var taps = fir.Process(new SignalData("ai0", impulse, new DateTime[16], 1000)).Samples;
+
+            int length = Array.FindLastIndex(taps, v => v != 0) + 1;
+            for (int i = 0; i < length; i++)
+                Assert.Equal(taps[i], taps[length - 1 - i], 12);
+        }
+
+        [Fact]
         public void Keyphasor_PulseTrain_GivesItsSpeed()
         {
             const double rate = 10000, pulsesPerSecond = 20;
@@ -202,6 +218,7 @@ namespace DataAcquisition.Tests.Processing
             double power = calculator.CalculatePowerMeterValue("P_a", new Dictionary<string, SignalSegment> { ["va"] = voltage, ["ia"] = current });
 
             Assert.InRange(power, 1149, 1150.01);
+            Assert.Equal("P_a", VirtualChannelHelper.GetSourceChannelName("P_a"));
         }
 
         [Fact]

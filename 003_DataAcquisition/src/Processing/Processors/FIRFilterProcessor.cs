@@ -22,8 +22,8 @@ namespace DataAcquisition.Processing.Processors
         private readonly double _lowerFrequency;
         private readonly double _upperFrequency;
         /// <summary>
-        /// Tap count is _order + 1; an odd tap count (even order) centres the ideal response on a
-        /// whole sample.
+        /// Tap count is _order + 1, one more for an odd order, so the count is always odd and the
+        /// ideal response is centred on a whole sample.
         /// </summary>
         private readonly int _order;
         private readonly double _sampleRate;
@@ -80,7 +80,7 @@ namespace DataAcquisition.Processing.Processors
 
         private void CalculateCoefficients()
         {
-            int length = _order + 1;
+            int length = _order + 1 + _order % 2;
             _coefficients = new double[length];
 
             // Calcul des coefficients idéaux
