@@ -7,14 +7,15 @@ namespace DataAcquisition.Tests
     internal static class TestDataFolder
     {
         /// <summary>
-        /// Services that keep files in the application's data folder (on Linux under
-        /// XDG_CONFIG_HOME) write them under a temporary folder, not the user's.
+        /// Services that keep files in the application's data folders (on Linux under
+        /// XDG_CONFIG_HOME and XDG_DATA_HOME) write them under a temporary folder, not the user's.
         /// </summary>
         [ModuleInitializer]
         internal static void MoveApplicationData()
         {
             var folder = new TempFolder();
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder.Path);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.Path);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => folder.Dispose();
         }
     }

@@ -41,9 +41,8 @@ namespace DataAcquisition.Services.History
         /// </summary>
         private const long PURGE_TARGET_POINTS = 3_000_000;      // Purge jusqu'à 3M
         /// <summary>
-        /// Reads are capped in SQL before decimation, so a wide time range returns only the
-        /// earliest 50,000 matching points. Decimation then thins those, and the window is never
-        /// spread evenly across the whole requested range.
+        /// Reads are thinned in SQL before decimation: a time range with more matching points
+        /// returns every n-th of them, spread over the whole range, and at most 50,000.
         /// </summary>
         private const int MAX_QUERY_POINTS = 50_000;             // Max points retournés par query
 
@@ -286,13 +285,16 @@ namespace DataAcquisition.Services.History
                 {
                     try
                     {
-                        // Query avec limite pour éviter de tout charger
+                        // Query avec limite pour éviter de tout charger: every step-th point of the
+                        // range, the step chosen so that at most MAX_QUERY_POINTS come back.
                         var sql = $@"
-                                SELECT TimeSec, Value FROM Points
-                                WHERE Channel = @channel
-                                AND TimeSec >= @start AND TimeSec <= @end
-                                ORDER BY TimeSec
-                                LIMIT {MAX_QUERY_POINTS}";
+                                SELECT TimeSec, Value FROM (
+                                    SELECT TimeSec, Value, ROW_NUMBER() OVER (ORDER BY TimeSec) - 1 AS n, COUNT(*) OVER () AS total
+                                    FROM Points
+                                    WHERE Channel = @channel
+                                    AND TimeSec >= @start AND TimeSec <= @end)
+                                WHERE n % ((total + {MAX_QUERY_POINTS - 1}) / {MAX_QUERY_POINTS}) = 0
+                                ORDER BY n";
 
                         var timestamps = new List<double>();
                         var values = new List<double>();
@@ -684,10 +686,6 @@ namespace DataAcquisition.Services.History
             if (_isDisposed)
                 return;
 
-            // Set first so that timer ticks and IsReady already treat the store as gone. As a
-            // result, FlushAsync would skip the final flush below.
-            _isDisposed = true;
-
             try
             {
                 _cts.Cancel();
@@ -701,6 +699,10 @@ namespace DataAcquisition.Services.History
                     // still unwritten after that is lost.
                     FlushAsync(CancellationToken.None).Wait(5000);
                 }
+
+                // Set after the final flush, which IsReady would otherwise skip; from here timer
+                // ticks, reads and writes treat the store as gone.
+                _isDisposed = true;
 
                 lock (_dbLock)
                 {
