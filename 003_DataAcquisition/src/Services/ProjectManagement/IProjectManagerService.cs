@@ -95,7 +95,8 @@ namespace DataAcquisition.Services.ProjectManagement
         /// <summary>
         /// Sauvegarde tous les paramètres du projet actuel (workspace + DAQ)
         /// </summary>
-        Task SaveCurrentProjectSettings();
+        /// <returns>False when the save failed</returns>
+        Task<bool> SaveCurrentProjectSettings();
 
         /// <summary>
         /// Raised to ask the view layer to save the workspace, so this service needs no direct

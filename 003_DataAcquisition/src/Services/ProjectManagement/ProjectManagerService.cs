@@ -388,7 +388,7 @@ namespace DataAcquisition.Services.ProjectManagement
         /// <summary>
         /// Sauvegarde sur disque
         /// </summary>
-        public async Task SaveCurrentProjectSettings()
+        public async Task<bool> SaveCurrentProjectSettings()
         {
             try
             {
@@ -409,6 +409,7 @@ namespace DataAcquisition.Services.ProjectManagement
                     DebugHelper.Log(DebugLevel.Info, "ProjectManagerService", $"Projet sauvegardé: {CurrentProjectName}");
                     // ProjectSettingsSaved is raised only when SaveAsync reports success.
                     ProjectSettingsSaved?.Invoke(this, EventArgs.Empty);
+                    return true;
                 }
                 else
                 {
@@ -422,6 +423,7 @@ namespace DataAcquisition.Services.ProjectManagement
                 DebugHelper.Log(DebugLevel.Error, "ProjectManagerService",
                     $"❌ Erreur sauvegarde: {ex.Message}");
             }
+            return false;
         }
 
         #endregion

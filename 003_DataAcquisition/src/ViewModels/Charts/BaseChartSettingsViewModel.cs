@@ -3966,7 +3966,8 @@ namespace DataAcquisition.ViewModels.Charts
 
         /// <summary>
         /// Debounce entry point. Each call pushes the save 400 ms further; a call made while any
-        /// guard is raised does not mark changes or schedule anything.
+        /// guard is raised does not mark changes or schedule anything, and one made while the
+        /// settings dialog is open marks changes only.
         /// </summary>
         protected virtual void OnSettingsChanged()
         {
@@ -3976,6 +3977,11 @@ namespace DataAcquisition.ViewModels.Charts
             }
 
             HasUnsavedChanges = true;
+
+            // While the settings dialog is open, its OK button saves and Cancel keeps the stored
+            // settings as they were.
+            if (_isSettingsOpen)
+                return;
 
             lock (_settingsChangedLock)
             {

@@ -484,7 +484,9 @@ namespace DataAcquisition.ViewModels.Charts
                 channelConfigs = settings.ChannelsByTask[taskName];
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    foreach (var row in ChannelRows)
+                    // A filtered copy shares its original's name and is always selected, so only
+                    // the originals carry the selection.
+                    foreach (var row in ChannelRows.Where(r => !r.IsFilteredCopy))
                     {
                         var config = channelConfigs.FirstOrDefault(c => c.ChannelName == row.ChannelName);
                         if (config != null)

@@ -722,13 +722,18 @@ public class DeviceChannelManagerViewModel : BaseViewModel, IConfigurationViewMo
 
             // Task-grid aliases are written first with an empty description and unit. The
             // device-catalog loop below then writes the same physical channel again when it
-            // appears there, so catalog values win for shared channels.
+            // appears there, so catalog values win for shared channels; an alias changed in the
+            // task grid is first carried into the catalog row.
             if (TaskChannels != null && TaskChannels.Count > 0)
             {
                 foreach (var taskCh in TaskChannels)
                 {
                     if (taskCh.HasAlias)
                     {
+                        var catalogItem = _allChannelMappings.FirstOrDefault(m =>
+                            string.Equals(m.PhysicalChannel, taskCh.PhysicalChannel, StringComparison.OrdinalIgnoreCase));
+                        if (catalogItem != null && taskCh.Alias != _aliasPersistence.GetAlias(taskCh.PhysicalChannel)?.Alias)
+                            catalogItem.Alias = taskCh.Alias;
                         _aliasPersistence.SetAlias(taskCh.PhysicalChannel, taskCh.Alias, "", "");
                         savedCount++;
                     }
@@ -882,6 +887,14 @@ public class DeviceChannelManagerViewModel : BaseViewModel, IConfigurationViewMo
 
             DebugHelper.Log(DebugLevel.Warning, "DeviceChannelManager",
                 $"⚠️ Task recreation failed: {createResult.Message}", nameof(UpdateTaskVirtualNames), 1184);
+            // The old task was deleted above, so it is saved again with its own channel names.
+            request.Channels = channelInfos.Select(ch => new NITaskChannelRequest
+            {
+                PhysicalChannel = ch.PhysicalName,
+                CustomName = string.IsNullOrWhiteSpace(ch.VirtualName) ||
+                             ch.VirtualName.Equals(ch.PhysicalName, StringComparison.OrdinalIgnoreCase) ? "" : ch.VirtualName
+            }).ToList();
+            _niDeviceService.CreateAndSaveTask(request);
             return false;
         }
         catch (Exception ex)

@@ -512,7 +512,10 @@ namespace DataAcquisition.Views.Charts
                 if (parentCanvas != null)
                 {
                     // RESTAURER LA POSITION
-                    if (_currentViewModel.XPosition > 0 && _currentViewModel.YPosition > 0)
+                    // 0, 0 is the position of a chart never placed; a chart at the left or top
+                    // edge has one coordinate 0.
+                    if (_currentViewModel.XPosition >= 0 && _currentViewModel.YPosition >= 0 &&
+                        (_currentViewModel.XPosition > 0 || _currentViewModel.YPosition > 0))
                     {
                         // VÉRIFIER QUE LA POSITION EST DANS LE CANVAS
                         double safeX = Math.Max(0, Math.Min(_currentViewModel.XPosition,

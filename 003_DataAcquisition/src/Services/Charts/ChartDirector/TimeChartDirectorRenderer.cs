@@ -810,6 +810,25 @@ namespace DataAcquisition.Services.Charts.ChartDirector
             _viewportStart = startTime;
             _viewportEnd = endTime;
             _autoScroll = false;
+            SetViewerViewport();
+        }
+
+        /// <summary>
+        /// Each render reads the viewport back from the viewer, so the stored range is set there
+        /// as fractions of the viewer's full range.
+        /// </summary>
+        private void SetViewerViewport()
+        {
+            if (_chartViewer == null)
+                return;
+
+            double fullStart = _chartViewer.getValueAtViewPort("x", 0);
+            double fullRange = _chartViewer.getValueAtViewPort("x", 1) - fullStart;
+            if (fullRange > 0)
+            {
+                _chartViewer.ViewPortLeft = (_viewportStart - fullStart) / fullRange;
+                _chartViewer.ViewPortWidth = (_viewportEnd - _viewportStart) / fullRange;
+            }
         }
 
         public void SetAutoScroll(bool enabled, double windowSeconds = 5.0)
@@ -862,6 +881,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
             _viewportStart = startTime;
             _viewportEnd = startTime + _windowSeconds;
             _autoScroll = false;
+            SetViewerViewport();
 
             if (_lastRequest != null)
             {
@@ -913,9 +933,7 @@ namespace DataAcquisition.Services.Charts.ChartDirector
                 return;
 
             // Reads the visible time span from the viewer's viewport fractions and converts it to
-            // chart time. The renderer's viewport fields are overwritten from the viewer on every
-            // render, so values set through SetTimeRange or SetViewportPosition do not carry over
-            // once a render runs.
+            // chart time. SetTimeRange and SetViewportPosition set those fractions too.
             DateTime viewportStartDateTime = Chart.NTime(_chartViewer.getValueAtViewPort("x", _chartViewer.ViewPortLeft));
             DateTime viewportEndDateTime = Chart.NTime(_chartViewer.getValueAtViewPort("x", _chartViewer.ViewPortLeft + _chartViewer.ViewPortWidth));
 

@@ -1197,14 +1197,21 @@ namespace DataAcquisition.Services.Charts.ChartDirector
         }
 
         /// <summary>
-        /// These values hold only until the next render, which recomputes them from the viewer's
-        /// viewport.
+        /// The next render recomputes the range from the viewer's viewport, so it is set there too
+        /// as fractions of the full range.
         /// </summary>
         public void SetTimeRange(double startTime, double endTime)
         {
             _viewportStart = startTime;
             _viewportEnd = endTime;
             _autoScroll = false;
+
+            double fullRange = _fullRangeEnd - _fullRangeStart;
+            if (_chartViewer != null && fullRange > 0)
+            {
+                _chartViewer.ViewPortLeft = (startTime - _fullRangeStart) / fullRange;
+                _chartViewer.ViewPortWidth = (endTime - startTime) / fullRange;
+            }
         }
 
         private void OnViewPortChanged(object sender, WPFViewPortEventArgs e)
