@@ -76,7 +76,6 @@ namespace DataAcquisition.Tests.Login
             var token = File.ReadAllText(tokenPath);
             File.WriteAllText(tokenPath, token.Substring(0, token.LastIndexOf('.') + 1) + "AAAA");
             Assert.False(OpenService(folder).IsAuthenticated);
-            File.WriteAllText(tokenPath, token);
 
             Assert.True((await next.AuthenticateAsync("ana", "s3cret!", false)).IsSuccess);
             var after = OpenService(folder);
